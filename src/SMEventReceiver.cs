@@ -1,7 +1,8 @@
+using System;
 using UnityEngine;
+using Newtonsoft.Json;
+using britevex;
 using britevex.types;
-using Kudan.AR;
-using Kudan.AR.EditorExtensions;
 
 /// <summary>
 /// Holds at most one tracked marker for the whole app; every static getter reads this field, so
@@ -9,6 +10,37 @@ using Kudan.AR.EditorExtensions;
 /// </summary>
 public class SMEventReceiver : MonoBehaviour {
     static ARMarker CurrentlyTrackedMarker = null;
+    static MarkerToken[] FetchedMarkers = null;
+
+    /// <summary>
+    /// Reads a marker fetch's body (the array under "result"); the list is null when the body
+    /// could not be read.
+    /// </summary>
+    public static void fetchMarkersHandler(string json)
+    {
+        FetchedMarkers = null;
+        try
+        {
+            MarkerResult markers = JsonConvert.DeserializeObject<MarkerResult>(json);
+            if (markers != null && markers.result != null)
+            {
+                foreach (MarkerToken token in markers.result)
+                {
+                    token.fixStringValues();
+                }
+                FetchedMarkers = markers.result;
+            }
+        }
+        catch (Exception e)
+        {
+            SM_Debug.LogError("SMEventReceiver: can't read fetched markers: " + e.Message);
+        }
+    }
+
+    public static MarkerToken[] getFetchedMarkersList()
+    {
+        return FetchedMarkers;
+    }
 
     private void OnApplicationPause(bool paused)
     {

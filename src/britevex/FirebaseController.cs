@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Threading.Tasks;
 using Newtonsoft.Json;
 using UnityEngine;
 using Firebase.Messaging;
@@ -98,8 +99,6 @@ namespace britevex
         private void LogInWithFirebaseToken(string fb_token)
         {
             Debug.Log(TAG + "Initializing with token");
-            // The continuation may run off the Unity main thread, so code in it should not rely on
-            // main-thread-only Unity APIs.
             FirebaseAuth.DefaultInstance.SignInWithCustomTokenAsync(fb_token).ContinueWith(task =>
             {
                 if (task.IsCanceled)
@@ -130,7 +129,7 @@ namespace britevex
                 SetFirebaseUser(task.Result);
         
                 Debug.LogFormat(TAG + "Firebase initialized: {0} ({1})", FirebaseUser.DisplayName, FirebaseUser.UserId);
-            });
+            }, TaskScheduler.FromCurrentSynchronizationContext());
         }
 
         //Create Firebase application anonymously
@@ -158,7 +157,7 @@ namespace britevex
                 SetFirebaseUser(task.Result);
 
                 Debug.LogFormat("User signed in successfully: {0} ({1})", FirebaseUser.DisplayName, FirebaseUser.UserId);
-            });
+            }, TaskScheduler.FromCurrentSynchronizationContext());
         }
 
         //Sign out Firebase

@@ -6,16 +6,13 @@ using britevex.types;
 using Newtonsoft.Json;
 using Firebase;
 using Firebase.Analytics;
-using Stores;
 using Firebase.Database;
 using Firebase.Auth;
 using System.Text;
 using Newtonsoft.Json.Linq;
 using Firebase.Messaging;
 using System.Security.Cryptography;
-using Unity.Collections;
 
-using UnityEngine.Purchasing;
 
 
 

@@ -2,11 +2,11 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
-using UnityEngine.Networking;
 using britevex.playback;
 using britevex.canvas;
 using britevex.backpack;
 using britevex.types;
+using britevex.comm;
 
 
 namespace britevex
@@ -371,9 +371,8 @@ namespace britevex
         }
 
         /// <summary>
-        /// Builds a playback for the first tracked marker in activeMarkerList and attaches it under
-        /// that marker's GameObject. If that token's personal_id matches the current playback, it
-        /// skips the token and checks the next one instead.
+        /// Builds a playback for the tracked marker and attaches it under that marker's
+        /// GameObject. If that token's id matches the current playback, it keeps the current one.
         /// </summary>
         private IEnumerator coMarkerSetup()
         {
@@ -382,7 +381,7 @@ namespace britevex
                 int stopat = activeMarkerList.Count;
                 for (int i = 0; i < stopat; i++)
                 {
-                    MarkerToken token = activeMarkerList[i];
+                    MarkerToken token = SMEventReceiver.getActiveMarkerToken();
                     ARMarker marker = ARToolkitMarkerRoot.getMarkerByID("" + token.id);
                     if (marker)
                     {
@@ -426,14 +425,13 @@ namespace britevex
                             // Keeps the current playback going when the same personal tattoo is
                             // seen again. The parent object created above for this token is not
                             // used.
-                            if (activePlayback.marker.personal_id == token.personal_id)
+                            if (activePlayback.marker.id == token.id)
                             {
                                 continue;
                             }
                         }
 
-                        MarkerTypeData markertypedata = (MarkerTypeData)token.markertype.data;
-                        SoundWave newplayback = (SoundWave)PlaybackBase.CreateInstance(markertypedata.playbackType, newPlaybackParentObject);
+                        SoundWave newplayback = (SoundWave)PlaybackBase.CreateInstance(typeof(SoundWave), newPlaybackParentObject);
                         newplayback.marker = token;
                         newplayback.position = new Vector3(newplayback.position.x, 0.1f, newplayback.position.z);
                         newplayback.orientation = Quaternion.Euler(0, 0, 0);
@@ -442,7 +440,6 @@ namespace britevex
                         // so sub-classes can make decesions about what to load (not all tattoos have video overlays);
                         newplayback.playbackParentObject.transform.parent = marker.gameObject.transform;
                         newplayback.setupUnityResources();
-                        markertypedata.markerPlayback = newplayback;
 
                         // We have no resources to dispose of yet so
                         // its ok to do this in the update.
@@ -535,8 +532,8 @@ namespace britevex
 
         /// <summary>
         /// Fetches the server marker list and reuses ARMarkers already in the scene for tokens with
-        /// the same id. It drops tokens that are expired or removed, and downloads code and frame
-        /// textures for new tokens before replacing activeMarkerList.
+        /// the same id. It drops tokens that are inactive or deleted, and queues new tokens for
+        /// LOAD before replacing activeMarkerList.
         /// </summary>
         private IEnumerator coMarkerFetch()
         {
@@ -553,9 +550,7 @@ namespace britevex
                     fetchURL = "tattoos/filter/public";
                 }
 
-                // This requests "tattoos/all" literally, so the fetchURL chosen above has no
-                // effect on the request.
-                NetCommsLib.getJSONData("tattoos/all", false, SMEventReceiver.fetchMarkersHandler);
+                NetCommsLib.getJSONData(fetchURL, false, SMEventReceiver.fetchMarkersHandler);
                 yield return StartCoroutine(NetCommsLib.waitForJSONFetch());
 
                 MarkerToken[] receivedMarkers = SMEventReceiver.getFetchedMarkersList();
@@ -587,7 +582,7 @@ namespace britevex
                 List<MarkerToken> allContentList = new List<MarkerToken>();
                 foreach (MarkerToken token in receivedMarkers)
                 {
-                    SM_Debug.Log("SM: TattooEngine: marker name:" + token.markertype.name);
+                    SM_Debug.Log("SM: TattooEngine: marker name:" + token.markertype);
 
                     bool found = false;
                     foreach (ARMarker markernft in markernfts)
@@ -604,8 +599,7 @@ namespace britevex
                             continue;
                         }
 
-                        MarkerTypeData markerdata = (MarkerTypeData)token.markertype.data;
-                        if (markerdata.isExpired || markerdata.removed)
+                        if (!token.is_active_bool || token.is_deleted_bool)
                         {
                             SM_Debug.Log("SM: TattooEngine: removed - " + token.id);
                             continue;
@@ -619,8 +613,7 @@ namespace britevex
 
                     if (!found)
                     {
-                        MarkerTypeData markerdata = (MarkerTypeData)token.markertype.data;
-                        if (markerdata.isExpired || markerdata.removed)
+                        if (!token.is_active_bool || token.is_deleted_bool)
                         {
                             SM_Debug.Log("SM: TattooEngine: removed (new) - " + token.id);
                             continue;
@@ -629,28 +622,8 @@ namespace britevex
                         SM_Debug.Log("SM: TattooEngine: additional!");
                         allContentList.Add(token);
 
-                        MarkerTypeData tokenMarkerData = token.markertype.data as MarkerTypeData;
-
-                        // wait until we have downloaded everything
-                        Texture2D tex = tokenMarkerData.codeTexture;
-                        if(tex == null) {
-                            StartCoroutine(tokenMarkerData.fetchMarkerCodeTexture());
-                            // Polls every 0.2 s until the texture appears. There is no limit here
-                            // beyond the 30 s timeout of the wrapper that Update() polls.
-                            while(tex == null) {
-                                tex = tokenMarkerData.codeTexture;
-                                yield return new WaitForSeconds(0.2f);   
-                            }
-                        }
-                        
-                        tex = tokenMarkerData.frameTexture;
-                        if(tex == null) {
-                            StartCoroutine(tokenMarkerData.fetchMarkerFrameTexture());
-                            while(tex == null) {
-                                tex = tokenMarkerData.frameTexture;
-                                yield return new WaitForSeconds(0.2f);   
-                            }
-                        }
+                        // LOAD downloads its files and activation adds its ARMarker
+                        markersToLoad.Add(token);
                     }
                 }
 
@@ -726,24 +699,27 @@ namespace britevex
             {
                 if (string.IsNullOrEmpty(markerid))
                 {
-                    this.markerFetchCoroutine.doComplete();
                     yield break;
                 }
 
-                MarkerToken marker = new MarkerToken();
-                marker.uuid = markerid;
-                yield return coMarkerLoad();
+                MarkerToken marker = getMarkerByUUID(markerid);
+                if (marker != null)
+                {
+                    ARMarker nft = this.ARToolkitMarkerRoot.getMarkerByID("" + marker.id);
+                    if (nft != null)
+                    {
+                        nft.Unload();
+                        this.ARToolkitMarkerRoot.RemoveMarker(nft);
+                    }
+                    Destroy(nft);
+                    activeMarkerList.Remove(marker);
+                }
 
-                ARMarker nft = this.ARToolkitMarkerRoot.getMarkerByID(marker.uuid);
-                Destroy(nft);
-                this.ARToolkitMarkerRoot.RemoveMarker(nft);
-
-                this.addNewMarker(marker);
-                this.markerFetchCoroutine.doComplete();
+                // the fetch brings the record and its files again
+                this.fetchTattoos();
             }
             finally
             {
-                this.markerFetchCoroutine.doComplete();
             }
         }
 

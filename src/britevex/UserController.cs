@@ -8,6 +8,7 @@ namespace britevex
     public class UserController : MonoBehaviour
     {
         public static UserController theUserController = null;
+        public GameObject userModal;
 
         bool LocationServicesOn = false;
         void Awake()

@@ -1,5 +1,6 @@
 using UnityEngine;
 using System.IO;
+using System.Collections;
 using System.Collections.Generic;
 using britevex.types;
 using britevex.canvas;
@@ -333,6 +334,93 @@ namespace britevex.backpack {
             return pathArtoolkitMarkerAudio(id.ToString());
         }
 
+        private Dictionary<string, WWW> _downloads = new Dictionary<string, WWW>();
+
+        public List<MarkerToken> loadCachedMarkerInfo() {
+            List<string> files = Storage.FilesInDirectory(pathArtoolkitMarkerDir());
+            if (files == null) {
+                return null;
+            }
+            List<MarkerToken> markers = new List<MarkerToken>();
+            foreach (string file in files) {
+                int id;
+                if (Path.GetExtension(file) == "." + CACHE_DATA_EXTENSION && int.TryParse(Path.GetFileNameWithoutExtension(file), out id)) {
+                    MarkerToken marker = loadMarkerToken(id);
+                    if (marker != null) {
+                        markers.Add(marker);
+                    }
+                }
+            }
+            return markers;
+        }
+
+        public bool isMarkerCacheValid() {
+            List<MarkerToken> markers = loadCachedMarkerInfo();
+            return markers != null && markers.Count > 0;
+        }
+
+        public void cacheMarkerInfo(List<MarkerToken> markers) {
+            List<MarkerToken> old = loadCachedMarkerInfo();
+            if (old != null) {
+                foreach (MarkerToken marker in old) {
+                    if (!markers.Exists(m => m.id == marker.id)) {
+                        Storage.ForgetData(pathArtoolkitMarkerData(marker.id));
+                    }
+                }
+            }
+            foreach (MarkerToken marker in markers) {
+                saveMarkerToken(marker);
+            }
+        }
+
+        public void prefetchMarkers(List<MarkerToken> markers) {
+            foreach (MarkerToken marker in markers) {
+                StartCoroutine(getCachedMarker(marker));
+            }
+        }
+
+        // Downloads each of the marker's files whose cached copy does not match its hash, and
+        // waits until all of them are in.
+        public IEnumerator getCachedMarker(MarkerToken marker) {
+            string id = marker.id;
+            if (marker.trackerDatasets != null && marker.trackerDatasets.artoolkit5 != null) {
+                MarkerToken_ARtoolkit artoolkit = marker.trackerDatasets.artoolkit5;
+                yield return getCachedFile(artoolkit.fset.trackerDataURL, pathArtoolkitMarkerFset(id), artoolkit.fset.trackerDataHash);
+                yield return getCachedFile(artoolkit.fset3.trackerDataURL, pathArtoolkitMarkerFset3(id), artoolkit.fset3.trackerDataHash);
+                yield return getCachedFile(artoolkit.iset.trackerDataURL, pathArtoolkitMarkerIset(id), artoolkit.iset.trackerDataHash);
+            }
+            if (marker.overlayData != null && marker.overlayData.Length > 0 && marker.overlayData[0].overlayFile != null) {
+                MarkerToken_OverlayFile overlay = marker.overlayData[0].overlayFile;
+                yield return getCachedFile(overlay.overlayURL, pathArtoolkitMarkerOverlay(id), overlay.overlayHash);
+            }
+            if (marker.audioFile != null) {
+                yield return getCachedFile(marker.audioFile.audioURL, pathArtoolkitMarkerAudio(id), marker.audioFile.audioHash);
+            }
+        }
+
+        private IEnumerator getCachedFile(string url, string localpath, string hash) {
+            if (string.IsNullOrEmpty(url) || fileDataWithHashExists(localpath, hash)) {
+                yield break;
+            }
+            if (_downloads.ContainsKey(localpath)) {
+                // already on its way: wait for it
+                while (_downloads.ContainsKey(localpath)) {
+                    yield return null;
+                }
+                yield break;
+            }
+            WWW download = new WWW(url);
+            _downloads[localpath] = download;
+            yield return download;
+            _downloads.Remove(localpath);
+            if (download.error != null || !download.responseHeaders.ContainsKey("STATUS") || !download.responseHeaders["STATUS"].Contains(" 200")) {
+                SM_Debug.LogError("CacheManager: download failed: " + url + " " + download.error);
+            } else {
+                saveFileDataWithHash(localpath, download.bytes, hash);
+            }
+            download.Dispose();
+        }
+
         #endregion marker manager
 
 
@@ -353,7 +441,7 @@ namespace britevex.backpack {
             List<string> uuids = Storage.FilesInDirectory(pathTattooVoucherDir());
             if (uuids != null) {
                 foreach (string uuid in uuids) {
-                    loadVoucher(uuid);
+                    loadVoucher(Path.GetFileNameWithoutExtension(uuid));
                 }
             }
         }
@@ -362,7 +450,7 @@ namespace britevex.backpack {
             List<string> uuids = Storage.FilesInDirectory(pathTattooVoucherDir());
             if (uuids != null) {
                 foreach (string uuid in uuids) {
-                    forgetVoucher(uuid);
+                    forgetVoucher(Path.GetFileNameWithoutExtension(uuid));
                 }
             }
         }

@@ -753,6 +753,18 @@ public class CanvasController : MonoBehaviour
 		InternetConnectionWindow.SetActive(false);
 		InternetConnectionBar.SetActive(false);
 	}
+	public void showPopupOK(string message, Action<bool> callback)
+	{
+		MessageCanvasController.theMessageController.showGeneralWarning(message);
+		callback(true);
+	}
+
+	public void transitionIntoLogin(string message)
+	{
+		StartShowingLoginWindow();
+		showLoginError(message);
+	}
+
 	public void showRegistrationError(string message)
 	{
 		RegistrationErrorText.text = message;

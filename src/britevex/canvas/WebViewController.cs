@@ -29,7 +29,7 @@ namespace britevex.canvas {
         const string replaceImageText = "<!--REPLACEIMAGE-->";
         const string replaceLinkText = "<!--REPLACELINK-->";    
 
-        const string htmlFullPathPortal = "http://portal.app-site.example/home.html";
+        public string htmlFullPathPortal = "http://portal.app-site.example/home.html";
         const string htmlFullPathDemo = "https://www.app-site.example/demo";
         
         const string htmlDashboard = "mobile-dashboard";
@@ -350,16 +350,16 @@ namespace britevex.canvas {
 			    
 			    switch(randomDefaultImage) {
 				    case 0: {
-					    textFromWWW = textFromWWW.Replace(replaceImageText, htmlImageTemplateStart + Globals.HtmlBaseAddress + htmlImageDefault1 + @""" />");
+					    textFromWWW = textFromWWW.Replace(replaceImageText, htmlImageTemplateStart + Globals.HtmlBaseAddress + "/" + htmlImageDefault1 + @""" />");
 					    break;
 				    }
 				    case 1: {
-					    textFromWWW = textFromWWW.Replace(replaceImageText, htmlImageTemplateStart + Globals.HtmlBaseAddress + htmlImageDefault2 + @""" />");
+					    textFromWWW = textFromWWW.Replace(replaceImageText, htmlImageTemplateStart + Globals.HtmlBaseAddress + "/" + htmlImageDefault2 + @""" />");
 					    break;
 				    }
 				    case 2: 
 				    default: {
-					    textFromWWW = textFromWWW.Replace(replaceImageText, htmlImageTemplateStart + Globals.HtmlBaseAddress + htmlImageDefault3 + @""" />");
+					    textFromWWW = textFromWWW.Replace(replaceImageText, htmlImageTemplateStart + Globals.HtmlBaseAddress + "/" + htmlImageDefault3 + @""" />");
 					    break;
 				    }
 			    }

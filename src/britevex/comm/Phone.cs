@@ -48,7 +48,6 @@ namespace britevex.comm
 		private const string URL_TARGET_MYTATTOOS_GET = "/tattoo_vouchers/";
 		private const string URL_TARGET_MYTATTOOS_ADD = "/tattoo_vouchers";
 
-		private CacheManager _theCache;
 		
 		private MarkerToken[] _markerIdList;
 		
@@ -84,7 +83,7 @@ namespace britevex.comm
 		public static Phone thePhone = null;
 		float lastTimeChecked = 0;
 		float FREQUENCY_TO_CHECK_CONNECTION = 5;
-		string testURL = "https://pelviza.com";
+		public string testURL = "https://pelviza.com";
 
 		void OnEnable()
 		{
@@ -270,26 +269,12 @@ namespace britevex.comm
 							databaseVersionInfo verInfo = 
 								(databaseVersionInfo)JsonConvert.DeserializeObject<databaseVersionInfo>(activeRequest.text);
 							Debug.Log("database: "+verInfo.current_app_version);
-	#if UNITY_ANDROID
-							britevex.canvas.CanvasController.theCanvasController.androidplatform = true;
-	#endif
 							float playstoreversion = verInfo.current_app_version;
 							float minimumAllowedversion = verInfo.minimum_app_version;
 							Debug.Log("Max allowed version on database "+playstoreversion+" Minimum allowed version "+minimumAllowedversion);
 							if(currentversion<playstoreversion)
 							{
-								britevex.canvas.CanvasController.theCanvasController.playStorePanelMessage = verInfo.message;
-								britevex.canvas.CanvasController.theCanvasController.showPlayStoreUpgradePopup();
-	
-								if(currentversion<minimumAllowedversion)
-								{
-									britevex.canvas.CanvasController.theCanvasController.mappanelShowingManager.showNothing();
-									britevex.canvas.CanvasController.theCanvasController.iosplatform = true;
-	#if UNITY_ANDROID
-									britevex.canvas.CanvasController.theCanvasController.iosplatform = false;
-	#endif
-								}
-								
+								britevex.canvas.MessageCanvasController.theMessageController.showGeneralWarning(verInfo.message, true, currentversion<minimumAllowedversion);
 							}
 						}
 						else
@@ -353,7 +338,7 @@ namespace britevex.comm
 					britevex.canvas.CanvasController.theCanvasController.showPopupOK("Could not connect to the database. Password reset request cancelled.", todo =>	
 					                                                           {
 						UserController.theUserController.userModal.SetActive(true);
-						britevex.canvas.CanvasController.theCanvasController.hideLoading();
+						britevex.canvas.CanvasController.theCanvasController.hideThreeDotBusySignal();
 					} );
 				}
 				else if(activeRequest.error == "Error: SSL CA certificate error (_socket = 3)")
@@ -361,7 +346,7 @@ namespace britevex.comm
 					britevex.canvas.CanvasController.theCanvasController.showPopupOK("Could not connect securely to database. Password reset request cancelled.", todo =>	
 					                                                           {
 						UserController.theUserController.userModal.SetActive(true);
-						britevex.canvas.CanvasController.theCanvasController.hideLoading();
+						britevex.canvas.CanvasController.theCanvasController.hideThreeDotBusySignal();
 					} );
 				}	
 			}
@@ -376,7 +361,7 @@ namespace britevex.comm
 					britevex.canvas.CanvasController.theCanvasController.showPopupOK("An email has been sent to " + email + " with a link to reset your password.", todo =>	
 					                                                           {
 						UserController.theUserController.userModal.SetActive(true);
-						britevex.canvas.CanvasController.theCanvasController.hideLoading();
+						britevex.canvas.CanvasController.theCanvasController.hideThreeDotBusySignal();
 					} );
 					
 				}
@@ -385,7 +370,7 @@ namespace britevex.comm
 					britevex.canvas.CanvasController.theCanvasController.showPopupOK("Could not reset password. Please check entered email is correct.", todo =>	
 					                                                           {
 						UserController.theUserController.userModal.SetActive(true);
-						britevex.canvas.CanvasController.theCanvasController.hideLoading();
+						britevex.canvas.CanvasController.theCanvasController.hideThreeDotBusySignal();
 					} );
 				}
 			}
@@ -395,6 +380,7 @@ namespace britevex.comm
 
 		public IEnumerator registerRequest( string email, string password, string firstname, string lastname  )
 		{
+			LoginEngine.theLoginEngine.LoginErrorCode = -1;
 			Dictionary<string,string> respHeaders = new Dictionary<string,string>();
 			
 			if(activeRequest!=null)
@@ -442,7 +428,7 @@ namespace britevex.comm
 					britevex.canvas.CanvasController.theCanvasController.showPopupOK("Could not connect to the database. Account creation cancelled.", todo =>	
 					                                                           {
 						UserController.theUserController.userModal.SetActive(true);
-						britevex.canvas.CanvasController.theCanvasController.hideLoading();
+						britevex.canvas.CanvasController.theCanvasController.hideThreeDotBusySignal();
 					} );
 				}
 				else if(activeRequest.error == "Error: SSL CA certificate error (_socket = 3)")
@@ -450,7 +436,7 @@ namespace britevex.comm
 					britevex.canvas.CanvasController.theCanvasController.showPopupOK("Could not connect securely to database. Account creation cancelled.", todo =>	
 					                                                           {
 						UserController.theUserController.userModal.SetActive(true);
-						britevex.canvas.CanvasController.theCanvasController.hideLoading();
+						britevex.canvas.CanvasController.theCanvasController.hideThreeDotBusySignal();
 					} );
 				}	
 			}
@@ -459,11 +445,13 @@ namespace britevex.comm
 				Debug.Log("Account Register URL headers: +\n" + activeRequest.responseHeaders);
 				respHeaders = activeRequest.responseHeaders;
 				int status = httpCode(respHeaders["STATUS"]);
+				LoginEngine.theLoginEngine.LoginErrorCode = status;
 				
 				if( status == 201 )
 				{
 					// get login with user info
-					StartCoroutine( loginRequest(email, password) );
+					activeRequest = null;
+					yield return StartCoroutine( loginRequest(email, password) );
 							
 				}
 				else if ( status == 400 )
@@ -472,7 +460,7 @@ namespace britevex.comm
 					britevex.canvas.CanvasController.theCanvasController.showPopupOK("400: Bad Request. Account creation cancelled.", todo =>	
 					                                                           {
 						UserController.theUserController.userModal.SetActive(true);
-						britevex.canvas.CanvasController.theCanvasController.hideLoading();
+						britevex.canvas.CanvasController.theCanvasController.hideThreeDotBusySignal();
 					} );
 				}
 				else if ( status == 409 )
@@ -481,7 +469,7 @@ namespace britevex.comm
 					britevex.canvas.CanvasController.theCanvasController.showPopupOK("An account already exists for " + email + " . Account creation cancelled.", todo =>	
 					                                                           {
 						UserController.theUserController.userModal.SetActive(true);
-						britevex.canvas.CanvasController.theCanvasController.hideLoading();
+						britevex.canvas.CanvasController.theCanvasController.hideThreeDotBusySignal();
 					} );
 				}
 				else
@@ -489,7 +477,7 @@ namespace britevex.comm
 					britevex.canvas.CanvasController.theCanvasController.showPopupOK("Could not create account. Sorry, try again later.", todo =>	
 					                                                           {
 						UserController.theUserController.userModal.SetActive(true);
-						britevex.canvas.CanvasController.theCanvasController.hideLoading();
+						britevex.canvas.CanvasController.theCanvasController.hideThreeDotBusySignal();
 					} );
 				}
 			}
@@ -518,6 +506,7 @@ namespace britevex.comm
 
 		public IEnumerator loginRequest( string email, string password  )
 		{
+			LoginEngine.theLoginEngine.LoginErrorCode = -1;
 			Dictionary<string,string> respHeaders = new Dictionary<string,string>();
 			
 			if(activeRequest!=null)
@@ -555,7 +544,7 @@ namespace britevex.comm
 				britevex.canvas.CanvasController.theCanvasController.showPopupOK("Time out response. Make sure you're able to connect to the internet"
 					, todo =>	
 					{
-						britevex.canvas.CanvasController.theCanvasController.hideLoading();
+						britevex.canvas.CanvasController.theCanvasController.hideThreeDotBusySignal();
 					} );
 			}
 
@@ -573,14 +562,14 @@ namespace britevex.comm
 				{
 					britevex.canvas.CanvasController.theCanvasController.showPopupOK("Could not connect to the database. Login request cancelled.", todo =>	
 					{
-						britevex.canvas.CanvasController.theCanvasController.hideLoading();
+						britevex.canvas.CanvasController.theCanvasController.hideThreeDotBusySignal();
 					} );
 				}
 				else if(activeRequest.error == "Error: SSL CA certificate error (_socket = 3)")
 				{
 					britevex.canvas.CanvasController.theCanvasController.showPopupOK("Could not connect securely to database. Login request cancelled.", todo =>	
 						{
-							britevex.canvas.CanvasController.theCanvasController.hideLoading();
+							britevex.canvas.CanvasController.theCanvasController.hideThreeDotBusySignal();
 						} );
 				}	
 			}
@@ -590,6 +579,7 @@ namespace britevex.comm
 				respHeaders = activeRequest.responseHeaders;
 				
 				int status = httpCode(respHeaders["STATUS"]);
+				LoginEngine.theLoginEngine.LoginErrorCode = status;
 				
 				if( status == 200 )
 				{
@@ -600,19 +590,20 @@ namespace britevex.comm
 					if(responseText.StartsWith(HTML_DOCTYPE_HEADER))
 					{
 						Debug.Log("Response HTML is HTML");
+						LoginEngine.theLoginEngine.LoginErrorCode = -1;
 
 						yield return new WaitForSeconds(timeOut);
 						britevex.canvas.CanvasController.theCanvasController.showPopupOK("Time out response. Make sure you're able to connect to the internet"
 							, todo =>	
 							{
-								britevex.canvas.CanvasController.theCanvasController.hideLoading();
+								britevex.canvas.CanvasController.theCanvasController.hideThreeDotBusySignal();
 							} );
 						activeRequest = null;
 						yield break;
 					}
 
 					Debug.Log("Response: " + responseText);
-					bool userisvalid  = storeLoginDataFromJSONString(respHeaders, responseText, md5 (password), out outError);
+					bool userisvalid  = storeLoginDataFromJSONString(respHeaders, responseText, password, out outError);
 
 					
 					if( userisvalid )
@@ -620,67 +611,39 @@ namespace britevex.comm
 						LoginToken token = britevex.backpack.CacheManager.theCacheManager.getLoginToken();
 						if( token != null )
 						{
-							// likely done on the Android platform
-							if(britevex.backpack.CacheManager.theCacheManager.getMarkerList()==null)
-							{
-								StartCoroutine( markerFetchRequest() );
-							}
-							else
-							{
-								if(britevex.backpack.CacheManager.theCacheManager.getMarkerList().Length==0)
-								{
-									StartCoroutine( markerFetchRequest() );
-								}
-								else									
-								{ 
-									britevex.canvas.CanvasController.theCanvasController.showLogoutButton();
-									britevex.canvas.CanvasController.theCanvasController.displayMarkerArray();
-									if(britevex.canvas.CanvasController.theSinglePageController!=null)
-									{
-										britevex.canvas.CanvasController.theSinglePageController.onFollowLivePicturePressed();
-									}
-								}
-							}
 							// new
-							token.username = email;
+							token.email = email;
 							UserController.theUserController.setLoginToken( token );
-							britevex.canvas.CanvasController.theCanvasController.showLogoutButton();
 							// idle
-							britevex.canvas.CanvasController.theCanvasController.hideLoading();
-							
-							if (
-								britevex.canvas.CanvasController.theCanvasController.animationManager !=null && 
-								britevex.canvas.CanvasController.theCanvasController.animationManager.goMap!=null	
-							){
-								britevex.canvas.CanvasController.theCanvasController.animationManager.Invoke("goMap",0.2f);
-							}
+							britevex.canvas.CanvasController.theCanvasController.hideThreeDotBusySignal();
 						}
 						
 					}
 					else
 					{
 						// bad response from server
+						LoginEngine.theLoginEngine.LoginErrorCode = -1;
 						britevex.canvas.CanvasController.theCanvasController.showPopupOK("Bad username and/or password. Login request cancelled.", todo =>	
 						                                                           {
-							britevex.canvas.CanvasController.theCanvasController.hideLoading();
+							britevex.canvas.CanvasController.theCanvasController.hideThreeDotBusySignal();
 						} );
 					}
 				}
 				else if( status == 401 )
 				{
 					// unauth
-					britevex.canvas.CanvasController.theCanvasController.hideLoading();
+					britevex.canvas.CanvasController.theCanvasController.hideThreeDotBusySignal();
 					britevex.canvas.CanvasController.theCanvasController.showPopupOK("Your authorization credentials were not correct. Login request cancelled.", todo =>	
 					{
-						britevex.canvas.CanvasController.theCanvasController.hideLoading();
+						britevex.canvas.CanvasController.theCanvasController.hideThreeDotBusySignal();
 					} );
 				}
 				else
 				{
-					britevex.canvas.CanvasController.theCanvasController.hideLoading();
+					britevex.canvas.CanvasController.theCanvasController.hideThreeDotBusySignal();
 					britevex.canvas.CanvasController.theCanvasController.showPopupOK("Could not login. Try again, or contact support.", todo =>	
 					{
-						britevex.canvas.CanvasController.theCanvasController.hideLoading();
+						britevex.canvas.CanvasController.theCanvasController.hideThreeDotBusySignal();
 					} );
 				}
 			}
@@ -689,6 +652,7 @@ namespace britevex.comm
 
 		public IEnumerator updateUserRequest( string email, string firstname, string lastname )
 		{
+			LoginEngine.theLoginEngine.LoginErrorCode = -1;
 			Dictionary<string, string> respHeaders = new Dictionary<string, string>();
 
 			if(activeRequest!=null)
@@ -721,7 +685,7 @@ namespace britevex.comm
 					britevex.canvas.CanvasController.theCanvasController.showPopupOK("Could not connect to the database. Account update cancelled.", todo =>	
 					                                                           {
 						UserController.theUserController.userModal.SetActive(true);
-						britevex.canvas.CanvasController.theCanvasController.hideLoading();
+						britevex.canvas.CanvasController.theCanvasController.hideThreeDotBusySignal();
 					} );
 				}
 				else if(activeRequest.error == "Error: SSL CA certificate error (_socket = 3)")
@@ -729,7 +693,7 @@ namespace britevex.comm
 					britevex.canvas.CanvasController.theCanvasController.showPopupOK("Could not connect securely to database. Account update cancelled.", todo =>	
 					                                                           {
 						UserController.theUserController.userModal.SetActive(true);
-						britevex.canvas.CanvasController.theCanvasController.hideLoading();
+						britevex.canvas.CanvasController.theCanvasController.hideThreeDotBusySignal();
 					} );
 				}	
 			}
@@ -738,6 +702,7 @@ namespace britevex.comm
 				Debug.Log("Account Register URL headers: +\n" + activeRequest.responseHeaders);
 				respHeaders = activeRequest.responseHeaders;
 				int status = httpCode(respHeaders["STATUS"]);
+				LoginEngine.theLoginEngine.LoginErrorCode = status;
 				
 				if( status == 200 )
 				{
@@ -757,7 +722,7 @@ namespace britevex.comm
 						// new
 						UserController.theUserController.setLoginToken( token );
 						// idle
-						britevex.canvas.CanvasController.theCanvasController.hideLoading();
+						britevex.canvas.CanvasController.theCanvasController.hideThreeDotBusySignal();
 					}
 					
 				}
@@ -767,7 +732,7 @@ namespace britevex.comm
 					britevex.canvas.CanvasController.theCanvasController.showPopupOK("400: Bad Request. Account update cancelled.", todo =>	
 					                                                           {
 						UserController.theUserController.userModal.SetActive(true);
-						britevex.canvas.CanvasController.theCanvasController.hideLoading();
+						britevex.canvas.CanvasController.theCanvasController.hideThreeDotBusySignal();
 					} );
 				}
 				else if ( status == 409 )
@@ -776,7 +741,7 @@ namespace britevex.comm
 					britevex.canvas.CanvasController.theCanvasController.showPopupOK("An account already exists for " + email + " . Account update cancelled.", todo =>	
 					                                                           {
 						UserController.theUserController.userModal.SetActive(true);
-						britevex.canvas.CanvasController.theCanvasController.hideLoading();
+						britevex.canvas.CanvasController.theCanvasController.hideThreeDotBusySignal();
 					} );
 				}
 				else
@@ -784,7 +749,7 @@ namespace britevex.comm
 					britevex.canvas.CanvasController.theCanvasController.showPopupOK("Could not update account. Sorry, try again later.", todo =>	
 					                                                           {
 						UserController.theUserController.userModal.SetActive(true);
-						britevex.canvas.CanvasController.theCanvasController.hideLoading();
+						britevex.canvas.CanvasController.theCanvasController.hideThreeDotBusySignal();
 					} );
 				}
 			}
@@ -793,6 +758,7 @@ namespace britevex.comm
 
 		public IEnumerator updatePasswordRequest( string newpass )
 		{
+			LoginEngine.theLoginEngine.LoginErrorCode = -1;
 			Dictionary<string, string> respHeaders = new Dictionary<string, string>();
 			
 			if(activeRequest!=null)
@@ -824,7 +790,7 @@ namespace britevex.comm
 					britevex.canvas.CanvasController.theCanvasController.showPopupOK("Could not connect to the database. Password update cancelled.", todo =>	
 					                                                           {
 						UserController.theUserController.userModal.SetActive(true);
-						britevex.canvas.CanvasController.theCanvasController.hideLoading();
+						britevex.canvas.CanvasController.theCanvasController.hideThreeDotBusySignal();
 					} );
 				}
 				else if(activeRequest.error == "Error: SSL CA certificate error (_socket = 3)")
@@ -832,7 +798,7 @@ namespace britevex.comm
 					britevex.canvas.CanvasController.theCanvasController.showPopupOK("Could not connect securely to database. Account update cancelled.", todo =>	
 					                                                           {
 						UserController.theUserController.userModal.SetActive(true);
-						britevex.canvas.CanvasController.theCanvasController.hideLoading();
+						britevex.canvas.CanvasController.theCanvasController.hideThreeDotBusySignal();
 					} );
 				}	
 			}
@@ -841,6 +807,7 @@ namespace britevex.comm
 				Debug.Log("Password Update URL headers: +\n" + activeRequest.responseHeaders);
 				respHeaders = activeRequest.responseHeaders;
 				int status = httpCode(respHeaders["STATUS"]);
+				LoginEngine.theLoginEngine.LoginErrorCode = status;
 				
 				if( status == 200 )
 				{
@@ -853,7 +820,7 @@ namespace britevex.comm
 						// new
 						UserController.theUserController.setLoginToken( token );
 						// idle
-						britevex.canvas.CanvasController.theCanvasController.hideLoading();
+						britevex.canvas.CanvasController.theCanvasController.hideThreeDotBusySignal();
 					}
 					
 				}
@@ -863,7 +830,7 @@ namespace britevex.comm
 					britevex.canvas.CanvasController.theCanvasController.showPopupOK("400: Bad Request. Account update cancelled.", todo =>	
 					                                                           {
 						UserController.theUserController.userModal.SetActive(true);
-						britevex.canvas.CanvasController.theCanvasController.hideLoading();
+						britevex.canvas.CanvasController.theCanvasController.hideThreeDotBusySignal();
 					} );
 				}
 				else if ( status == 409 )
@@ -872,7 +839,7 @@ namespace britevex.comm
 					britevex.canvas.CanvasController.theCanvasController.showPopupOK("An account already exists. Account update cancelled.", todo =>	
 					                                                           {
 						UserController.theUserController.userModal.SetActive(true);
-						britevex.canvas.CanvasController.theCanvasController.hideLoading();
+						britevex.canvas.CanvasController.theCanvasController.hideThreeDotBusySignal();
 					} );
 				}
 				else
@@ -880,632 +847,11 @@ namespace britevex.comm
 					britevex.canvas.CanvasController.theCanvasController.showPopupOK("Could not update account. Sorry, try again later.", todo =>	
 					                                                           {
 						UserController.theUserController.userModal.SetActive(true);
-						britevex.canvas.CanvasController.theCanvasController.hideLoading();
+						britevex.canvas.CanvasController.theCanvasController.hideThreeDotBusySignal();
 					} );
 				}
 			}
 			activeRequest = null;
-		}
-
-		//Input is "{ "marker_files": [ { "id": 6, "uuid": null,
-		//"marker_file": { "url": "/system/marker_files/markers/00/00/00/06/original/dog.patt?1408305715",
-		//"thumb": { "url": "/system/marker_files/markers/00/00/00/06/thumb/dog.patt?1408305715" },
-		//"square": { "url": "/system/marker_files/markers/00/00/00/06/square/dog.patt?1408305715" } }, 
-		//"created_at": "2014-08-17T18:08:36.700Z", "updated_at": "2014-08-18T00:08:35.348Z" },
-		//Output is "{ "Items":[ { "id": 6, "uuid": null,
-		//"marker_file": { "url": "/system/marker_files/markers/00/00/00/06/original/dog.patt?1408305715",
-		//"thumb": { "url": "/system/marker_files/markers/00/00/00/06/thumb/dog.patt?1408305715" },
-		//"square": { "url": "/system/marker_files/markers/00/00/00/06/square/dog.patt?1408305715" } }, 
-		//"created_at": "2014-08-17T18:08:36.700Z", "updated_at": "2014-08-18T00:08:35.348Z" }, ] }";
-
-		private string fixJson( string value )
-		{
-			value = "{\"Items\":" + value + "}";
-			return value;
-		}
-
-		public IEnumerator markerUpdateRequest( string markerid, MarkerUpdateRequestCallbackType Callback )
-		{			
-			Dictionary<string, string> respHeaders = new Dictionary<string, string>();
-			
-			// dictionary should already be carrying headers from base
-			if(activeRequest!=null)
-			{
-				yield break;
-			}
-			
-			string theURL = SplashController.url + URL_TARGET_MARKER_FETCH;
-			Debug.Log ("Trying to get access to file via " + theURL);
-			string postdata = "{}"; 
-			byte [] datas = Encoding.UTF8.GetBytes(postdata.ToCharArray());
-			activeRequest = new WWW( theURL,
-			                                datas,
-			                                getHeadersForRequest(true));
-			yield return activeRequest;
-			
-			
-			if( activeRequest.error != null  )
-			{
-				Debug.Log("error | " + activeRequest.error);
-				if(network.github.md4h.WWWSSLException.IsSSLException (activeRequest))
-				{
-					// server is sending a self signed certificate. For now throw error
-					throw new WWWSSLException (activeRequest, "Server is sending a self signed certificate. Secure connection failed");
-				}
-				
-				if(activeRequest.error == "Cannot connect to destination host")
-				{
-					britevex.canvas.CanvasController.theCanvasController.showPopupOK("Could not connect to the database. Markers fetch request failed.",
-					                                                           todo =>		{} );
-				}
-				else if(activeRequest.error == "Error: SSL CA certificate error (_socket = 3)")
-				{
-					britevex.canvas.CanvasController.theCanvasController.showPopupOK("Could not connect securely to database. Markers Fetch request failed.", 
-					                                                           todo =>		{} );
-				}	
-			}
-			else
-			{
-				
-				Debug.Log ("Request to File URL headers: \nSTATUS: " + activeRequest.responseHeaders);
-				respHeaders = activeRequest.responseHeaders;
-				
-				int status = httpCode(respHeaders["STATUS"]);
-				
-				
-				// got the URL of file
-				if( status == 200 )
-				{
-					// the file resource to fetch has URL fileResourceWWW
-					string fileResourceWWW = activeRequest.text;
-					Debug.Log("response from database: " + fileResourceWWW);
-					
-					if( fileResourceWWW.StartsWith( markerid ) )		// check for valid return URL
-					{
-						activeRequest.Dispose();
-						yield return null;
-						// get File
-						activeRequest = new WWW( fileResourceWWW);
-						while( !activeRequest.isDone )
-						{
-							Debug.Log("downloading file from URL: " + fileResourceWWW + " count= ");
-							yield return null;
-						}
-						yield return null;		// give yield an extra check before proceding
-						if( activeRequest.error != null )
-						{
-							britevex.canvas.CanvasController.theCanvasController.showPopupOK("Fetching file - request failed. File not downloaded. (mtbf_" + markerid + ")", todo =>		{} );
-						}
-						else if( !activeRequest.isDone )
-						{
-							britevex.canvas.CanvasController.theCanvasController.showPopupOK("Fetching file - request timeout. Please try again.", todo =>	{} );
-						}
-						else
-						{
-							MarkerToken mtoken = new MarkerToken();
-							mtoken.marker_id = markerid;
-							mtoken.resource_web_url = fileResourceWWW;
-							
-							_theCache.theMarkerMap.Add( markerid, mtoken );
-							
-							Debug.Log("mt.resource_web_url= " + _theCache.theMarkerMap[markerid].resource_web_url +
-							          " mt.bufferedFileName= " + _theCache.theMarkerMap[markerid].bufferedFileName);
-							
-							_theCache.writeMarkerToFilesystem( mtoken );		// threaded call i/o
-							Callback( britevex.canvas.CanvasController.theCanvasController.imageTargetTextureMap[markerid] == null );
-							
-						}
-						activeRequest.Dispose();
-						
-						
-					}
-					else{
-						britevex.canvas.CanvasController.theCanvasController.showPopupOK("Marker update (markerfileFetchRequest) - createImageRequest invalid URL: " + fileResourceWWW, 
-						                                                           todo =>					{	} );
-					}
-				}
-				else{
-					Callback( false );
-				}
-				
-			}
-			activeRequest = null;
-		}
-
-		public IEnumerator markerFetchRequest()
-		{
-					
-			Dictionary<string, string> respHeaders = new Dictionary<string, string>();
-			float waitTimeBeforeFailing = timeOut;
-			float waitingTimeSoFar=0.0f;
-			int checkEachSomeTime = 10;
-			// dictionary should already be carrying headers from base
-			if(activeRequest!=null)
-			{
-				yield break;
-			}
-			
-			string theURL = SplashController.url + URL_TARGET_MARKER_FETCH;
-			Debug.Log ("Trying to get marker files via " + theURL);
-			string postdata = "{}"; 
-			byte [] datas = Encoding.UTF8.GetBytes(postdata.ToCharArray());
-			activeRequest = new WWW( theURL,
-			                                datas,
-			                                getHeadersForRequest(true));
-			
-			waitingTimeSoFar += 0.1f;
-			while(!activeRequest.isDone && waitingTimeSoFar < waitTimeBeforeFailing){
-				waitingTimeSoFar += 0.1f;
-				yield return new WaitForSeconds(0.1f);
-				if(waitingTimeSoFar % checkEachSomeTime==0){
-					if(activeRequestContainsError(200)){
-						Debug.Log("Response HTML is HTML");
-						activeRequest.Dispose();
-					}
-				}
-			}
-
-			if(!activeRequest.isDone){
-				Debug.Log("Timeout Connection");
-				yield return new WaitForSeconds(timeOut);
-				activeRequest.Dispose();
-				britevex.canvas.CanvasController.theCanvasController.showPopupOK("Time out response. Make sure you're able to connect to the internet"
-					, todo =>	
-					{
-						britevex.canvas.CanvasController.theCanvasController.hideLoading();
-					} );
-			}
-
-			else if( activeRequest.error != null  )
-			{
-				Debug.Log("error | " + activeRequest.error);
-				if(network.github.md4h.WWWSSLException.IsSSLException (activeRequest))
-				{
-					// server is sending a self signed certificate. For now throw error
-					throw new WWWSSLException (activeRequest, "Server is sending a self signed certificate. Secure connection failed");
-				}
-				
-				if(activeRequest.error == "Cannot connect to destination host")
-				{
-					britevex.canvas.CanvasController.theCanvasController.showPopupOK("Could not connect to the database. Markers fetch request failed.",
-					                                                           todo =>	{
-						britevex.canvas.CanvasController.theCanvasController.hideLoading();
-					} );
-				}
-				else if(activeRequest.error == "Error: SSL CA certificate error (_socket = 3)")
-				{
-					britevex.canvas.CanvasController.theCanvasController.showPopupOK("Could not connect securely to database. Markers Fetch request failed.", 
-					                                                           todo =>	{
-						britevex.canvas.CanvasController.theCanvasController.hideLoading();
-						britevex.canvas.CanvasController.theCanvasController.transitionIntoLogin("Could not connect securely to database. Markers Fetch request failed.");
-					} );
-				}	
-			}
-			else
-			{
-				Debug.Log ("markerFetchRequest URL headers: \nSTATUS: " + activeRequest.responseHeaders);
-				respHeaders = activeRequest.responseHeaders;
-				
-				int status = httpCode(respHeaders["STATUS"]);
-
-				if( status == 200 )
-				{
-					if(activeRequest.text.StartsWith( HTML_DOCTYPE_HEADER ))
-					{
-						britevex.canvas.CanvasController.theCanvasController.hideLoading();
-						britevex.canvas.CanvasController.theCanvasController.showLogoutButton();
-
-						britevex.canvas.CanvasController.theCanvasController.showPopupOK("Time out response. Make sure you're able to connect to the internet"
-							, todo =>	
-							{
-								britevex.canvas.CanvasController.theCanvasController.hideLoading();
-							} );
-						activeRequest = null;
-						yield break;
-					}
-
-					string jsonstring = fixJson( activeRequest.text.Replace ("&#x27;","'") );
-
-					MarkerInfoList mif = JsonConvert.DeserializeObject<MarkerInfoList>( jsonstring );
-					Debug.Log("Valid markers found in database: " + mif.Items.Length.ToString() );
-					System.IO.File.WriteAllText( CacheManager.theCacheDirectories.m_markersListFilename, jsonstring );	// cache the markerlist
-					MarkerToken[] markerlist = mif.Items;
-					
-					Dictionary<string, MarkerToken> markerMap = new Dictionary<string, MarkerToken>();
-
-					// creates a map of our infolist.
-					// there should not be markers with different uuids but since server
-					// can behave incorrectly, we check here so no repeated markers go in.
-					foreach( MarkerToken mit in markerlist )
-					{
-						if( mit.uuid == null )
-						{
-							break;		// return if no valid markers found if an invalid INFO markerlist is found
-						}
-						else
-						{
-							string markerKey =  mit.id.ToString();
-							if(markerMap.ContainsKey(markerKey) && !markerMap[markerKey].uuid.Equals(mit.uuid)){
-								
-								string fakeKey = System.DateTime.Now +" "+markerKey;
-								while(markerMap.ContainsKey(fakeKey) && !markerMap[markerKey].uuid.Equals(mit.uuid)){
-									fakeKey = System.DateTime.Now +" "+markerKey;
-								}
-								if(!markerMap.ContainsKey(fakeKey) && !markerMap[markerKey].uuid.Equals(mit.uuid)){
-									markerMap.Add(fakeKey, mit);
-								}
-								
-							}else{
-								if(!markerMap.ContainsKey(markerKey)){
-									markerMap.Add(markerKey, mit);
-								}
-							}
-
-							Debug.Log(markerKey +" ------------------------------ "+mit.patt_web_url);
-						}
-					}
-					
-					_markerIdList = markerlist;		// the list of valid markers
-					_theCache.markerList = markerlist;
-					// if the markerlist is not empty
-					if (markerMap.Count > 0) {
-						_markerInfoList = markerMap;
-						britevex.backpack.CacheManager.theCacheManager.theMarkerMap = markerMap;
-						// get rid of all freetrial markers
-						Debug.Log("Has agregatamarkerid sm.backpack.CacheManager.theCacheManager.theMarkerMap.Count "+britevex.backpack.CacheManager.theCacheManager.theMarkerMap.Count);
-						britevex.canvas.CanvasController.theCanvasController.freetrialManager.removeFrreTrialMarkers();
-						Debug.Log("Has agregatamarkerid sm.backpack.CacheManager.theCacheManager.theMarkerMap.Count "+britevex.backpack.CacheManager.theCacheManager.theMarkerMap.Count);
-						// remove cache contents			
-						if (CacheManager.theCacheDirectories.hasMarkersDirectory ()) {
-							// wipe cache contents			
-							britevex.backpack.CacheManager.theCacheDirectories.clearMarkerCache ();
-						}
-						//if we are on markers screen signal it to update
-						britevex.canvas.CanvasController.theCanvasController.updateMarkerScreen();
-						
-					}
-					markerMap = null;
-					britevex.backpack.CacheManager.theCacheManager.setMarkerList( markerlist );
-					int numberImagesOk = markerlist.Length;
-					
-					
-					foreach( MarkerToken mt in markerlist )
-					{
-						if( !britevex.backpack.CacheManager.theCacheManager.hasMarker( mt ) )
-						{
-							Debug.Log("(markerFetchRequest)hasMarker FAILURE: marker requires fetching: marker id= " + mt.marker_id + "\nNot having the tattoo is not a failure necessarily");
-							yield return StartCoroutine( markerFileLoadRequest( mt ) );
-							// markerFileLoadRequest handles logic for false since currently that is a failure.
-							if(activeRequest!=null){
-								activeRequest.Dispose();
-							}
-							activeRequest = null;
-						}
-					}
-					
-					// we need to know our valid marker counts.
-					// This way our loading screen will not cause 'complete' message to show.
-					foreach( MarkerToken mt in markerlist )
-					{
-						if( britevex.canvas.CanvasController.theCanvasController.imageTargetTextureMap[mt.marker_id] == null )
-						{
-							yield return StartCoroutine( markerFileLoadRequest( mt ) );
-							// markerFileLoadRequest handles logic for false since currently that is a failure.
-							if(activeRequest!=null){
-								activeRequest.Dispose();
-							}
-							activeRequest = null;
-						}
-					}
-					
-					// send a notification that tattoo info has been updated
-					//if we are on markers screen signal it to update
-					if( britevex.canvas.CanvasController.theCanvasController.hasMapOrAR() )
-					{
-						britevex.canvas.CanvasController.theCanvasController.updateMarkerScreen();
-					}
-					
-					britevex.canvas.CanvasController.theCanvasController.displayMarkerArray();
-					if(britevex.canvas.CanvasController.theSinglePageController!=null)
-					{
-						britevex.canvas.CanvasController.theSinglePageController.onFollowLivePicturePressed();
-					}
-				}
-				else if( status == 401 )
-				{
-					britevex.canvas.CanvasController.theCanvasController.showPopupOK("Markers Fetch: Unauthorized Access. Please try again.", todo =>	{} );
-					
-				}
-				else
-				{
-					britevex.canvas.CanvasController.theCanvasController.showPopupOK("Markers Fetch: unknown error. " + activeRequest.error+ " Are you connected to the internet?", todo =>	{} );
-					
-				}
-			}
-			activeRequest = null;
-		}
-
-		public IEnumerator markerFileLoadRequest( MarkerToken marker )
-		{
-			Dictionary<string, string> respHeaders = new Dictionary<string, string>();
-			
-			float waitTimeBeforeFailing = timeOut*10;
-			float waitingTimeSoFar=0.0f;
-			int checkEachSomeTime = 10;
-			
-			// dictionary should already be carrying headers from base
-			if(activeRequest!=null)
-			{
-				yield break;
-			}
-			
-			string tattooURL = marker.resource_web_url;
-			
-			activeRequest = new WWW(tattooURL);
-			waitingTimeSoFar += 0.1f;
-			while(!activeRequest.isDone && waitingTimeSoFar < waitTimeBeforeFailing){
-				waitingTimeSoFar += 0.1f;
-				yield return new WaitForSeconds(0.1f);
-				if(waitingTimeSoFar % checkEachSomeTime==0){
-					if(activeRequestContainsError(200)){
-						Debug.Log("Response HTML is HTML");
-						activeRequest.Dispose();
-					}
-				}
-			}
-			
-			if(!activeRequest.isDone){
-				Debug.Log("Timeout Connection");
-				yield return new WaitForSeconds(timeOut);
-				activeRequest.Dispose();
-				britevex.canvas.CanvasController.theCanvasController.showPopupOK("Time out response. Make sure you're able to connect to the internet"
-					, todo =>	
-					{
-						britevex.canvas.CanvasController.theCanvasController.hideLoading();
-					} );
-			}
-			else if( activeRequest.error != null  )
-			{
-				Debug.Log("error | " + activeRequest.error);
-				if(network.github.md4h.WWWSSLException.IsSSLException (activeRequest))
-				{
-					// server is sending a self signed certificate. For now throw error
-					throw new WWWSSLException (activeRequest, "Server is sending a self signed certificate. Secure connection failed");
-				}
-				
-				if(activeRequest.error == "Cannot connect to destination host")
-				{
-					britevex.canvas.CanvasController.theCanvasController.showPopupOK("Could not connect to the database. Marker file load request failed.",
-					                                                           todo =>	
-					                                                           {
-						britevex.canvas.CanvasController.theCanvasController.hideLoading();
-					} );
-				}
-				else if(activeRequest.error == "Error: SSL CA certificate error (_socket = 3)")
-				{
-					britevex.canvas.CanvasController.theCanvasController.showPopupOK("Could not connect securely to database. Marker file load request failed.", 
-					                                                           todo =>	
-					                                                           {
-						britevex.canvas.CanvasController.theCanvasController.hideLoading();
-					} );
-				}	
-			}
-			else
-			{
-				Debug.Log ("markerFileLoadRequest URL headers: \nSTATUS: " + activeRequest.responseHeaders);
-				respHeaders = activeRequest.responseHeaders;
-				
-				int status = httpCode(respHeaders["STATUS"]);
-				
-				
-				// got the Image File
-				if( status == 200 )
-				{												
-					// found marker has already been added to texture list, meaning a badly formed texture
-					if(britevex.canvas.CanvasController.theCanvasController.imageTargetTextureMap[marker.marker_id] != null)
-					{
-						activeRequest = null;
-						yield break;
-					}
-					
-					activeRequest.Dispose();
-					yield return null;
-					
-					activeRequest = new WWW(tattooURL);
-					while( !activeRequest.isDone )
-					{
-						Debug.Log("markerFileLoadRequest downloading file from URL: " + tattooURL + " count= ");
-						yield return null;
-					}
-					yield return null;		// give yield an extra check before proceding
-					
-					if( activeRequest.error != null )
-					{
-					}
-					else if( !activeRequest.isDone )
-					{
-					}
-					else
-					{
-						//Copy Information from MarkerToken
-						MarkerToken mInfoToken = marker; //ref not copy
-						MarkerToken newMToken = new MarkerToken();
-						newMToken.marker_id = mInfoToken.marker_id;
-						newMToken.id = mInfoToken.id;
-						newMToken.uuid = mInfoToken.uuid;
-						newMToken.patt_web_url = mInfoToken.patt_web_url;
-						newMToken.square_web_url = mInfoToken.square_web_url;
-						newMToken.thumb_web_url = mInfoToken.thumb_web_url;
-						newMToken.resource_web_url = mInfoToken.resource_web_url;
-						newMToken.bytearray = activeRequest.bytes;
-						
-						if( !_theCache.theMarkerMap.ContainsKey( newMToken.marker_id ) )
-						{
-							_theCache.theMarkerMap.Add( newMToken.marker_id,
-							                           newMToken );		// since everything else is set, we can add the new information
-						}
-						else
-						{
-							_theCache.theMarkerMap[newMToken.marker_id].bytearray = newMToken.bytearray;
-							_theCache.theMarkerMap[newMToken.marker_id].patt_web_url = newMToken.patt_web_url;
-							_theCache.theMarkerMap[newMToken.marker_id].square_web_url = newMToken.square_web_url;
-							_theCache.theMarkerMap[newMToken.marker_id].thumb_web_url = newMToken.thumb_web_url;
-							_theCache.theMarkerMap[newMToken.marker_id].resource_web_url = newMToken.resource_web_url;
-							_theCache.theMarkerMap[newMToken.marker_id].marker_id = newMToken.marker_id;
-							_theCache.theMarkerMap[newMToken.marker_id].id = newMToken.id;
-							_theCache.theMarkerMap[newMToken.marker_id].uuid = newMToken.uuid;
-						}
-						
-						// write file to cache, and create imageTarget
-						_theCache.writeMarkerToFilesystem( _theCache.theMarkerMap[newMToken.marker_id] );		// threaded call i/o
-						
-					}
-				}
-				else{
-				}
-			}
-			if(activeRequest!=null){
-				activeRequest.Dispose();
-			}
-			activeRequest = null;
-			yield break;
-		}
-		
-		public IEnumerator markerTattooImageRequest( MarkerToken marker )
-		{
-			Dictionary<string, string> respHeaders = new Dictionary<string, string>();
-			
-			float waitTimeBeforeFailing = timeOut*10;
-			float waitingTimeSoFar=0.0f;
-			int checkEachSomeTime = 10;
-
-			// dictionary should already be carrying headers from base
-			if(activeRequest!=null)
-			{
-				yield break;
-			}
-			
-			string tattooURL = marker.thumb_web_url;
-			
-			if( string.IsNullOrEmpty(tattooURL) )
-			{			
-				yield break;	// protect against fail to get thumbnail for some reason
-			}
-			
-			activeRequest = new WWW(tattooURL);
-
-			waitingTimeSoFar += 0.1f;
-			while(!activeRequest.isDone && waitingTimeSoFar < waitTimeBeforeFailing){
-				waitingTimeSoFar += 0.1f;
-				yield return new WaitForSeconds(0.1f);
-				if(waitingTimeSoFar % checkEachSomeTime==0){
-					if(activeRequestContainsError(200)){
-						Debug.Log("Response HTML is HTML");
-						activeRequest.Dispose();
-					}
-				}
-			}
-
-			if(!activeRequest.isDone){
-				Debug.Log("Timeout Connection");
-				yield return new WaitForSeconds(timeOut);
-				activeRequest.Dispose();
-				britevex.canvas.CanvasController.theCanvasController.showPopupOK("Time out response. Make sure you're able to connect to the internet"
-					, todo =>	
-					{
-						britevex.canvas.CanvasController.theCanvasController.hideLoading();
-					} );
-			}
-
-			else if( activeRequest.error != null  )
-			{
-				if(network.github.md4h.WWWSSLException.IsSSLException (activeRequest))
-				{
-					// server is sending a self signed certificate. For now throw error
-					throw new WWWSSLException (activeRequest, "Server is sending a self signed certificate. Secure connection failed");
-				}
-				
-				if(activeRequest.error == "Cannot connect to destination host")
-				{
-					britevex.canvas.CanvasController.theCanvasController.showPopupOK("Could not connect to the database. Marker file load request failed.",
-					                                                           todo =>	
-					                                                           {
-						britevex.canvas.CanvasController.theCanvasController.hideLoading();
-					} );
-				}
-				else if(activeRequest.error == "Error: SSL CA certificate error (_socket = 3)")
-				{
-					britevex.canvas.CanvasController.theCanvasController.showPopupOK("Could not connect securely to database. Marker file load request failed.", 
-					                                                           todo =>	
-					                                                           {
-						britevex.canvas.CanvasController.theCanvasController.hideLoading();
-					} );
-				}	
-			}
-			else
-			{
-				respHeaders = activeRequest.responseHeaders;
-				
-				int status = httpCode(respHeaders["STATUS"]);
-				
-				
-				// got the Image File
-				if( status == 200 )
-				{
-					activeRequest.Dispose();
-					yield return null;
-					
-					activeRequest = new WWW(tattooURL);
-					while( !activeRequest.isDone )
-					{
-						Debug.Log("markerFileLoadRequest downloading file from URL: " + tattooURL + " count= ");
-						yield return null;
-					}
-					yield return null;		// give yield an extra check before proceding
-					
-					if( activeRequest.error != null )
-					{
-					}
-					else if( !activeRequest.isDone )
-					{
-					}
-					else
-					{
-						//Copy Information from MarkerToken
-						MarkerToken mInfoToken = marker; //ref not copy
-						MarkerToken newMToken = new MarkerToken();
-						newMToken.marker_id = mInfoToken.marker_id;
-						newMToken.id = mInfoToken.id;
-						newMToken.uuid = mInfoToken.uuid;
-						newMToken.patt_web_url = mInfoToken.patt_web_url;
-						newMToken.square_web_url = mInfoToken.square_web_url;
-						newMToken.thumb_web_url = mInfoToken.thumb_web_url;
-						newMToken.resource_web_url = mInfoToken.resource_web_url;
-						newMToken.bytearray = activeRequest.bytes;
-						
-						if( !_theCache.theMarkerMap.ContainsKey( newMToken.marker_id ) )
-						{
-							_theCache.theMarkerMap.Add( newMToken.marker_id,
-							                           newMToken );		// since everything else is set, we can add the new information
-						}
-						else
-						{
-							_theCache.theMarkerMap[newMToken.marker_id].bytearray = newMToken.bytearray;
-							_theCache.theMarkerMap[newMToken.marker_id].patt_web_url = newMToken.patt_web_url;
-							_theCache.theMarkerMap[newMToken.marker_id].square_web_url = newMToken.square_web_url;
-							_theCache.theMarkerMap[newMToken.marker_id].thumb_web_url = newMToken.thumb_web_url;
-							_theCache.theMarkerMap[newMToken.marker_id].resource_web_url = newMToken.resource_web_url;
-							_theCache.theMarkerMap[newMToken.marker_id].marker_id = newMToken.marker_id;
-							_theCache.theMarkerMap[newMToken.marker_id].id = newMToken.id;
-							_theCache.theMarkerMap[newMToken.marker_id].uuid = newMToken.uuid;
-						}
-					}
-				}
-				else{
-				}
-			}
-			activeRequest = null;
-			yield break;
 		}
 
 
@@ -1530,9 +876,9 @@ namespace britevex.comm
 			string theURL = SplashController.url + URL_TARGET_MYTATTOOS_ADD;
 			Debug.Log ("Trying to add tattoo voucher via " + theURL);
 			string datafields = 
-				"{\"purchase_token\":\"" + info.purchaseToken + 
+				"{\"purchase_token\":\"" + info.purchasetoken + 
 					"\",\"user_id\":\"" + token.id +
-					"\",\"store_id\":\"" + info.storeID + 
+					"\",\"store_id\":\"" + info.storeid + 
 					"\"}";
 			byte [] datas = Encoding.UTF8.GetBytes(datafields.ToCharArray());
 			activeRequest = new WWW( theURL,
@@ -1577,85 +923,45 @@ namespace britevex.comm
 					{
 						Debug.Log("Tattoo Voucher successfully added: " + newTattooVoucherInfo.purchase_token);
 						
-						NewTattooVoucher tattoo = new NewTattooVoucher();
-						tattoo.purchaseToken = newTattooVoucherInfo.purchase_token;
-						tattoo.storeID = newTattooVoucherInfo.store_id;
-						tattoo.localID = newTattooVoucherInfo.id.ToString();
-						tattoo.isRedeemed = newTattooVoucherInfo.is_redeemed;
+						TattooVoucherInfo tattoo = new TattooVoucherInfo();
+						tattoo.purchasetoken = newTattooVoucherInfo.purchase_token;
+						tattoo.storeid = newTattooVoucherInfo.store_id;
+						tattoo.voucherid = newTattooVoucherInfo.id.ToString();
+						tattoo.is_redeemed = newTattooVoucherInfo.is_redeemed;
 						
 						// updates the cache... (gives to load screen?)
-						britevex.canvas.CanvasController.theCanvasController.thePendingVoucherManager.insertNewTattooVoucher( tattoo );
-
-
-						britevex.canvas.CanvasController.theCanvasController.scanTutorialManager.checkTattoovoucher(tattoo.purchaseToken);
-						britevex.canvas.CanvasController.theCanvasController.scanTutorialManager.checkTattoovouchers();
+						britevex.backpack.CacheManager.theCacheManager.updateVoucher( tattoo );
 
 
 					}
 				}
 				else if( status == 400 )
 				{
-					britevex.canvas.CanvasController.theCanvasController.hideLoading();
-					britevex.canvas.CanvasController.theCanvasController.showPopupOK("Tattoo Voucher already added: " + info.purchaseToken, todo =>	
+					britevex.canvas.CanvasController.theCanvasController.hideThreeDotBusySignal();
+					britevex.canvas.CanvasController.theCanvasController.showPopupOK("Tattoo Voucher already added: " + info.purchasetoken, todo =>	
 					                                                           {
 
-						// an error is shown if the tattoo voucher is actually an Android IAB already redeemed,
-						if( info.storeID.StartsWith( NewTattooVoucher.STOREID_APPLE ) )	// an apple store product 
-						{
-							// do nothing
-						}
-						else
-						{
-							if(britevex.canvas.CanvasController.theCanvasController.purchaseManager != null &&
-								britevex.canvas.CanvasController.theCanvasController.purchaseManager.TattooReady == true)
-							{
-								//do not consume it, users manually can do it in the my tattoo vouchers screen looking for the voucher
-							}
-							else
-							{
-								// user already has this, so consume it to re-allow purchasing.
-								britevex.canvas.CanvasController.theCanvasController.inAppPurchaseManager.consumePurchase( info.purchaseToken );
-							}
-						}
 
 					} );
 				}
 				else if( status == 401 )
 				{
-					britevex.canvas.CanvasController.theCanvasController.hideLoading();
+					britevex.canvas.CanvasController.theCanvasController.hideThreeDotBusySignal();
 					britevex.canvas.CanvasController.theCanvasController.showPopupOK("Adding tattoo voucher - unauthorized access. Please try again.", todo =>	
 					                                                           {
 						
-						// an error is shown if the tattoo voucher is actually an Android IAB already redeemed,
-						if( info.storeID.StartsWith( NewTattooVoucher.STOREID_APPLE ) )	// an apple store product 
-						{
-							// do nothing
-						}
-						else
-						{
-							if(britevex.canvas.CanvasController.theCanvasController.purchaseManager != null &&
-								britevex.canvas.CanvasController.theCanvasController.purchaseManager.TattooReady == true)
-							{
-								//do not consume it, users manually can do it in the my tattoo vouchers screen looking for the voucher
-							}
-							else
-							{
-								// user already has this, so consume it to re-allow purchasing.
-								britevex.canvas.CanvasController.theCanvasController.inAppPurchaseManager.consumePurchase( info.purchaseToken );
-							}
-						}
 					} );
 				}
 				else if( status == 422 )
 				{
-					britevex.canvas.CanvasController.theCanvasController.hideLoading();
-					britevex.canvas.CanvasController.theCanvasController.showPopupOK("Verification server was not able to process this transaction " + info.purchaseToken, todo =>	
+					britevex.canvas.CanvasController.theCanvasController.hideThreeDotBusySignal();
+					britevex.canvas.CanvasController.theCanvasController.showPopupOK("Verification server was not able to process this transaction " + info.purchasetoken, todo =>	
 					                                                           {
 					} );
 				}
 				else
 				{
-					britevex.canvas.CanvasController.theCanvasController.hideLoading();
+					britevex.canvas.CanvasController.theCanvasController.hideThreeDotBusySignal();
 					britevex.canvas.CanvasController.theCanvasController.showPopupOK("Adding tattoo voucher - unknown error. Please try again.",
 					                                                           todo =>	{} );
 				}
@@ -1759,35 +1065,27 @@ namespace britevex.comm
 						Debug.Log(">>>5 I have a data! " + activeRequest.text );
 						List<voucherDataFromWWW> loginMyTattooResponse = JsonConvert.DeserializeObject<List<voucherDataFromWWW>>( activeRequest.text );
 						
-						//Make popups be displayed by the activity
-						britevex.canvas.CanvasController.theCanvasController.paymentManager.prepareForVouchersFromWeb();
-						
-
-						List<NewTattooVoucher> theList = new List<NewTattooVoucher>();
+						List<TattooVoucherInfo> theList = new List<TattooVoucherInfo>();
 						
 						foreach( voucherDataFromWWW data2 in loginMyTattooResponse )
 						{
 							Debug.Log("JSON: " + data2.created_at + " " + data2.id + " " + data2.purchase_token + " " + data2.is_redeemed);
 							
-							NewTattooVoucher tattooToken = new NewTattooVoucher();
-							tattooToken.purchaseToken = data2.purchase_token;
-							tattooToken.storeID = data2.store_id;
-							tattooToken.localID = data2.id.ToString();
-							tattooToken.isRedeemed = data2.is_redeemed;
+							TattooVoucherInfo tattooToken = new TattooVoucherInfo();
+							tattooToken.purchasetoken = data2.purchase_token;
+							tattooToken.storeid = data2.store_id;
+							tattooToken.voucherid = data2.id.ToString();
+							tattooToken.is_redeemed = data2.is_redeemed;
 							
 							theList.Add( tattooToken );
 						}
 						
 						// updates the cache...
-						britevex.canvas.CanvasController.theCanvasController.thePendingVoucherManager.insertMyTattooVouchers( theList );
+						foreach( TattooVoucherInfo voucher in theList )
+							britevex.backpack.CacheManager.theCacheManager.updateVoucher( voucher );
 
 						// write hidden cache to disk - hides hidden at this point
-						britevex.backpack.CacheManager.theCacheManager.writeHiddenCacheMyTattooVoucher();
-						//To correct if there is tattoo ready or not (needed in case some votuchers are used in other platform)
-						if( britevex.canvas.CanvasController.theCanvasController.purchaseManager != null)
-						{
-							britevex.canvas.CanvasController.theCanvasController.showTatooScreen();
-						}
+						britevex.backpack.CacheManager.theCacheManager.saveVouchers();
 					}
 				}
 				else if( status == 401 )
@@ -1797,10 +1095,6 @@ namespace britevex.comm
 				else
 				{
 					//it is empty, meaning we didn't request vouchers
-					if( britevex.canvas.CanvasController.theCanvasController.paymentManager != null)
-					{
-						britevex.canvas.CanvasController.theCanvasController.paymentManager.hideAllVouchersRequestReason ();
-					}
 				}
 			}
 			
@@ -1873,17 +1167,12 @@ namespace britevex.comm
 					
 					// remove all login data
 					CacheManager.theCacheManager.clearLoginToken();
-					NotificationController.theNotificationController.UnsubscribeFromTopic( "/topics/newuser" );
+					Firebase.Messaging.FirebaseMessaging.Unsubscribe( "/topics/newuser" );
 				}
 				if(activeRequest!=null){
 					activeRequest.Dispose();
 				}
 				activeRequest = null;
-			}
-			
-			if( britevex.canvas.CanvasController.theCanvasController.purchaseManager != null )
-			{
-				britevex.canvas.CanvasController.theCanvasController.purchaseManager.clearVouchers();
 			}
 
 			activeRequest = null;

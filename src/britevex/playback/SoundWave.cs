@@ -1,10 +1,8 @@
 using britevex;
-using britevex.game;
 using System;
 using britevex.types;
 using UnityEngine;
 using System.Xml.Schema;
-using DotNet4;
 
 namespace britevex.playback
 {
@@ -429,6 +427,22 @@ namespace britevex.playback
 
 			Debug.Log ("createPlaybackObjects: finished");
 
+		}
+
+
+		/// <summary>
+		/// Loads the clip from the cached OGG and the waveform mask from the cached overlay PNG.
+		/// </summary>
+		public void setupUnityResources()
+		{
+			WWW audioRequest = new WWW("file://" + marker.getAudioFilePath());
+			audioClip = audioRequest.GetAudioClip(false);
+
+			byte[] overlayPng = marker.getOverlayFileData();
+			if (overlayPng != null) {
+				waveformMask = new Texture2D(2, 2);
+				waveformMask.LoadImage(overlayPng);
+			}
 		}
 
 

@@ -34,6 +34,7 @@ public class MarkerToken
 	public MarkerToken_TrackerDatasets trackerDatasets;
 	public MarkerToken_OverlayData[] overlayData;
 	public MarkerToken_AudioFile audioFile;
+	public MarkerTokenData data;
 
 	//	Other functions
 	public byte[] getOverlayFileData()
@@ -118,6 +119,21 @@ public class MarkerToken_OverlayData
 	public string rotation;
 	public float rotation_float;
 
+}
+
+public enum TattooPlacementOrientation
+{
+	TOPLEFT,
+	TOPRIGHT,
+	BOTTOMLEFT,
+	BOTTOMRIGHT,
+	PERSONAL,
+}
+
+[System.Serializable]
+public class MarkerTokenData
+{
+	public TattooPlacementOrientation orientation;
 }
 
 [System.Serializable]
