@@ -724,8 +724,8 @@ namespace britevex
         }
 
         /// <summary>
-        /// In any state but FETCH, this restarts the fetch immediately. During a fetch it only sets
-        /// a flag, so a second fetch follows when the engine next reaches READY, PAUSE or IDLE
+        /// In any state but INIT and FETCH, this restarts the fetch immediately. During INIT or a
+        /// fetch it only sets a flag, so a fetch follows when the engine next reaches READY, PAUSE or IDLE
         /// playback.
         /// </summary>
         public void fetchTattoos()
@@ -733,7 +733,6 @@ namespace britevex
             SM_Debug.Log("SM: TattooEngine: fetching tattoos");
             switch (tattooEngineState)
             {
-                case TATTOO_ENGINE_STATES.MARKER_INIT:
                 case TATTOO_ENGINE_STATES.MARKER_READY:
                 case TATTOO_ENGINE_STATES.MARKER_LOAD:
                 case TATTOO_ENGINE_STATES.MARKER_PLAYBACK:
@@ -742,6 +741,7 @@ namespace britevex
                     transitionToState(TATTOO_ENGINE_STATES.MARKER_FETCH);
                     break;
 
+                case TATTOO_ENGINE_STATES.MARKER_INIT:
                 case TATTOO_ENGINE_STATES.MARKER_FETCH:
                     needsNewFetch = true;
                     break;
