@@ -76,7 +76,9 @@ namespace Example
 			Add<GuiButtonController>("GuiButtonController");
 			Add<MessageCanvasController>("MessageCanvasController");
 			Add<PopoverCanvasController>("PopoverCanvasController");
-			Add<TutorialCanvasController>("TutorialCanvasController");
+			// The tutorial's canvas covers the screen: its centre is the middle of the screen, as a
+			// drag places the pages in screen pixels.
+			Add<TutorialCanvasController>("TutorialCanvasController").transform.position = new Vector3(Screen.width / 2f, Screen.height / 2f, 0f);
 			Add<TattooCreationWizardController>("TattooCreationWizardController");
 			WebViewController webView = Add<WebViewController>("WebViewController");
 			webView.htmlFullPathPortal = serverUrl + "/home.html";

@@ -728,7 +728,9 @@ namespace britevex.canvas
             PopoverGUICloseButton.SetActive(true);
 
             // A new list row is made for each active marker every time the panel opens. Rows from
-            // earlier opens are not removed here. An empty list gives an empty scroll view.
+            // earlier opens are removed first. An empty list gives an empty scroll view.
+            for (int i = this.PopoverGUIMyTattoos_ScrollViewContent.transform.childCount - 1; i >= 0; i--)
+                GameObject.Destroy(this.PopoverGUIMyTattoos_ScrollViewContent.transform.GetChild(i).gameObject);
             List<MarkerToken> tokens = TattooEngine.theTattooEngine.getActiveMarkers();
 
             // create a dynamic gameobject list of my tattoos

@@ -144,9 +144,8 @@ public class TutorialCanvasController : MonoBehaviour
 						//User Releases Finger from Screen
 					case TouchPhase.Ended:
 
-						isSwipe = false;
+						goto case TouchPhase.Canceled;
 
-						break;
 
 
 						//User is dragging finger across screen

@@ -303,6 +303,7 @@ namespace britevex.canvas {
 			    
 			    if (wwwPortalRequest.error != null) {
                     CanvasController.theCanvasController.hideSpinningBusySignal();
+                    TattooEngine.theTattooEngine.UnpauseTracking();
                     GuiButtonController.theGuiButtonController.showFadingMessage("Failed to Load");
 				    Debug.Log("coShowWebView: Unable to Load web view");
 				    wwwPortalRequest = null;
@@ -314,6 +315,7 @@ namespace britevex.canvas {
 			    
 			    CreatePortalFile(item, wwwPortalRequest.text);
 			    string urlString = UniWebViewHelper.PersistentDataURLForPath(htmlFeature);
+			    loadedPage = htmlFeature;
 			    webView.Load(urlString, false);
 				webView.Show();
 			    
