@@ -308,6 +308,9 @@ namespace UnityEngine
 
         internal static Coroutine StartCoroutine(MonoBehaviour owner, IEnumerator routine)
         {
+            // as in Unity, a main-thread-only call
+            if (frameThread != -1 && frameThread != Environment.CurrentManagedThreadId)
+                throw new InvalidOperationException("StartCoroutine can only be called from the main thread.");
             var co = new Coroutine(owner, routine);
             coroutines.Add(co);
             Step(co);

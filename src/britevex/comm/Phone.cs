@@ -509,9 +509,9 @@ namespace britevex.comm
 			LoginEngine.theLoginEngine.LoginErrorCode = -1;
 			Dictionary<string,string> respHeaders = new Dictionary<string,string>();
 			
-			if(activeRequest!=null)
+			while(activeRequest!=null)
 			{
-				yield break;
+				yield return null;
 			}
 			
 			string theURL = SplashController.url + URL_TARGET_LOGIN;
@@ -866,9 +866,9 @@ namespace britevex.comm
 			Dictionary<string, string> respHeaders = new Dictionary<string, string>();
 			
 			// dictionary should already be carrying headers from base
-			if( activeRequest != null )
+			while( activeRequest != null )
 			{
-				yield break;
+				yield return null;
 			}
 			
 			LoginToken token = britevex.backpack.CacheManager.theCacheManager.getLoginToken();

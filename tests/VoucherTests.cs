@@ -1,0 +1,95 @@
+using System.IO;
+using ApiServer;
+using Xunit;
+using britevex;
+using britevex.types;
+
+namespace Tests
+{
+	public class VoucherTests
+	{
+		[Fact]
+		public void Paid_purchase_is_posted_cached_and_My_Tattoos_slides_in()
+		{
+			using AppScene app = new AppScene();
+			LogInAs(app, "ann@example.com");
+			app.Server.Billing.MarkPaid("paid-1");
+			// the store's callback arrives while the login's voucher list request is still running
+			Add(app, "paid-1");
+
+			Assert.Contains("POST /tattoo_vouchers -> 201", app.Log);
+			Voucher posted = Assert.Single(app.Server.Vouchers);
+			Assert.Equal(1, posted.UserId);
+			Assert.Equal("7", posted.StoreId);
+			TattooVoucherInfo cached = Assert.Single(UserController.theUserController.getMyTattooVouchers());
+			Assert.Equal(posted.Id.ToString(), cached.voucherid);
+			app.WaitForLog("POPOVER: ShowMyTattoos");
+			Assert.True(app.Active("PopoverGUIMyTattoos"));
+		}
+
+		[Fact]
+		public void Unverified_purchase_and_a_token_added_twice_show_their_popups()
+		{
+			using AppScene app = new AppScene();
+			LogInAs(app, "ann@example.com");
+
+			Add(app, "unpaid-1");
+			Assert.Contains("POST /tattoo_vouchers -> 422", app.Log);
+			Assert.Equal("Verification server was not able to process this transaction unpaid-1", app.Text("GeneralWarningWindow_Text"));
+			Assert.Empty(app.Server.Vouchers);
+
+			app.Server.Billing.MarkPaid("paid-2");
+			Add(app, "paid-2");
+			Add(app, "paid-2");
+			Assert.Contains("POST /tattoo_vouchers -> 400", app.Log);
+			Assert.Equal("Tattoo Voucher already added: paid-2", app.Text("GeneralWarningWindow_Text"));
+			Assert.Single(app.Server.Vouchers);
+		}
+
+		[Fact]
+		public void Server_vouchers_are_cached_on_login_kept_over_a_restart_and_gone_after_logout()
+		{
+			using AppScene app = new AppScene();
+			app.RegisterOnServer("ann@example.com", "secret1");
+			lock (app.Server.SyncRoot)
+				app.Server.Vouchers.Add(new Voucher { Id = 41, PurchaseToken = "old-1", UserId = 1, StoreId = "7" });
+			Assert.Null(UserController.theUserController.getMyTattooVouchers());
+
+			app.LogIn("ann@example.com", "secret1");
+			app.Until(() => UserController.theUserController.getMyTattooVouchers().Count == 1, "the server's voucher cached");
+
+			// the server forgets it: after the restart it can only come from the cache
+			lock (app.Server.SyncRoot)
+				app.Server.Vouchers.Clear();
+			int loggedIn = app.Count("transitioning to state LES_LOGGED_IN_ACTIVE");
+			app.Restart();
+			app.Until(() => app.Count("transitioning to state LES_LOGGED_IN_ACTIVE") > loggedIn, "login after the restart");
+			TattooVoucherInfo cached = Assert.Single(UserController.theUserController.getMyTattooVouchers());
+			Assert.Equal("old-1", cached.purchasetoken);
+			Assert.Equal("41", cached.voucherid);
+
+			int loggedOut = app.Count("transitioning to state LES_NEEDS_LOGIN");
+			app.Do("tap LoginEngine Action_Logout");
+			app.Until(() => app.Count("transitioning to state LES_NEEDS_LOGIN") > loggedOut, "logout");
+			Assert.Null(UserController.theUserController.getMyTattooVouchers());
+			Assert.Empty(Directory.GetFiles(Path.Combine(app.DataPath, "cache", "voucher")));
+
+			// the next user of the phone does not get them
+			LogInAs(app, "bob@example.com");
+			Assert.Empty(UserController.theUserController.getMyTattooVouchers());
+		}
+
+		static void LogInAs(AppScene app, string email)
+		{
+			app.RegisterOnServer(email, "secret1");
+			app.LogIn(email, "secret1");
+		}
+
+		static void Add(AppScene app, string purchaseToken)
+		{
+			int done = app.Count("Adding Tattoo Voucher... DONE");
+			UserController.theUserController.addMyTattooVoucher(7, "tattoo_voucher", purchaseToken);
+			app.Until(() => app.Count("Adding Tattoo Voucher... DONE") > done, "voucher " + purchaseToken + " posted");
+		}
+	}
+}
