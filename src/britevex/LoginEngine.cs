@@ -289,6 +289,7 @@ namespace britevex
                 CanvasController.theCanvasController.hideThreeDotBusySignal();
                 CanvasController.theCanvasController.finishShowingWindows();
                 GuiButtonController.theGuiButtonController.showFadingMessage("ACCOUNT UPDATED");
+                britevex.backpack.CacheManager.theCacheManager.setLastUsedCredentials (email, UserController.theUserController.getLoginToken().password);
                 FirebaseController.LogEvent("Updated Account");
             }
             else
@@ -309,6 +310,7 @@ namespace britevex
                 CanvasController.theCanvasController.hideThreeDotBusySignal();
                 CanvasController.theCanvasController.finishShowingWindows();
                 GuiButtonController.theGuiButtonController.showFadingMessage("PASSWORD UPDATED");
+                britevex.backpack.CacheManager.theCacheManager.setLastUsedCredentials (UserController.theUserController.getLoginToken().email, newpass);
                 FirebaseController.LogEvent("Updated Password");
             }
             else

@@ -453,6 +453,7 @@ namespace britevex.backpack {
                     forgetVoucher(Path.GetFileNameWithoutExtension(uuid));
                 }
             }
+            _tattooVoucherList.Clear();
         }
 
         public void updateVoucher(TattooVoucherInfo mytattooinfo) {

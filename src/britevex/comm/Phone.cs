@@ -509,9 +509,9 @@ namespace britevex.comm
 			LoginEngine.theLoginEngine.LoginErrorCode = -1;
 			Dictionary<string,string> respHeaders = new Dictionary<string,string>();
 			
-			if(activeRequest!=null)
+			while(activeRequest!=null)
 			{
-				yield break;
+				yield return null;
 			}
 			
 			string theURL = SplashController.url + URL_TARGET_LOGIN;
