@@ -25,11 +25,12 @@ namespace Tests
 		public readonly string DataPath;
 		public SceneBuilder Scene;
 		readonly StringBuilder log = new StringBuilder();
+		readonly TextWriter capture;
 		readonly TextWriter originalOut = Console.Out;
 
 		public AppScene(bool start = true)
 		{
-			TextWriter capture = TextWriter.Synchronized(new StringWriter(log));
+			capture = TextWriter.Synchronized(new StringWriter(log));
 			Console.SetOut(capture);
 			Server = new Server();
 			Server.Log = capture;
@@ -41,7 +42,8 @@ namespace Tests
 
 		public string Log
 		{
-			get { lock (log) return log.ToString(); }
+			// the synchronized writer locks on itself while it writes
+			get { lock (capture) return log.ToString(); }
 		}
 
 		// Starts the app as the phone would: fresh process state, the scene loaded.

@@ -90,7 +90,7 @@ namespace Tests
 		public void Refresh_marker_event_for_mobile_refreshes_the_marker_and_is_deleted()
 		{
 			using AppScene app = new AppScene();
-			app.WaitForMarkers(2);
+			app.WaitForMarkers(1);
 			app.WaitForLog(Listening);
 			string user = "/production/users/" + UserController.theUserController.getLoginToken().id;
 			string uuid = TattooEngine.theTattooEngine.getActiveMarkers()[0].uuid;

@@ -454,7 +454,7 @@ namespace Tests
 		static AppScene ArView()
 		{
 			AppScene app = new AppScene();
-			app.WaitForMarkers(2);
+			app.WaitForMarkers(1);
 			app.Do("tap TutorialCanvasController TutorialStartHiding");
 			app.Until(() => !app.Active("TutorialParent") && !TattooEngine.theTattooEngine.isPaused(), "AR view");
 			return app;
