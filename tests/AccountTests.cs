@@ -21,12 +21,12 @@ namespace Tests
 		{
 			using AppScene app = new AppScene();
 			app.RegisterOnServer("ann@example.com", "secret1");
-			LogIn(app, "ann@example.com", "secret1");
+			app.LogIn("ann@example.com", "secret1");
 
-			Until(app, () => app.Text("FadingMessageText") == "LOGGED IN", "LOGGED IN");
-			WaitForLog(app, "GET /tattoo_vouchers/?user_id=1 -> 200");
-			WaitForLog(app, "Firebase Auth: signed in with custom token as user-1");
-			Assert.Equal(2, Count(app, "SM: TattooEngine: fetching tattoos"));
+			app.Until(() => app.Text("FadingMessageText") == "LOGGED IN", "LOGGED IN");
+			app.WaitForLog("GET /tattoo_vouchers/?user_id=1 -> 200");
+			app.WaitForLog("Firebase Auth: signed in with custom token as user-1");
+			Assert.Equal(2, app.Count("SM: TattooEngine: fetching tattoos"));
 			CacheManager.theCacheManager.loadLoginToken();
 			LoginToken token = CacheManager.theCacheManager.getLoginToken();
 			Assert.Equal("1", token.id);
@@ -44,7 +44,7 @@ namespace Tests
 		{
 			using AppScene app = new AppScene();
 			app.RegisterOnServer("ann@example.com", "secret1");
-			WaitUntilPhoneIdle(app);
+			app.WaitForPhoneIdle();
 
 			Type(app, "LoginEmailField", "ann@example.com");
 			Type(app, "LoginPasswordField", "");
@@ -57,13 +57,13 @@ namespace Tests
 			app.Do("tap CanvasController Action_LoginUser");
 			Assert.Equal("Email isn't valid.", app.Text("LoginErrorText"));
 			app.Do("wait 0.3");
-			Assert.DoesNotContain("POST /login", Log(app));
+			Assert.DoesNotContain("POST /login", app.Log);
 
 			Type(app, "LoginEmailField", "ann@example.com");
 			Type(app, "LoginPasswordField", "secret2");
 			app.Do("tap CanvasController Action_LoginUser");
-			Until(app, () => app.Text("LoginErrorText") == LoginError, "login error");
-			Assert.Contains("POST /login -> 401", Log(app));
+			app.Until(() => app.Text("LoginErrorText") == LoginError, "login error");
+			Assert.Contains("POST /login -> 401", app.Log);
 			Assert.False(LoginEngine.theLoginEngine.isLoggedIn);
 			Assert.Null(CacheManager.theCacheManager.getLoginToken().cookie);
 		}
@@ -72,11 +72,11 @@ namespace Tests
 		public void Register_with_a_new_email_creates_the_account_and_logs_in()
 		{
 			using AppScene app = new AppScene();
-			WaitUntilPhoneIdle(app);
+			app.WaitForPhoneIdle();
 			FillRegistration(app, "bob@example.com", "Bob", "Ray", "secret1", "secret1");
 			app.Do("tap CanvasController Action_RegisterUser");
 
-			Until(app, () => LoginEngine.theLoginEngine.isLoggedIn, "registration");
+			app.Until(() => LoginEngine.theLoginEngine.isLoggedIn, "registration");
 			Assert.Equal("LOGGED IN", app.Text("FadingMessageText"));
 			User user = app.Server.Users.Single();
 			Assert.Equal(("bob@example.com", "Bob", "Ray"), (user.Email, user.FirstName, user.LastName));
@@ -84,7 +84,7 @@ namespace Tests
 			LoginToken token = CacheManager.theCacheManager.getLoginToken();
 			Assert.Equal((user.Id.ToString(), "Bob", "Ray"), (token.id, token.first_name, token.last_name));
 			Assert.Equal("bob@example.com", CacheManager.theCacheManager.getAppToken().last_used_email);
-			WaitForLog(app, "Firebase Auth: signed in with custom token as user-" + user.Id);
+			app.WaitForLog("Firebase Auth: signed in with custom token as user-" + user.Id);
 		}
 
 		[Fact]
@@ -92,7 +92,7 @@ namespace Tests
 		{
 			using AppScene app = new AppScene();
 			app.RegisterOnServer("ann@example.com", "secret1");
-			WaitUntilPhoneIdle(app);
+			app.WaitForPhoneIdle();
 
 			FillRegistration(app, "bob@example.com", "Bob", "Ray", "secret1", "secret1");
 			app.Do("toggle RegisterAgreeToggle off");
@@ -111,7 +111,7 @@ namespace Tests
 
 			Type(app, "RegisterEmailField", "ann@example.com");
 			app.Do("tap CanvasController Action_RegisterUser");
-			Until(app, () => app.Text("RegistrationErrorText").StartsWith("Registration Failed"), "registration error");
+			app.Until(() => app.Text("RegistrationErrorText").StartsWith("Registration Failed"), "registration error");
 			Assert.True(app.Active("GeneralWarningWindow"));
 			Assert.Equal("An account already exists for ann@example.com . Account creation cancelled.", app.Text("GeneralWarningWindow_Text"));
 			Assert.False(LoginEngine.theLoginEngine.isLoggedIn);
@@ -123,17 +123,17 @@ namespace Tests
 		{
 			using AppScene app = new AppScene();
 			app.RegisterOnServer("ann@example.com", "secret1");
-			LogIn(app, "ann@example.com", "secret1");
+			app.LogIn("ann@example.com", "secret1");
 			app.Do("tap PopoverCanvasController Action_ShowAccountSettings");
 			Assert.Equal("ann@example.com", app.Get<InputField>("PopoverGUIAccount_Email").text);
 
 			Type(app, "PopoverGUIAccount_Email", "ann.lee@example.com");
 			Type(app, "PopoverGUIAccount_FirstName", "Anna");
 			Type(app, "PopoverGUIAccount_LastName", "Leigh");
-			WaitUntilPhoneIdle(app);
+			app.WaitForPhoneIdle();
 			app.Do("tap PopoverCanvasController Action_UpdateAccountSettings");
 
-			Until(app, () => app.Text("FadingMessageText") == "ACCOUNT UPDATED", "ACCOUNT UPDATED");
+			app.Until(() => app.Text("FadingMessageText") == "ACCOUNT UPDATED", "ACCOUNT UPDATED");
 			User user = app.Server.Users.Single();
 			Assert.Equal(("ann.lee@example.com", "Anna", "Leigh"), (user.Email, user.FirstName, user.LastName));
 			CacheManager.theCacheManager.loadLoginToken();
@@ -141,9 +141,9 @@ namespace Tests
 			Assert.Equal(("ann.lee@example.com", "Anna", "Leigh"), (token.email, token.first_name, token.last_name));
 
 			// the next start logs in with the new email
-			WaitUntilPhoneIdle(app);
+			app.WaitForPhoneIdle();
 			app.Restart();
-			Until(app, () => Count(app, "POST /login -> 200") == 2 && LoginEngine.theLoginEngine.isLoggedIn, "login with the new email");
+			app.Until(() => app.Count("POST /login -> 200") == 2 && LoginEngine.theLoginEngine.isLoggedIn, "login with the new email");
 		}
 
 		[Fact]
@@ -152,14 +152,14 @@ namespace Tests
 			using AppScene app = new AppScene();
 			app.RegisterOnServer("ann@example.com", "secret1");
 			app.RegisterOnServer("bob@example.com", "secret1");
-			LogIn(app, "ann@example.com", "secret1");
+			app.LogIn("ann@example.com", "secret1");
 			app.Do("tap PopoverCanvasController Action_ShowAccountSettings");
 			Type(app, "PopoverGUIAccount_Email", "bob@example.com");
-			WaitUntilPhoneIdle(app);
+			app.WaitForPhoneIdle();
 			app.Do("tap PopoverCanvasController Action_UpdateAccountSettings");
 
-			Until(app, () => app.Text("PopoverGUIAccount_Error") == "Update Failed. Please try again.", "account error");
-			Assert.Contains("POST /users/1 -> 409", Log(app));
+			app.Until(() => app.Text("PopoverGUIAccount_Error") == "Update Failed. Please try again.", "account error");
+			Assert.Contains("POST /users/1 -> 409", app.Log);
 			Assert.Equal("An account already exists for bob@example.com . Account update cancelled.", app.Text("GeneralWarningWindow_Text"));
 			Assert.Equal("ann@example.com", app.Server.Users[0].Email);
 			Assert.NotEqual("ACCOUNT UPDATED", app.Text("FadingMessageText"));
@@ -170,19 +170,19 @@ namespace Tests
 		{
 			using AppScene app = new AppScene();
 			app.RegisterOnServer("ann@example.com", "secret1");
-			LogIn(app, "ann@example.com", "secret1");
+			app.LogIn("ann@example.com", "secret1");
 			app.Do("tap PopoverCanvasController Action_ShowPasswordUpdate");
 			FillPassword(app, "secret1", "newpass", "newpass");
-			WaitUntilPhoneIdle(app);
+			app.WaitForPhoneIdle();
 			app.Do("tap PopoverCanvasController Action_PasswordUpdate");
 
-			Until(app, () => app.Text("FadingMessageText") == "PASSWORD UPDATED", "PASSWORD UPDATED");
+			app.Until(() => app.Text("FadingMessageText") == "PASSWORD UPDATED", "PASSWORD UPDATED");
 			Assert.Equal(Server.Md5Hex("newpass"), app.Server.Users[0].PasswordMd5);
 
 			// the next start logs in with the new password
-			WaitUntilPhoneIdle(app);
+			app.WaitForPhoneIdle();
 			app.Restart();
-			Until(app, () => Count(app, "POST /login -> 200") == 2 && LoginEngine.theLoginEngine.isLoggedIn, "login with the new password");
+			app.Until(() => app.Count("POST /login -> 200") == 2 && LoginEngine.theLoginEngine.isLoggedIn, "login with the new password");
 		}
 
 		[Fact]
@@ -190,7 +190,7 @@ namespace Tests
 		{
 			using AppScene app = new AppScene();
 			app.RegisterOnServer("ann@example.com", "secret1");
-			LogIn(app, "ann@example.com", "secret1");
+			app.LogIn("ann@example.com", "secret1");
 			app.Do("tap PopoverCanvasController Action_ShowPasswordUpdate");
 
 			FillPassword(app, "secret2", "newpass", "newpass");
@@ -203,7 +203,7 @@ namespace Tests
 			app.Do("tap PopoverCanvasController Action_PasswordUpdate");
 			Assert.Equal("Password and Confirmation don't match.", app.Text("PopoverGUIPassword_Error"));
 			app.Do("wait 0.3");
-			Assert.DoesNotContain("POST /users/1", Log(app));
+			Assert.DoesNotContain("POST /users/1", app.Log);
 			Assert.Equal(Server.Md5Hex("secret1"), app.Server.Users[0].PasswordMd5);
 		}
 
@@ -212,11 +212,11 @@ namespace Tests
 		{
 			using AppScene app = new AppScene();
 			app.RegisterOnServer("ann@example.com", "secret1");
-			WaitUntilPhoneIdle(app);
+			app.WaitForPhoneIdle();
 			Type(app, "PopoverGUIPasswordReset_EmailTextfield", "ann@example.com");
 			app.Do("tap PopoverCanvasController Action_PasswordReset");
 
-			Until(app, () => app.Active("GeneralWarningWindow"), "popup");
+			app.Until(() => app.Active("GeneralWarningWindow"), "popup");
 			Assert.Equal("An email has been sent to ann@example.com with a link to reset your password.", app.Text("GeneralWarningWindow_Text"));
 			Assert.Equal("ann@example.com", app.Server.PasswordResets.Single().Email);
 		}
@@ -225,7 +225,7 @@ namespace Tests
 		public void Password_reset_refuses_an_invalid_email_and_reports_an_unknown_one()
 		{
 			using AppScene app = new AppScene();
-			WaitUntilPhoneIdle(app);
+			app.WaitForPhoneIdle();
 			Type(app, "PopoverGUIPasswordReset_EmailTextfield", "nobody");
 			app.Do("tap PopoverCanvasController Action_PasswordReset");
 			Assert.Equal("Invalid Email Address", app.Text("PopoverGUIPasswordReset_Error"));
@@ -234,9 +234,9 @@ namespace Tests
 			Type(app, "PopoverGUIPasswordReset_EmailTextfield", "nobody@example.com");
 			app.Do("tap PopoverCanvasController Action_PasswordReset");
 			Assert.False(app.Active("PopoverGUIPasswordReset_Error"));
-			Until(app, () => app.Active("GeneralWarningWindow"), "popup");
+			app.Until(() => app.Active("GeneralWarningWindow"), "popup");
 			Assert.Equal("Could not reset password. Please check entered email is correct.", app.Text("GeneralWarningWindow_Text"));
-			Assert.Contains("POST /password_resets -> 404", Log(app));
+			Assert.Contains("POST /password_resets -> 404", app.Log);
 			Assert.Empty(app.Server.PasswordResets);
 		}
 
@@ -246,16 +246,16 @@ namespace Tests
 			using AppScene app = new AppScene();
 			app.RegisterOnServer("ann@example.com", "secret1");
 			app.Server.Vouchers.Add(new Voucher { Id = 1, PurchaseToken = "tok-1", UserId = 1, StoreId = "1" });
-			LogIn(app, "ann@example.com", "secret1");
-			WaitForLog(app, "GET /tattoo_vouchers/?user_id=1 -> 200");
-			WaitForLog(app, "Firebase Auth: signed in with custom token");
-			Until(app, () => CacheManager.theCacheManager.getVouchers().Count == 1, "voucher cached");
+			app.LogIn("ann@example.com", "secret1");
+			app.WaitForLog("GET /tattoo_vouchers/?user_id=1 -> 200");
+			app.WaitForLog("Firebase Auth: signed in with custom token");
+			app.Until(() => CacheManager.theCacheManager.getVouchers().Count == 1, "voucher cached");
 			FirebaseMessaging.Subscribe("/topics/newuser");
-			WaitUntilPhoneIdle(app);
+			app.WaitForPhoneIdle();
 
 			app.Do("tap LoginEngine Action_Logout");
-			Until(app, () => app.Text("FadingMessageText") == "LOGGED OUT", "LOGGED OUT");
-			Assert.Contains("POST /logout -> 200", Log(app));
+			app.Until(() => app.Text("FadingMessageText") == "LOGGED OUT", "LOGGED OUT");
+			Assert.Contains("POST /logout -> 200", app.Log);
 			Assert.Empty(app.Server.Sessions);
 			Assert.False(LoginEngine.theLoginEngine.isLoggedIn);
 			LoginToken token = CacheManager.theCacheManager.getLoginToken();
@@ -264,8 +264,8 @@ namespace Tests
 			Assert.Null(CacheManager.theCacheManager.getAppToken().last_used_email);
 			Assert.Empty(CacheManager.theCacheManager.getVouchers());
 			Assert.DoesNotContain("/topics/newuser", FirebaseMessaging.SubscribedTopics);
-			WaitForLog(app, "Firebase Messaging: unsubscribed from /topics/newuser");
-			Until(app, () => Count(app, "Firebase Auth: signed in anonymously") == 2, "anonymous sign-in");
+			app.WaitForLog("Firebase Messaging: unsubscribed from /topics/newuser");
+			app.Until(() => app.Count("Firebase Auth: signed in anonymously") == 2, "anonymous sign-in");
 		}
 
 		[Fact]
@@ -273,17 +273,17 @@ namespace Tests
 		{
 			using AppScene app = new AppScene();
 			app.RegisterOnServer("ann@example.com", "secret1");
-			LogIn(app, "ann@example.com", "secret1");
-			WaitForLog(app, "Firebase Auth: signed in with custom token");
-			WaitUntilPhoneIdle(app);
+			app.LogIn("ann@example.com", "secret1");
+			app.WaitForLog("Firebase Auth: signed in with custom token");
+			app.WaitForPhoneIdle();
 
 			app.Restart();
-			Until(app, () => Count(app, "POST /login -> 200") == 2, "second login");
-			Until(app, () => LoginEngine.theLoginEngine.isLoggedIn, "logged in");
-			WaitForLog(app, "Firebase Auth: signed in with custom token as user-1");
+			app.Until(() => app.Count("POST /login -> 200") == 2, "second login");
+			app.Until(() => LoginEngine.theLoginEngine.isLoggedIn, "logged in");
+			app.WaitForLog("Firebase Auth: signed in with custom token as user-1");
 			Assert.NotEqual("LOGGED IN", app.Text("FadingMessageText"));
 			Assert.Equal(2, app.Server.Sessions.Count);
-			Assert.Equal(1, Count(app, "SM: LoginEngine: transitioning to state LES_NEEDS_LOGIN"));
+			Assert.Equal(1, app.Count("SM: LoginEngine: transitioning to state LES_NEEDS_LOGIN"));
 		}
 
 		[Fact]
@@ -293,7 +293,7 @@ namespace Tests
 			app.Server.Version.CurrentAppVersion = 1.4;
 			app.Start();
 
-			Until(app, () => app.Active("GeneralWarningWindow"), "update dialog");
+			app.Until(() => app.Active("GeneralWarningWindow"), "update dialog");
 			Assert.Equal(app.Server.Version.Message, app.Text("GeneralWarningWindow_Text"));
 			Assert.True(app.Active("GeneralWarningWindow_UpdateButton"));
 			Assert.True(app.Active("GeneralWarningWindow_DismissButton"));
@@ -308,7 +308,7 @@ namespace Tests
 			app.Server.Version.CurrentAppVersion = 1.4;
 			app.Server.Version.MinimumAppVersion = 1.33;
 			app.Start();
-			Until(app, () => app.Active("GeneralWarningWindow"), "update dialog");
+			app.Until(() => app.Active("GeneralWarningWindow"), "update dialog");
 			Assert.True(app.Active("GeneralWarningWindow_UpdateButton"));
 			Assert.True(app.Active("GeneralWarningWindow_DismissButton"));
 			Assert.False(app.Get<Button>("GeneralWarningWindow_DismissButton").interactable);
@@ -316,7 +316,7 @@ namespace Tests
 			app.Server.Version.CurrentAppVersion = 1.32;
 			app.Server.Version.MinimumAppVersion = 1.32;
 			app.Restart();
-			WaitForLog(app, "Max allowed version on database 1.32 Minimum allowed version 1.32");
+			app.WaitForLog("Max allowed version on database 1.32 Minimum allowed version 1.32");
 			app.Do("wait 0.2");
 			Assert.False(app.Active("GeneralWarningWindow"));
 		}
@@ -325,23 +325,15 @@ namespace Tests
 		public void Connection_check_shows_the_bar_while_the_server_is_unreachable_and_hides_it_when_it_answers()
 		{
 			using AppScene app = new AppScene();
-			WaitUntilPhoneIdle(app);
+			app.WaitForPhoneIdle();
 			Assert.False(app.Active("InternetConnectionBar"));
 			int port = app.Server.Port;
 			app.Server.Stop();
 
-			Until(app, () => app.Active("InternetConnectionBar"), "connection bar", 12f);
+			app.Until(() => app.Active("InternetConnectionBar"), "connection bar", 12f);
 			app.Server.Start(port);
-			Until(app, () => !app.Active("InternetConnectionBar"), "connection bar hidden", 12f);
-			Assert.Contains("GET / -> 200", Log(app));
-		}
-
-		static void LogIn(AppScene app, string email, string password)
-		{
-			Type(app, "LoginEmailField", email);
-			Type(app, "LoginPasswordField", password);
-			app.Do("tap CanvasController Action_LoginUser");
-			Until(app, () => LoginEngine.theLoginEngine.isLoggedIn, "login");
+			app.Until(() => !app.Active("InternetConnectionBar"), "connection bar hidden", 12f);
+			Assert.Contains("GET / -> 200", app.Log);
 		}
 
 		static void Type(AppScene app, string field, string text)
@@ -364,41 +356,6 @@ namespace Tests
 			Type(app, "PopoverGUIPassword_OldPassword", old);
 			Type(app, "PopoverGUIPassword_NewPassword", password);
 			Type(app, "PopoverGUIPassword_ConfirmPassword", confirm);
-		}
-
-		// The log is written from the server's and the stand-ins' threads through the synchronized
-		// Console writer: read it under that writer's lock.
-		static string Log(AppScene app)
-		{
-			lock (System.Console.Out)
-				return app.Log;
-		}
-
-		static int Count(AppScene app, string text)
-		{
-			return Log(app).Split(text).Length - 1;
-		}
-
-		static void Until(AppScene app, System.Func<bool> condition, string what, float timeout = 15f)
-		{
-			if (!EngineHost.RunUntil(condition, timeout))
-			{
-				string log = Log(app);
-				Assert.Fail("timed out waiting for " + what + "\n" + log.Substring(System.Math.Max(0, log.Length - 4000)));
-			}
-		}
-
-		static void WaitForLog(AppScene app, string text)
-		{
-			Until(app, () => Log(app).Contains(text), "log \"" + text + "\"");
-		}
-
-		// Phone serves one request at a time and drops a call made while one is in flight (the
-		// start's version check, the connection check every 5 s): a tap waits as a user would.
-		static void WaitUntilPhoneIdle(AppScene app)
-		{
-			FieldInfo active = typeof(Phone).GetField("activeRequest", BindingFlags.NonPublic | BindingFlags.Instance);
-			Until(app, () => active.GetValue(Phone.thePhone) == null, "the phone to be idle");
 		}
 	}
 }

@@ -115,6 +115,14 @@ namespace Tests
 				&& Find("AROrigin").GetComponent<AROrigin>().numberOfMarkers == count, count + " markers loaded");
 		}
 
+		// The phone runs one request at a time and drops a call made while one is out (the start's
+		// version check, the connection check every 5 s): a tap waits for it as a user would.
+		public void WaitForPhoneIdle()
+		{
+			FieldInfo active = typeof(britevex.comm.Phone).GetField("activeRequest", BindingFlags.NonPublic | BindingFlags.Instance);
+			Until(() => active.GetValue(britevex.comm.Phone.thePhone) == null, "the phone to be idle");
+		}
+
 		public void RegisterOnServer(string email, string password, string first = "Ann", string last = "Lee")
 		{
 			string body = "{\"email\":\"" + email + "\",\"password\":\"" + password + "\",\"first_name\":\"" + first + "\",\"last_name\":\"" + last + "\"}";

@@ -33,7 +33,7 @@ namespace Tests
 			app.Until(() => X("LoginGuiParent", app) == 2100f && !TattooEngine.theTattooEngine.isPaused(), "login window out");
 
 			app.RegisterOnServer("ann@example.com", "secret1");
-			WhenPhoneIdle(app);
+			app.WaitForPhoneIdle();
 			app.LogIn("ann@example.com", "secret1");
 			app.Do("tap CanvasController Action_HideOrShowMenu");
 			app.Until(() => X("MenuGuiParent", app) == 0f && TattooEngine.theTattooEngine.isPaused(), "menu in");
@@ -73,7 +73,7 @@ namespace Tests
 		{
 			using AppScene app = new AppScene();
 			app.RegisterOnServer("ann@example.com", "secret1");
-			WhenPhoneIdle(app);
+			app.WaitForPhoneIdle();
 			app.LogIn("ann@example.com", "secret1");
 			app.Until(() => TattooEngine.theTattooEngine.getActiveMarkers().Count > 0
 				&& app.Find("AROrigin").GetComponent<AROrigin>().numberOfMarkers == TattooEngine.theTattooEngine.getActiveMarkers().Count, "markers");
@@ -132,7 +132,7 @@ namespace Tests
 			app.Do("type PopoverGUIPassword_OldPassword secret1");
 			app.Do("type PopoverGUIPassword_NewPassword secret2");
 			app.Do("type PopoverGUIPassword_ConfirmPassword secret2");
-			WhenPhoneIdle(app);
+			app.WaitForPhoneIdle();
 			app.Do("tap PopoverCanvasController Action_PasswordUpdate");
 			app.Until(() => app.Text("FadingMessageText") == "PASSWORD UPDATED" && !app.Active("PopoverGUIParent") && !app.Active("MenuGuiParent"), "password updated");
 			lock (app.Server.SyncRoot)
@@ -141,7 +141,7 @@ namespace Tests
 			app.Do("tap PopoverCanvasController Action_StartShowingPopoverPasswordReset");
 			app.Until(() => app.Active("PopoverGUIPasswordReset") && Y("PopoverGUIParent", app) == 0f, "password reset shown");
 			app.Do("type PopoverGUIPasswordReset_EmailTextfield ann@example.com");
-			WhenPhoneIdle(app);
+			app.WaitForPhoneIdle();
 			app.Do("tap PopoverCanvasController Action_PasswordReset");
 			app.Until(() => !app.Active("PopoverGUIParent") && app.Text("GeneralWarningWindow_Text").StartsWith("An email has been sent"), "reset sent");
 			lock (app.Server.SyncRoot)
@@ -263,7 +263,7 @@ namespace Tests
 			app.Do("tap PopoverCanvasController Action_StartShowingPopoverPasswordReset");
 			app.Until(() => Y("PopoverGUIParent", app) == 0f, "password reset shown");
 			app.Do("type PopoverGUIPasswordReset_EmailTextfield ann@example.com");
-			WhenPhoneIdle(app);
+			app.WaitForPhoneIdle();
 			app.Do("tap PopoverCanvasController Action_PasswordReset");
 			app.Until(() => app.Active("GeneralWarningWindow"), "popup");
 			Assert.Equal("ok", Buttons(app));
@@ -378,7 +378,7 @@ namespace Tests
 		{
 			using AppScene app = new AppScene();
 			app.RegisterOnServer("ann@example.com", "secret1");
-			WhenPhoneIdle(app);
+			app.WaitForPhoneIdle();
 			app.LogIn("ann@example.com", "secret1");
 			app.Do("tap PopoverCanvasController Action_ShowPasswordUpdate");
 			foreach (var (old, fresh, confirm, error) in new[] {
@@ -458,14 +458,6 @@ namespace Tests
 			app.Do("tap TutorialCanvasController TutorialStartHiding");
 			app.Until(() => !app.Active("TutorialParent") && !TattooEngine.theTattooEngine.isPaused(), "AR view");
 			return app;
-		}
-
-		// The phone runs one request at a time and drops a request made while another (e.g. the
-		// connection check every 5 s) is out; wait for it to be free before a server-bound tap.
-		static void WhenPhoneIdle(AppScene app)
-		{
-			FieldInfo active = typeof(Phone).GetField("activeRequest", BindingFlags.NonPublic | BindingFlags.Instance);
-			app.Until(() => active.GetValue(Phone.thePhone) == null, "phone idle");
 		}
 
 		static void CloseAndBackToMenu(AppScene app)
