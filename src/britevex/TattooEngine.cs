@@ -695,32 +695,26 @@ namespace britevex
 
         private IEnumerator coMarkerUpdate(string markerid)
         {
-            try
+            if (string.IsNullOrEmpty(markerid))
             {
-                if (string.IsNullOrEmpty(markerid))
-                {
-                    yield break;
-                }
-
-                MarkerToken marker = getMarkerByUUID(markerid);
-                if (marker != null)
-                {
-                    ARMarker nft = this.ARToolkitMarkerRoot.getMarkerByID("" + marker.id);
-                    if (nft != null)
-                    {
-                        nft.Unload();
-                        this.ARToolkitMarkerRoot.RemoveMarker(nft);
-                    }
-                    Destroy(nft);
-                    activeMarkerList.Remove(marker);
-                }
-
-                // the fetch brings the record and its files again
-                this.fetchTattoos();
+                yield break;
             }
-            finally
+
+            MarkerToken marker = getMarkerByUUID(markerid);
+            if (marker != null)
             {
+                ARMarker nft = this.ARToolkitMarkerRoot.getMarkerByID("" + marker.id);
+                if (nft != null)
+                {
+                    nft.Unload();
+                    this.ARToolkitMarkerRoot.RemoveMarker(nft);
+                }
+                Destroy(nft);
+                activeMarkerList.Remove(marker);
             }
+
+            // the fetch brings the record and its files again
+            this.fetchTattoos();
         }
 
         /// <summary>

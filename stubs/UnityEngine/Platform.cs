@@ -79,7 +79,6 @@ namespace UnityEngine
         }
 
         public static void Log(object message) => Write("", message);
-        public static void LogWarning(object message) => Write("WARNING: ", message);
         public static void LogError(object message) => Write("ERROR: ", message);
         public static void LogFormat(string format, params object[] args) => Write("", string.Format(format, args));
     }
