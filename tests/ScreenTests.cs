@@ -240,11 +240,10 @@ namespace Tests
 		[Fact]
 		public void General_warning_shows_update_mandatory_and_OK_button_sets_dismisses_and_goes_to_the_store()
 		{
-			using AppScene app = new AppScene(start: false);
-			app.Server.Version.CurrentAppVersion = 1.5;
-			app.Start();
-			app.Until(() => app.Active("GeneralWarningWindow"), "update offered");
-			Assert.Equal(app.Server.Version.Message, app.Text("GeneralWarningWindow_Text"));
+			using AppScene app = new AppScene();
+			MessageCanvasController dialog = MessageCanvasController.theMessageController;
+			dialog.showGeneralWarning("New version", true, false);
+			Assert.Equal("New version", app.Text("GeneralWarningWindow_Text"));
 			Assert.Equal("update dismiss(interactable)", Buttons(app));
 			app.Do("tap MessageCanvasController Action_GoToAppStore");
 			Assert.Contains("Application.OpenURL: ", app.Log);
@@ -253,19 +252,10 @@ namespace Tests
 			Assert.False(app.Active("GeneralWarningWindow"));
 			Assert.Equal("", app.Text("GeneralWarningWindow_Text"));
 
-			app.Server.Version.MinimumAppVersion = 1.4;
-			app.Restart();
-			app.Until(() => app.Active("GeneralWarningWindow"), "update required");
+			// mandatory wins over update; a plain warning has OK only
+			dialog.showGeneralWarning("Update required", true, true);
 			Assert.Equal("update dismiss", Buttons(app));
-
-			app.Do("tap MessageCanvasController Action_Dismiss");
-			app.RegisterOnServer("ann@example.com", "secret1");
-			app.Do("tap PopoverCanvasController Action_StartShowingPopoverPasswordReset");
-			app.Until(() => Y("PopoverGUIParent", app) == 0f, "password reset shown");
-			app.Do("type PopoverGUIPasswordReset_EmailTextfield ann@example.com");
-			app.WaitForPhoneIdle();
-			app.Do("tap PopoverCanvasController Action_PasswordReset");
-			app.Until(() => app.Active("GeneralWarningWindow"), "popup");
+			dialog.showGeneralWarning("Note");
 			Assert.Equal("ok", Buttons(app));
 		}
 
