@@ -147,7 +147,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void Update_account_to_an_email_of_another_user_shows_the_account_error()
+		public void Update_account_to_an_email_of_another_user_shows_the_account_error_and_keeps_the_token()
 		{
 			using AppScene app = new AppScene();
 			app.RegisterOnServer("ann@example.com", "secret1");
@@ -163,6 +163,8 @@ namespace Tests
 			Assert.Equal("An account already exists for bob@example.com . Account update cancelled.", app.Text("GeneralWarningWindow_Text"));
 			Assert.Equal("ann@example.com", app.Server.Users[0].Email);
 			Assert.NotEqual("ACCOUNT UPDATED", app.Text("FadingMessageText"));
+			// the refused email is not taken as the user's own, so the next start still logs in
+			Assert.Equal("ann@example.com", UserController.theUserController.getLoginToken().email);
 		}
 
 		[Fact]

@@ -2,6 +2,7 @@ using System.IO;
 using ApiServer;
 using Xunit;
 using britevex;
+using britevex.backpack;
 using britevex.types;
 
 namespace Tests
@@ -28,7 +29,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void Unverified_purchase_and_a_token_added_twice_show_their_popups()
+		public void Unverified_purchase_and_a_token_added_twice_show_their_popups_and_keep_only_the_accepted_voucher()
 		{
 			using AppScene app = new AppScene();
 			LogInAs(app, "ann@example.com");
@@ -37,13 +38,17 @@ namespace Tests
 			Assert.Contains("POST /tattoo_vouchers -> 422", app.Log);
 			Assert.Equal("Verification server was not able to process this transaction unpaid-1", app.Text("GeneralWarningWindow_Text"));
 			Assert.Empty(app.Server.Vouchers);
+			Assert.Empty(UserController.theUserController.getMyTattooVouchers());
 
 			app.Server.Billing.MarkPaid("paid-2");
 			Add(app, "paid-2");
 			Add(app, "paid-2");
 			Assert.Contains("POST /tattoo_vouchers -> 400", app.Log);
 			Assert.Equal("Tattoo Voucher already added: paid-2", app.Text("GeneralWarningWindow_Text"));
-			Assert.Single(app.Server.Vouchers);
+			Voucher posted = Assert.Single(app.Server.Vouchers);
+			// the phone keeps the voucher the server accepted, with its id
+			string saved = Assert.Single(Directory.GetFiles(Path.Combine(app.DataPath, "cache", "voucher")));
+			Assert.Equal(posted.Id.ToString(), Storage.LoadData<TattooVoucherInfo>(saved).voucherid);
 		}
 
 		[Fact]

@@ -48,7 +48,6 @@ namespace britevex
             info.storeproductid = storeproductid;
             info.purchasetoken = purchasetoken;
             StartCoroutine(Phone.thePhone.addMyTattooVoucher(info));
-            britevex.backpack.CacheManager.theCacheManager.saveVoucher(info);
             britevex.canvas.PopoverCanvasController.thePopoverController.Action_StartShowingPopoverMyTattoos();
         }
 

@@ -896,36 +896,16 @@ namespace britevex.canvas
          **********************************************/
         public void Action_UpdateAccountSettings()
         {
-            LoginToken token = UserController.theUserController.getLoginToken();
-
             InputField tempEmail = PopoverGUIAccount_Email.GetComponent<InputField>();
             string new_email = tempEmail.text;
-
-            // InputField.text returns an empty string rather than null for an empty field. Because
-            // of that, an emptied field still overwrites the token value with "".
-            if( new_email != null )
-            {
-                token.email = new_email;
-            }
 
             tempEmail = PopoverGUIAccount_FirstName.GetComponent<InputField>();
             string new_first_name = tempEmail.text;
 
-            if( new_first_name != null )
-            {
-                token.first_name = new_first_name;
-            }
-
             tempEmail = PopoverGUIAccount_LastName.GetComponent<InputField>();
             string new_last_name = tempEmail.text;
 
-            if( new_last_name != null )
-            {
-                token.last_name = new_last_name;
-            }
-
-            // The local token is changed before the server call, whatever the call's result. The
-            // raw field values are passed even when a check above skipped them.
+            // The token takes the new values from the server's answer (Phone.updateUserRequest).
             LoginEngine.theLoginEngine.updateAccount(new_email, new_first_name, new_last_name);
         }
 
