@@ -9,7 +9,9 @@ using UnityEngine;
 using UnityEngine.UI;
 using Firebase.Database;
 using Firebase.Messaging;
+using britevex;
 using britevex.canvas;
+using britevex.types;
 
 namespace Example
 {
@@ -18,7 +20,8 @@ namespace Example
 		const string Usage = "commands: tap <object> <method> [arg] | type <object> <text> | toggle <object> on|off | " +
 			"marker <tag> found|lost | location <lat> <lon> <alt> | pause on|off | message <title> <body> | " +
 			"db <path> <json> | key <Escape|Home|Menu> | mouse <x> <y> [down|up] | touch <began|moved|ended|canceled> <x> <y> | " +
-			"page <uniwebview://message> | wait <seconds> | show <object> | list | quit";
+			"page <uniwebview://message> | purchase <storeid> <productid> <purchasetoken> | rss <title>|<description>|<image url>|<link> | " +
+			"wait <seconds> | show <object> | list | quit";
 
 		public static int Main(string[] args)
 		{
@@ -124,7 +127,6 @@ namespace Example
 					touch.position = new Vector2(number(2), number(3));
 					InputHost.SetTouches(touch);
 					EngineHost.Frame();
-					InputHost.SetTouches();
 					return "touch " + rest(1);
 				}
 				case "page":
@@ -132,6 +134,18 @@ namespace Example
 					UniWebView view = WebViewController.theWebViewController.webViewGameObject.GetComponent<UniWebView>();
 					view.ReceivePageMessage(words[1]);
 					return "page message " + words[1];
+				}
+				case "purchase":
+					// what a store's purchase callback hands the app
+					UserController.theUserController.addMyTattooVoucher(int.Parse(words[1]), words[2], words[3]);
+					return "purchase " + words[3] + " handed to the app";
+				case "rss":
+				{
+					// what a feed hands the portal: title | description | image URL | link
+					string[] parts = rest(1).Split('|');
+					RSSContentItem item = new RSSContentItem { Title = parts[0].Trim(), Description = parts[1].Trim(), Image = parts[2].Trim(), Link = parts[3].Trim() };
+					WebViewController.theWebViewController.RSSContentAddItem(item);
+					return "featured item " + item.Title + " added";
 				}
 				case "wait":
 					EngineHost.RunFor(number(1));
@@ -168,7 +182,11 @@ namespace Example
 			Toggle toggle = go.GetComponent<Toggle>();
 			if (toggle != null)
 				state += toggle.isOn ? ", on" : ", off";
-			return state;
+			foreach (Text child in go.GetComponentsInChildren<Text>())
+				if (child.gameObject != go)
+					state += ", child text \"" + child.text + "\"";
+			Vector3 at = go.transform.localPosition;
+			return state + string.Format(CultureInfo.InvariantCulture, ", at {0},{1},{2}", at.x, at.y, at.z);
 		}
 	}
 }

@@ -119,6 +119,7 @@ namespace Tests
 			string user = "/production/users/" + UserController.theUserController.getLoginToken().id;
 
 			app.Do("location 52.5 13.25 40");
+			app.WaitForLog("Starting Location Services");
 			app.Do("wait 0.2");
 			JObject first = (JObject)Assert.Single(Json(user + "/geolocation").Properties()).Value;
 			Assert.Equal(52.5, (double)first["latitude"]);
@@ -134,6 +135,14 @@ namespace Tests
 			app.Do("location 52.5 13.25 141");
 			app.Do("wait 0.2");
 			Assert.Equal(2, Json(user + "/geolocation").Count);
+
+			// after a restart the service has no fix until the first one, which is a small move
+			app.Restart();
+			app.Do("wait 1.5");
+			app.Do("location 52.5005 13.25 141");
+			app.Until(() => app.Count("Starting Location Services") == 2, "the first fix after the restart");
+			app.Do("wait 0.2");
+			Assert.Equal(2, app.Count("Writing location"));
 		}
 
 		[Fact]

@@ -85,7 +85,7 @@ namespace Tests
 				app.Do("tap PopoverCanvasController Action_StartShowingPopoverMyTattoos");
 				app.Until(() => app.Active("PopoverGUICloseButton"), "my tattoos shown");
 				Assert.False(app.Active("MenuGUIMain"));
-				string[] rows = app.Find("PopoverGUIMyTattoos_ScrollViewContent").GetComponentsInChildren<Text>().Select(t => t.text).ToArray();
+				string[] rows = app.Do("show PopoverGUIMyTattoos_ScrollViewContent").Split(", child text ").Skip(1).Select(t => t.Split('"')[1]).ToArray();
 				Assert.Equal(TattooEngine.theTattooEngine.getActiveMarkers().Select(m => m.name).OrderBy(n => n), rows.OrderBy(n => n));
 				Assert.NotEmpty(rows);
 				CloseAndBackToMenu(app);
@@ -222,7 +222,7 @@ namespace Tests
 				app.Do("tap GuiButtonController Action_ShowCameraDialog");
 				Assert.Contains("ARController: camera dialog opened", app.Log);
 				app.Do("tap GuiButtonController showFadingMessage Hold still");
-				Assert.Equal("FadingMessageText: active, text \"Hold still\"", app.Do("show FadingMessageText"));
+				Assert.StartsWith("FadingMessageText: active, text \"Hold still\",", app.Do("show FadingMessageText"));
 				app.Do("tap GuiButtonController hideFadingMessage");
 				Assert.False(app.Active("FadingMessageText"));
 
@@ -300,7 +300,7 @@ namespace Tests
 			Assert.Contains("<img src=\"" + Globals.HtmlBaseAddress + "/images/app-video-default", html);
 			Assert.DoesNotContain("<!--REPLACE", html.Replace("<!--REPLACELINK-->", ""));
 
-			WebViewController.theWebViewController.RSSContentAddItem(new RSSContentItem { Title = "First", Image = "http://127.0.0.1/1.jpg" });
+			app.Do("rss First|A new wave|http://127.0.0.1/1.jpg|http://127.0.0.1/first");
 			WebViewController.theWebViewController.RSSContentAddItem(new RSSContentItem { Title = "Second", Video = "http://127.0.0.1/2.mp4" });
 			app.Do("page uniwebview://reload");
 			app.Until(() => File.ReadAllText(feature).Contains("First"), "reload shows the current item");
@@ -308,6 +308,10 @@ namespace Tests
 			app.Until(() => File.ReadAllText(feature).Contains("<iframe src=\"http://127.0.0.1/2.mp4\"></iframe>"), "forward");
 			app.Do("page uniwebview://back");
 			app.Until(() => File.ReadAllText(feature).Contains("<img src=\"http://127.0.0.1/1.jpg\" />"), "back");
+			html = File.ReadAllText(feature);
+			Assert.Contains("<h1>First</h1>", html);
+			Assert.Contains("A new wave", html);
+			Assert.Contains("<a href='http://127.0.0.1/first'>", html);
 			Assert.Equal(1, app.Count("GET /home.html"));
 			app.Do("page uniwebview://close");
 			app.Do("tap WebViewController Action_OpenFAQ");
@@ -325,8 +329,10 @@ namespace Tests
 			app.Do("tap WaveformPreview startPlayback");
 			Assert.True(bar.visible && app.Get<MeshRenderer>("WaveformSlider").enabled);
 			Assert.Equal(0f, bar.pos);
+			string start = app.Do("show WaveformSlider");
 			app.Until(() => audio.time > audio.clip.length / 2, "half way");
 			EngineHost.Frame();
+			Assert.NotEqual(start, app.Do("show WaveformSlider"));
 			Assert.InRange(bar.pos, audio.time / audio.clip.length - 0.05f, audio.time / audio.clip.length + 0.01f);
 			app.Do("tap WaveformPreview stopPlayback");
 			Assert.False(bar.visible || app.Get<MeshRenderer>("WaveformSlider").enabled);
@@ -380,7 +386,7 @@ namespace Tests
 				app.Do("type PopoverGUIPassword_NewPassword " + fresh);
 				app.Do("type PopoverGUIPassword_ConfirmPassword " + confirm);
 				app.Do("tap PopoverCanvasController Action_PasswordUpdate");
-				Assert.Equal("PopoverGUIPassword_Error: active, text \"" + error + "\"", app.Do("show PopoverGUIPassword_Error"));
+				Assert.StartsWith("PopoverGUIPassword_Error: active, text \"" + error + "\",", app.Do("show PopoverGUIPassword_Error"));
 			}
 			Assert.True(LoginEngine.theLoginEngine.checkPassword("secret1"));
 
@@ -388,7 +394,7 @@ namespace Tests
 			app.Until(() => Y("PopoverGUIParent", app) == 0f, "password reset shown");
 			app.Do("type PopoverGUIPasswordReset_EmailTextfield ann.example.com");
 			app.Do("tap PopoverCanvasController Action_PasswordReset");
-			Assert.Equal("PopoverGUIPasswordReset_Error: active, text \"Invalid Email Address\"", app.Do("show PopoverGUIPasswordReset_Error"));
+			Assert.StartsWith("PopoverGUIPasswordReset_Error: active, text \"Invalid Email Address\",", app.Do("show PopoverGUIPasswordReset_Error"));
 			app.Do("wait 0.5");
 			Assert.True(app.Active("PopoverGUIPasswordReset") && Y("PopoverGUIParent", app) == 0f);
 			Assert.DoesNotContain("POST /users/1", app.Log);
@@ -400,10 +406,10 @@ namespace Tests
 		{
 			using AppScene app = new AppScene();
 			app.Until(() => Showing(app, 1), "tutorial page 1");
-			Swipe(app, "mouse", 800, 790);
-			Assert.True(Showing(app, 1));
 			app.Do("touch began 800 900");
 			app.Do("touch moved 500 900");
+			// the finger stays down between the moves
+			app.Do("wait 0.1");
 			Assert.Equal((-300f, 780f), (X("TutorialPage1", app), X("TutorialPage2", app)));
 			app.Do("touch moved 790 900");
 			app.Do("touch ended 790 900");

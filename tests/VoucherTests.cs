@@ -93,7 +93,7 @@ namespace Tests
 		static void Add(AppScene app, string purchaseToken)
 		{
 			int done = app.Count("Adding Tattoo Voucher... DONE");
-			UserController.theUserController.addMyTattooVoucher(7, "tattoo_voucher", purchaseToken);
+			app.Do("purchase 7 tattoo_voucher " + purchaseToken);
 			app.Until(() => app.Count("Adding Tattoo Voucher... DONE") > done, "voucher " + purchaseToken + " posted");
 		}
 	}

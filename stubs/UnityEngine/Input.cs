@@ -37,7 +37,8 @@ namespace UnityEngine
         public bool isEnabledByUser => true;
         public LocationServiceStatus status { get; internal set; }
         public LocationInfo lastData { get; internal set; }
-        public void Start() => status = LocationServiceStatus.Running;
+        // Running only once there is a fix, as on a phone.
+        public void Start() => status = lastData.timestamp > 0 ? LocationServiceStatus.Running : LocationServiceStatus.Initializing;
         public void Stop() => status = LocationServiceStatus.Stopped;
     }
 
@@ -101,7 +102,13 @@ namespace UnityEngine
                     if (keyDown[k] < frame) keyDown.Remove(k);
                 if (mouseDownAt >= 0 && mouseDownAt < frame) mouseDownAt = -1;
                 if (mouseUpAt >= 0 && mouseUpAt < frame) mouseUpAt = -1;
-                if (touchesAt >= 0 && touchesAt < frame) { current = new Touch[0]; touchesAt = -1; }
+                if (touchesAt >= 0 && touchesAt < frame)
+                {
+                    // a finger stays on the screen, Stationary, until its touch has ended or been canceled
+                    current = Array.FindAll(current, t => t.phase != TouchPhase.Ended && t.phase != TouchPhase.Canceled);
+                    for (int i = 0; i < current.Length; i++) current[i].phase = TouchPhase.Stationary;
+                    touchesAt = -1;
+                }
             }
         }
 
@@ -121,14 +128,15 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>What the start program and the tests call to feed input. Down/up edges and touches last one frame.</summary>
+    /// <summary>What the start program and the tests call to feed input. Down/up edges last one frame; a touch is held until it ends.</summary>
     public static class InputHost
     {
         public static void SetKey(KeyCode key, bool down) => Input.SetKey(key, down);
         public static void SetMouse(Vector3 position, bool buttonDown) => Input.SetMouse(position, buttonDown);
         public static void SetTouches(params Touch[] touches) => Input.SetTouches(touches);
 
-        public static void SetLocation(float latitude, float longitude, float altitude) =>
+        public static void SetLocation(float latitude, float longitude, float altitude)
+        {
             Input.location.lastData = new LocationInfo
             {
                 latitude = latitude,
@@ -136,5 +144,8 @@ namespace UnityEngine
                 altitude = altitude,
                 timestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1000.0,
             };
+            if (Input.location.status == LocationServiceStatus.Initializing)
+                Input.location.status = LocationServiceStatus.Running;
+        }
     }
 }
