@@ -38,12 +38,16 @@ namespace Tests
 			app.Do("tap CanvasController Action_HideOrShowMenu");
 			app.Until(() => X("MenuGuiParent", app) == 0f && TattooEngine.theTattooEngine.isPaused(), "menu in");
 			Assert.True(app.Active("MenuGUIMain"));
+			// the menu button turns a quarter about z while the menu is in
+			Assert.Equal("(0.0, 0.0, 0.7, 0.7)", app.Find("MenuButton").transform.rotation.ToString());
 			app.Do("tap CanvasController Action_HideOrShowMenu");
 			app.Until(() => X("MenuGuiParent", app) == 2100f && !TattooEngine.theTattooEngine.isPaused(), "menu out");
+			Assert.Equal(Quaternion.identity, app.Find("MenuButton").transform.rotation);
 			app.Do("tap CanvasController Action_HideOrShowMenu");
 			app.Until(() => X("MenuGuiParent", app) == 0f, "menu in again");
 			app.Do("key Escape");
 			Assert.False(app.Active("MenuGuiParent") || app.Active("MenuGUIMain"));
+			Assert.Equal(Quaternion.identity, app.Find("MenuButton").transform.rotation);
 			app.Until(() => !TattooEngine.theTattooEngine.isPaused(), "tracking resumed");
 
 			foreach (string handler in new[] { "Action_GotoURLForgotPass", "Action_GotoURLMain", "Action_GotoURLDemo",
@@ -96,6 +100,11 @@ namespace Tests
 			Assert.Equal("ann@example.com", app.Get<InputField>("PopoverGUIAccount_Email").text);
 			Assert.Equal("Ann", app.Get<InputField>("PopoverGUIAccount_FirstName").text);
 			Assert.Equal("Lee", app.Get<InputField>("PopoverGUIAccount_LastName").text);
+			// terms over the account close back to the account, which keeps its close button
+			app.Do("tap PopoverCanvasController Action_StartShowingBrowserTerms");
+			app.Until(() => Y("PopoverGUIParent", app) == 0f && app.Active("PopoverGUIBrowser_Terms"), "terms over the account");
+			app.Do("tap PopoverCanvasController Action_StartHidingPopover");
+			Assert.True(app.Active("PopoverGUIAccount") && app.Active("PopoverGUICloseButton") && !app.Active("PopoverGUIBrowser_Terms"));
 			CloseAndBackToMenu(app);
 
 			app.Do("tap PopoverCanvasController Action_StartShowingBrowserTerms");
@@ -107,7 +116,7 @@ namespace Tests
 				Assert.Equal(new[] { "PopoverBrowserTermsPage" + page }, Enumerable.Range(1, 4).Select(n => "PopoverBrowserTermsPage" + n).Where(app.Active));
 			}
 			app.Do("tap PopoverCanvasController Action_StartHidingPopover");
-			Assert.False(app.Active("PopoverGUIBrowser_Terms"));
+			Assert.False(app.Active("PopoverGUIBrowser_Terms") || app.Active("PopoverGUICloseButton"));
 
 			app.Do("tap PopoverCanvasController Action_StartShowingBrowserPrivacy");
 			app.Until(() => Y("PopoverGUIParent", app) == 0f, "privacy shown");
@@ -223,6 +232,10 @@ namespace Tests
 				Assert.Contains("ARController: camera dialog opened", app.Log);
 				app.Do("tap GuiButtonController showFadingMessage Hold still");
 				Assert.StartsWith("FadingMessageText: active, text \"Hold still\",", app.Do("show FadingMessageText"));
+				// a message shown while the last one fades starts opaque again
+				app.Do("wait 1.5");
+				app.Do("tap GuiButtonController showFadingMessage Hold on");
+				Assert.InRange(app.Get<Text>("FadingMessageText").color.a, 0.9f, 1f);
 				app.Do("tap GuiButtonController hideFadingMessage");
 				Assert.False(app.Active("FadingMessageText"));
 

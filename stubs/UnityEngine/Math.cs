@@ -85,6 +85,19 @@ namespace UnityEngine
             return Axis(y, 0, 1, 0) * Axis(x, 1, 0, 0) * Axis(z, 0, 0, 1);
         }
 
+        // Unity's order: z, then x, then y; each angle in [0, 360).
+        public Vector3 eulerAngles
+        {
+            get
+            {
+                static float Deg(double rad) => (float)((rad * 180.0 / Math.PI % 360.0 + 360.0) % 360.0);
+                double sx = Math.Clamp(2.0 * (w * x - y * z), -1.0, 1.0);
+                return new Vector3(Deg(Math.Asin(sx)),
+                    Deg(Math.Atan2(2.0 * (w * y + x * z), 1.0 - 2.0 * (x * x + y * y))),
+                    Deg(Math.Atan2(2.0 * (w * z + x * y), 1.0 - 2.0 * (x * x + z * z))));
+            }
+        }
+
         public static Quaternion Inverse(Quaternion q)
         {
             float n = q.x * q.x + q.y * q.y + q.z * q.z + q.w * q.w;

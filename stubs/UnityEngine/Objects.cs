@@ -225,6 +225,8 @@ namespace UnityEngine
             set => lr = parentT is null ? value : Quaternion.Inverse(parentT.rotation) * value;
         }
 
+        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
+
         internal Vector3 lossyScale => parentT is null ? ls : Vector3.Scale(parentT.lossyScale, ls);
 
         Vector3 ToWorld(Vector3 p)

@@ -3,14 +3,29 @@ namespace UnityEngine.UI
 {
     public class Graphic : Behaviour
     {
-        public Color color { get; set; } = Color.white;
+        Color baseColor = Color.white;
+        float fadeFrom, fadeTo, fadeStart, fadeDuration = -1f;
 
-        /// <summary>Nothing fades here: the target alpha is taken at once.</summary>
+        /// <summary>The colour; its alpha follows a CrossFadeAlpha under way (nothing is drawn).</summary>
+        public Color color
+        {
+            get
+            {
+                var c = baseColor;
+                if (fadeDuration >= 0f)
+                    c.a = fadeDuration == 0f ? fadeTo : fadeFrom + (fadeTo - fadeFrom) * Mathf.Min(1f, (Time.realtimeSinceStartup - fadeStart) / fadeDuration);
+                return c;
+            }
+            set { baseColor = value; fadeDuration = -1f; }
+        }
+
+        /// <summary>Fades the alpha from its current value to alpha over duration seconds.</summary>
         public void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale)
         {
-            var c = color;
-            c.a = alpha;
-            color = c;
+            fadeFrom = color.a;
+            fadeTo = alpha;
+            fadeStart = Time.realtimeSinceStartup;
+            fadeDuration = duration;
         }
     }
 

@@ -151,12 +151,9 @@ public class CanvasController : MonoBehaviour
 		{
 		case CANVAS_WINDOW_STATES.CANVAS_WINDOW_HIDING_MENU:
 		{
-			Quaternion rotation = MenuButton.transform.rotation;
-			// The z and w components of the quaternion are written directly and clamped as if they
-			// were angles. With speed 0.4, each component changes by up to 225 units per second,
-			// then is clamped into the range 0 to 90.
+			Vector3 rotation = MenuButton.transform.eulerAngles;
+			// The button turns about z from 90 degrees (open) back to 0 at 225 degrees per second.
 			rotation.z = Mathf.Max(rotation.z - Time.deltaTime * kMenuRotationFull/kMenuRotationSpeed, kMenuRotationZero);
-			rotation.w = Mathf.Max(rotation.w - Time.deltaTime * kMenuRotationFull/kMenuRotationSpeed, kMenuRotationZero);
 
 			Vector3 position = MenuGuiParent.transform.localPosition;
 			// The panel moves 10500 units per second, so travelling from 0 to the 2100 off-screen
@@ -171,17 +168,15 @@ public class CanvasController : MonoBehaviour
 				hideThreeDotBusySignal();
 				GuiButtonController.theGuiButtonController.showArgui();
 				rotation.z = kMenuRotationZero;
-				rotation.w = kMenuRotationZero;
 			}
 
-			MenuButton.transform.rotation = rotation;
+			MenuButton.transform.eulerAngles = rotation;
 			break;
 		}
 		case CANVAS_WINDOW_STATES.CANVAS_WINDOW_HIDING_LOGIN:
 		{
-			Quaternion rotation = MenuButton.transform.rotation;
+			Vector3 rotation = MenuButton.transform.eulerAngles;
 			rotation.z = Mathf.Max(rotation.z - Time.deltaTime * kMenuRotationFull/kMenuRotationSpeed, kMenuRotationZero);
-			rotation.w = Mathf.Max(rotation.w - Time.deltaTime * kMenuRotationFull/kMenuRotationSpeed, kMenuRotationZero);
 			Vector3 position = LoginGuiParent.transform.localPosition;
 			position.x = Mathf.Min(position.x + (Time.deltaTime * 10500f), OFFSCREENXPOSITION);
 			LoginGuiParent.transform.localPosition = position;
@@ -196,17 +191,15 @@ public class CanvasController : MonoBehaviour
 				hideLoginText();
 				GuiButtonController.theGuiButtonController.showArgui();
 				rotation.z = kMenuRotationZero;
-				rotation.w = kMenuRotationZero;
 			}
 
-			MenuButton.transform.rotation = rotation;
+			MenuButton.transform.eulerAngles = rotation;
 			break;
 		}
 		case CANVAS_WINDOW_STATES.CANVAS_WINDOW_SHOWING_MENU:
 		{
-			Quaternion rotation = MenuButton.transform.rotation;
+			Vector3 rotation = MenuButton.transform.eulerAngles;
 			rotation.z = Mathf.Min(rotation.z + (Time.deltaTime * kMenuRotationFull/kMenuRotationSpeed), kMenuRotationFull);
-			rotation.w = Mathf.Min(rotation.w + (Time.deltaTime * kMenuRotationFull/kMenuRotationSpeed), kMenuRotationFull);
 			Vector3 position = MenuGuiParent.transform.localPosition;
 			// This slides toward 0, which is the on-screen position; StartShowing* first places
 			// the panel at OFFSCREENXPOSITION.
@@ -217,17 +210,15 @@ public class CanvasController : MonoBehaviour
 			{
 				canvasWindowState = CANVAS_WINDOW_STATES.CANVAS_WINDOW_MENU_IS_SHOWN;
 				rotation.z = kMenuRotationFull;
-				rotation.w = kMenuRotationFull;
 			}
 
-			MenuButton.transform.rotation = rotation;
+			MenuButton.transform.eulerAngles = rotation;
 			break;
 		}
 		case CANVAS_WINDOW_STATES.CANVAS_WINDOW_SHOWING_LOGIN:
 		{
-			Quaternion rotation = MenuButton.transform.rotation;
+			Vector3 rotation = MenuButton.transform.eulerAngles;
 			rotation.z = Mathf.Min(rotation.z + (Time.deltaTime * kMenuRotationFull/kMenuRotationSpeed), kMenuRotationFull);
-			rotation.w = Mathf.Min(rotation.w + (Time.deltaTime * kMenuRotationFull/kMenuRotationSpeed), kMenuRotationFull);
 			Vector3 position = LoginGuiParent.transform.localPosition;
 			position.x = Mathf.Max(position.x - (Time.deltaTime * 10500), 0.0f);
 			LoginGuiParent.transform.localPosition = position;
@@ -236,10 +227,9 @@ public class CanvasController : MonoBehaviour
 			{
 				canvasWindowState = CANVAS_WINDOW_STATES.CANVAS_WINDOW_LOGIN_IS_SHOWN;
 				rotation.z = kMenuRotationFull;
-				rotation.w = kMenuRotationFull;
 			}
 
-			MenuButton.transform.rotation = rotation;
+			MenuButton.transform.eulerAngles = rotation;
 			break;
 		}
 		default:
@@ -665,9 +655,8 @@ public class CanvasController : MonoBehaviour
 		LoginGuiCanvas.SetActive(false);
 		RegisterGuiCanvas.SetActive(false);
 
-		// An all-zero quaternion does not describe a rotation. The animation code above treats z
-		// and w of 0 as its resting "closed" value.
-		MenuButton.transform.rotation = new Quaternion(0.0f, 0.0f, 0.0f, 0.0f);
+		// The animation code above treats a z angle of 0 as its resting "closed" value.
+		MenuButton.transform.rotation = Quaternion.identity;
 	}
 
 	public void finishShowingWindows()

@@ -95,8 +95,9 @@ namespace britevex.canvas {
     public void showFadingMessage(string message) {
       FadingMessageText.text = message;
       FadingMessageText.gameObject.SetActive(true);
-      // Text fades to transparent over three seconds but stays active; hideFadingMessage
-      // deactivates it.
+      // Text starts opaque and fades to transparent over three seconds but stays active;
+      // hideFadingMessage deactivates it.
+      FadingMessageText.CrossFadeAlpha(1.0f, 0.0f, false);
       FadingMessageText.CrossFadeAlpha(0.0f, 3.0f, false);
     }
 

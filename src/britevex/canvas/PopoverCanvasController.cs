@@ -665,15 +665,15 @@ namespace britevex.canvas
          ******************************************************/
         private void StartHidingPopover()
         {
-            // Terms and privacy also turn off the close button here. The purchase terms branch
-            // leaves it as it was, so it stays on for the popover underneath. Closing a browser
-            // page skips the slide and the menu reappearance.
+            // Terms and privacy leave the close button on only for a popover underneath. The
+            // purchase terms branch leaves it as it was. Closing a browser page skips the slide
+            // and the menu reappearance.
             if (PopoverGUIBrowser_Terms.activeSelf || PopoverGUIBrowser_Privacy.activeSelf)
             {
                 PopoverGUIBrowser_Terms.SetActive(false);
                 PopoverGUIBrowser_Privacy.SetActive(false);
                 PopoverGUIBrowser_PurchaseTerms.SetActive(false);
-                this.PopoverGUICloseButton.SetActive(false);
+                this.PopoverGUICloseButton.SetActive(PopoverGUIMyTattoos.activeSelf || PopoverGUIAccount.activeSelf || PopoverGUIPassword.activeSelf || PopoverGUIPasswordReset.activeSelf);
             }
             else if (PopoverGUIBrowser_PurchaseTerms.activeSelf)
             {

@@ -321,7 +321,7 @@ public class TutorialCanvasController : MonoBehaviour
             Tutorial_Background1.SetActive(true);
             Tutorial_Background2.SetActive(true);
 
-            if ( childposition.x <= 0.0f ) {
+            if ( childposition.x == 0.0f ) {
 
 				tutorialWindowState = TUTORIAL_WINDOW_STATES.TUTORIAL_SHOWING_PAGE1;
 
@@ -893,7 +893,7 @@ public class TutorialCanvasController : MonoBehaviour
 				TutorialPage3.SetActive(true);
 				TutorialPage4.SetActive(false);
 
-				tutorialWindowState = TUTORIAL_WINDOW_STATES.TUTORIAL_REVEALING_PAGE3;
+				tutorialWindowState = TUTORIAL_WINDOW_STATES.TUTORIAL_BACKTO_PAGE3;
 			}
 			else if (x < (-mixSwipeDistX)) 
 			{

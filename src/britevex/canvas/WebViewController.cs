@@ -29,7 +29,7 @@ namespace britevex.canvas {
         const string replaceImageText = "<!--REPLACEIMAGE-->";
         const string replaceLinkText = "<!--REPLACELINK-->";    
 
-        public string htmlFullPathPortal = "http://portal.app-site.example/home.html";
+        public string htmlFullPathPortal = "https://portal.app-site.example/home.html";
         const string htmlFullPathDemo = "https://www.app-site.example/demo";
         
         const string htmlDashboard = "mobile-dashboard";
@@ -259,9 +259,11 @@ namespace britevex.canvas {
 				
 				    webView.OnPageErrorReceived +=  (view, error, message) => {
 					    Debug.Log(TAG + "Open Web Page Error: " + error.ToString() + " " + message);
+					    loadedPage = null;
 
                         if (show) {
                             CanvasController.theCanvasController.hideSpinningBusySignal();
+                            CloseWebView();
                         }					    
 				    };
 				
