@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -7,6 +8,7 @@ using Xunit;
 using britevex;
 using britevex.backpack;
 using britevex.playback;
+using britevex.types;
 
 namespace Tests
 {
@@ -29,6 +31,25 @@ namespace Tests
 			Assert.Equal("1", marker.NFTDataName);
 			Assert.NotNull(marker.GetComponent<SMEventReceiver>());
 			Assert.Equal("1", marker.GetComponent<ARTrackedObject>().MarkerTag);
+		}
+
+		[Fact]
+		public void Overlay_numbers_are_read_with_a_dot_under_a_comma_decimal_locale()
+		{
+			CultureInfo culture = CultureInfo.CurrentCulture;
+			CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+			try
+			{
+				using AppScene app = new AppScene();
+				DismissTutorial(app);
+				app.WaitForMarkers(1);
+				MarkerToken_OverlayData overlay = TattooEngine.theTattooEngine.getActiveMarkers()[0].overlayData[0];
+				Assert.Equal(2.5f, overlay.width_float);
+			}
+			finally
+			{
+				CultureInfo.CurrentCulture = culture;
+			}
 		}
 
 		[Fact]
@@ -59,10 +80,19 @@ namespace Tests
 			using AppScene app = new AppScene();
 			DismissTutorial(app);
 			app.WaitForMarkers(1);
+			// the camera sees the marker away from the origin, turned
+			Transform markerTransform = app.Get<AROrigin>("AROrigin").getMarkerByID("1").transform;
+			markerTransform.position = new Vector3(10, 20, 300);
+			markerTransform.rotation = Quaternion.Euler(0, 30, 0);
 			Assert.Equal("marker 1 found", app.Do("marker 1 found"));
 			GameObject spinner = TattooEngine.theTattooEngine.spinningAnimationObject;
 			app.Until(() => spinner.activeSelf, "spinner");
 			SoundWave playback = Playback();
+			// a quarter of the 80 mm marker toward the corner opposite its TOPLEFT placement, tilted
+			Transform parent = playback.playbackParentObject.transform;
+			Assert.Same(markerTransform, parent.parent);
+			Assert.True(parent.localPosition == new Vector3(20, 20, 0), parent.localPosition.ToString());
+			Assert.Equal(Quaternion.Euler(-90, 0, 0), parent.localRotation);
 			Assert.Equal(playback.getMeshPosition(), spinner.transform.position);
 			float fullScale = spinner.transform.localScale.x;
 			app.Until(() => spinner.transform.localScale.x < fullScale / 2, "spinner shrinking");

@@ -438,7 +438,7 @@ namespace britevex
 
                         // ensure the new playback is set up correctly
                         // so sub-classes can make decesions about what to load (not all tattoos have video overlays);
-                        newplayback.playbackParentObject.transform.parent = marker.gameObject.transform;
+                        newplayback.playbackParentObject.transform.SetParent(marker.gameObject.transform, false);
                         newplayback.setupUnityResources();
 
                         // We have no resources to dispose of yet so

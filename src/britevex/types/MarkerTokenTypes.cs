@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using UnityEngine;
 using UnityEngine.UI;
 using britevex.backpack;
@@ -93,11 +94,11 @@ public class MarkerToken
 				if(overlay != null)
 				{
 					if(!String.IsNullOrEmpty(overlay.width))
-						if (!Single.TryParse(overlay.width, out overlay.width_float))
+						if (!Single.TryParse(overlay.width, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out overlay.width_float))
 							SM_Debug.LogError("Can't read OverlayData.width string for MarkerToken: "+overlay.width);
 
 					if(!String.IsNullOrEmpty(overlay.rotation))
-						if (!Single.TryParse(overlay.rotation, out overlay.rotation_float))
+						if (!Single.TryParse(overlay.rotation, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out overlay.rotation_float))
 							SM_Debug.LogError("Can't read OverlayData.rotation string for MarkerToken: "+overlay.rotation);
 				}
 	}
