@@ -89,7 +89,10 @@ public class wfAudioPlayback : MonoBehaviour
 		{
 			playbackActive = false;
 			playbackFinished = true;
-			sliderPosCtrl.pos = 1f;
+			if (invert)
+				sliderPosCtrl.pos = 0f;
+			else
+				sliderPosCtrl.pos = 1f;
 		}
 	}
 

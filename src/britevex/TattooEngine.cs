@@ -210,6 +210,11 @@ namespace britevex
 
                 case TATTOO_ENGINE_STATES.MARKER_LOAD:
                     GuiButtonController.theGuiButtonController.TrackerAnimation_SetLoadingMode(true);
+                    if (markerLoadCoroutine.coroutine != null)
+                    {
+                        // a load still running would queue the same tokens again
+                        StopCoroutine(markerLoadCoroutine.coroutine);
+                    }
                     markerLoadCoroutine = new TimedEnumerator(this.coMarkerLoad());
                     StartCoroutine(this.markerLoadCoroutine.coroutine);
                     break;
@@ -255,6 +260,8 @@ namespace britevex
                 case TATTOO_ENGINE_STATES.MARKER_FETCH:
                     if (markerFetchCoroutine.isFinished)
                     {
+                        // a fetch that timed out must not complete the next fetch's wrapper
+                        StopCoroutine(markerFetchCoroutine.coroutine);
                         markerFetchCoroutine.doClear();
 
                         SM_Debug.Log("SM: TattooEngine: Update: transitioning to Load state");
@@ -505,11 +512,9 @@ namespace britevex
                             {
                                 oldMarker.Unload();
                                 ARToolkitMarkerRoot.RemoveMarker(oldMarker);
+                                // its object also holds the event receiver and the tracked object
+                                Destroy(oldMarker.gameObject);
                             }
-
-                            // Destroy runs even when oldMarker is null. Unity's Destroy ignores a
-                            // null reference.
-                            Destroy(oldMarker);
                         }
                         SM_Debug.Log("SM: TattooEngine: activating marker: " + token.id);
                         addNewMarker(token);
@@ -708,8 +713,8 @@ namespace britevex
                 {
                     nft.Unload();
                     this.ARToolkitMarkerRoot.RemoveMarker(nft);
+                    Destroy(nft.gameObject);
                 }
-                Destroy(nft);
                 activeMarkerList.Remove(marker);
             }
 

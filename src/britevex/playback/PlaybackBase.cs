@@ -31,8 +31,7 @@ namespace britevex.playback
             }
             else
             {
-                // For types that do not derive from PlaybackBase, this cast fails at runtime.
-                return (PlaybackBase)ScriptableObject.CreateInstance(typeof(T));
+                return ScriptableObject.CreateInstance(typeof(T));
             }
         }
 

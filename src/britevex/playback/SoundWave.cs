@@ -252,6 +252,9 @@ namespace britevex.playback
 				UnityEngine.Object.Destroy (barMeshFilter);
 				barMeshFilter = null;
 
+				UnityEngine.Object.Destroy (barMaterial);
+				barMaterial = null;
+
 				UnityEngine.Object.Destroy (barObject);
 				barObject = null;
 
