@@ -1,4 +1,7 @@
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
 using System.Reflection;
 using ApiServer;
 using Firebase.Messaging;
@@ -217,6 +220,35 @@ namespace Tests
 			app.WaitForPhoneIdle();
 			Type(app, "PopoverGUIPasswordReset_EmailTextfield", "ann@example.com");
 			app.Do("tap PopoverCanvasController Action_PasswordReset");
+
+			app.Until(() => app.Active("GeneralWarningWindow"), "popup");
+			Assert.Equal("An email has been sent to ann@example.com with a link to reset your password.", app.Text("GeneralWarningWindow_Text"));
+			Assert.Equal("ann@example.com", app.Server.PasswordResets.Single().Email);
+		}
+
+		[Fact]
+		public void Password_reset_tapped_while_the_connection_check_is_out_is_sent_when_the_check_ends()
+		{
+			using AppScene app = new AppScene();
+			app.RegisterOnServer("ann@example.com", "secret1");
+			app.WaitForPhoneIdle();
+			TcpListener slowHost = new TcpListener(IPAddress.Loopback, 0);
+			slowHost.Start();
+			Phone.thePhone.testURL = "http://127.0.0.1:" + ((IPEndPoint)slowHost.LocalEndpoint).Port + "/";
+			Task<TcpClient> check = slowHost.AcceptTcpClientAsync();
+			app.Until(() => check.IsCompleted, "the connection check", 12f);
+
+			Type(app, "PopoverGUIPasswordReset_EmailTextfield", "ann@example.com");
+			app.Do("tap PopoverCanvasController Action_PasswordReset");
+			app.Do("wait 0.3");
+			using (TcpClient client = check.Result)
+			{
+				NetworkStream stream = client.GetStream();
+				stream.Read(new byte[4096], 0, 4096);
+				byte[] answer = System.Text.Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 0\r\nConnection: close\r\n\r\n");
+				stream.Write(answer, 0, answer.Length);
+			}
+			slowHost.Stop();
 
 			app.Until(() => app.Active("GeneralWarningWindow"), "popup");
 			Assert.Equal("An email has been sent to ann@example.com with a link to reset your password.", app.Text("GeneralWarningWindow_Text"));

@@ -115,8 +115,8 @@ namespace Tests
 				&& Find("AROrigin").GetComponent<AROrigin>().numberOfMarkers == count, count + " markers loaded");
 		}
 
-		// The phone runs one request at a time and drops a call made while one is out (the start's
-		// version check, the connection check every 5 s): a tap waits for it as a user would.
+		// The phone runs one request at a time (the start's version check, the connection check
+		// every 5 s): a tap's request waits for the one that is out, and a test waits for it too.
 		public void WaitForPhoneIdle()
 		{
 			FieldInfo active = typeof(britevex.comm.Phone).GetField("activeRequest", BindingFlags.NonPublic | BindingFlags.Instance);

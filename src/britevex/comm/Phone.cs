@@ -305,9 +305,9 @@ namespace britevex.comm
 		{
 			Dictionary<string,string> respHeaders = new Dictionary<string,string>();
 			
-			if(activeRequest!=null)
+			while(activeRequest!=null)
 			{
-				yield break;
+				yield return null;
 			}
 			
 			string theURL = SplashController.url + URL_TARGET_PASSWORDRESET;
@@ -383,9 +383,9 @@ namespace britevex.comm
 			LoginEngine.theLoginEngine.LoginErrorCode = -1;
 			Dictionary<string,string> respHeaders = new Dictionary<string,string>();
 			
-			if(activeRequest!=null)
+			while(activeRequest!=null)
 			{
-				yield break;
+				yield return null;
 			}
 
 			LoginToken theLoginToken = britevex.backpack.CacheManager.theCacheManager.getLoginToken(); //used to get the user firebase token
@@ -655,9 +655,9 @@ namespace britevex.comm
 			LoginEngine.theLoginEngine.LoginErrorCode = -1;
 			Dictionary<string, string> respHeaders = new Dictionary<string, string>();
 
-			if(activeRequest!=null)
+			while(activeRequest!=null)
 			{
-				yield break;
+				yield return null;
 			}
 			
 			string theURL = SplashController.url + URL_TARGET_REGISTER + "/" + britevex.backpack.CacheManager.theCacheManager.getLoginToken().id;
@@ -761,9 +761,9 @@ namespace britevex.comm
 			LoginEngine.theLoginEngine.LoginErrorCode = -1;
 			Dictionary<string, string> respHeaders = new Dictionary<string, string>();
 			
-			if(activeRequest!=null)
+			while(activeRequest!=null)
 			{
-				yield break;
+				yield return null;
 			}
 						
 			string theURL = SplashController.url + URL_TARGET_REGISTER + "/" + britevex.backpack.CacheManager.theCacheManager.getLoginToken().id;
@@ -997,9 +997,9 @@ namespace britevex.comm
 			Dictionary<string, string> respHeaders = new Dictionary<string, string>();
 			
 			// dictionary should already be carrying headers from base
-			if(activeRequest != null)
+			while(activeRequest != null)
 			{
-				yield break;
+				yield return null;
 			}
 			
 			LoginToken token = britevex.backpack.CacheManager.theCacheManager.getLoginToken();
@@ -1115,9 +1115,9 @@ namespace britevex.comm
 		{
 			Dictionary<string, string> respHeaders = new Dictionary<string, string>();
 			
-			if(activeRequest != null)
+			while(activeRequest != null)
 			{
-				yield break;
+				yield return null;
 			}
 
 			string postData = "{}"; 
