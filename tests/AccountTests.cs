@@ -256,6 +256,23 @@ namespace Tests
 		}
 
 		[Fact]
+		public void Password_reset_after_a_certificate_error_is_sent()
+		{
+			using AppScene app = new AppScene();
+			app.RegisterOnServer("ann@example.com", "secret1");
+			app.WaitForPhoneIdle();
+			Type(app, "PopoverGUIPasswordReset_EmailTextfield", "ann@example.com");
+			britevex.canvas.SplashController.url = app.Server.BaseUrl.Replace("http://", "https://");
+			app.Do("tap PopoverCanvasController Action_PasswordReset");
+			app.WaitForLog("Server is sending a self signed certificate");
+
+			britevex.canvas.SplashController.url = app.Server.BaseUrl;
+			app.Do("tap PopoverCanvasController Action_PasswordReset");
+			app.Until(() => app.Active("GeneralWarningWindow"), "popup");
+			Assert.Equal("ann@example.com", app.Server.PasswordResets.Single().Email);
+		}
+
+		[Fact]
 		public void Password_reset_refuses_an_invalid_email_and_reports_an_unknown_one()
 		{
 			using AppScene app = new AppScene();

@@ -257,7 +257,9 @@ namespace britevex.comm
 					if(network.github.md4h.WWWSSLException.IsSSLException (activeRequest))
 					{
 						// server is sending a self signed certificate. For now throw error
-						throw new WWWSSLException (activeRequest, "Server is sending a self signed certificate. Secure connection failed");
+						WWW sslRequest = activeRequest;
+						activeRequest = null;
+						throw new WWWSSLException (sslRequest, "Server is sending a self signed certificate. Secure connection failed");
 					}
 				}
 				else
@@ -330,7 +332,9 @@ namespace britevex.comm
 				if(network.github.md4h.WWWSSLException.IsSSLException (activeRequest))
 				{
 					// server is sending a self signed certificate. For now throw error
-					throw new WWWSSLException (activeRequest, "Server is sending a self signed certificate. Secure connection failed");
+					WWW sslRequest = activeRequest;
+					activeRequest = null;
+					throw new WWWSSLException (sslRequest, "Server is sending a self signed certificate. Secure connection failed");
 				}
 				
 				if(activeRequest.error == "Cannot connect to destination host")
@@ -420,7 +424,9 @@ namespace britevex.comm
 				if(network.github.md4h.WWWSSLException.IsSSLException (activeRequest))
 				{
 					// server is sending a self signed certificate. For now throw error
-					throw new WWWSSLException (activeRequest, "Server is sending a self signed certificate. Secure connection failed");
+					WWW sslRequest = activeRequest;
+					activeRequest = null;
+					throw new WWWSSLException (sslRequest, "Server is sending a self signed certificate. Secure connection failed");
 				}
 				
 				if(activeRequest.error == "Cannot connect to destination host")
@@ -555,7 +561,9 @@ namespace britevex.comm
 				if(network.github.md4h.WWWSSLException.IsSSLException (activeRequest))
 				{
 					// server is sending a self signed certificate. For now throw error
-					throw new WWWSSLException (activeRequest, "Server is sending a self signed certificate. Secure connection failed");
+					WWW sslRequest = activeRequest;
+					activeRequest = null;
+					throw new WWWSSLException (sslRequest, "Server is sending a self signed certificate. Secure connection failed");
 				}
 				
 				if(activeRequest.error == "Cannot connect to destination host")
@@ -677,7 +685,9 @@ namespace britevex.comm
 				if(network.github.md4h.WWWSSLException.IsSSLException (activeRequest))
 				{
 					// server is sending a self signed certificate. For now throw error
-					throw new WWWSSLException (activeRequest, "Server is sending a self signed certificate. Secure connection failed");
+					WWW sslRequest = activeRequest;
+					activeRequest = null;
+					throw new WWWSSLException (sslRequest, "Server is sending a self signed certificate. Secure connection failed");
 				}
 				
 				if(activeRequest.error == "Cannot connect to destination host")
@@ -782,7 +792,9 @@ namespace britevex.comm
 				if(network.github.md4h.WWWSSLException.IsSSLException (activeRequest))
 				{
 					// server is sending a self signed certificate. For now throw error
-					throw new WWWSSLException (activeRequest, "Server is sending a self signed certificate. Secure connection failed");
+					WWW sslRequest = activeRequest;
+					activeRequest = null;
+					throw new WWWSSLException (sslRequest, "Server is sending a self signed certificate. Secure connection failed");
 				}
 				
 				if(activeRequest.error == "Cannot connect to destination host")
@@ -895,7 +907,9 @@ namespace britevex.comm
 				if(network.github.md4h.WWWSSLException.IsSSLException (activeRequest))
 				{
 					// server is sending a self signed certificate. For now throw error
-					throw new WWWSSLException (activeRequest, "Server is sending a self signed certificate. Secure connection failed");
+					WWW sslRequest = activeRequest;
+					activeRequest = null;
+					throw new WWWSSLException (sslRequest, "Server is sending a self signed certificate. Secure connection failed");
 				}
 				
 				if(activeRequest.error == "Cannot connect to destination host")
@@ -1018,7 +1032,9 @@ namespace britevex.comm
 				if(network.github.md4h.WWWSSLException.IsSSLException (activeRequest))
 				{
 					// server is sending a self signed certificate. For now throw error
-					throw new WWWSSLException (activeRequest, "Server is sending a self signed certificate. Secure connection failed");
+					WWW sslRequest = activeRequest;
+					activeRequest = null;
+					throw new WWWSSLException (sslRequest, "Server is sending a self signed certificate. Secure connection failed");
 				}
 				
 				if(activeRequest.error == "Cannot connect to destination host")
@@ -1138,7 +1154,9 @@ namespace britevex.comm
 				if(network.github.md4h.WWWSSLException.IsSSLException (activeRequest))
 				{
 					// server is sending a self signed certificate. For now throw error
-					throw new WWWSSLException (activeRequest, "Server is sending a self signed certificate. Secure connection failed");
+					WWW sslRequest = activeRequest;
+					activeRequest = null;
+					throw new WWWSSLException (sslRequest, "Server is sending a self signed certificate. Secure connection failed");
 				}
 				
 				if(activeRequest.error == "Cannot connect to destination host")
