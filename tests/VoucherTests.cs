@@ -1,4 +1,9 @@
+using System.Collections.Generic;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
 using ApiServer;
 using Xunit;
 using britevex;
@@ -82,6 +87,44 @@ namespace Tests
 			// the next user of the phone does not get them
 			LogInAs(app, "bob@example.com");
 			Assert.Empty(UserController.theUserController.getMyTattooVouchers());
+		}
+
+		[Fact]
+		public void Voucher_list_is_downloaded_with_the_session_cookie()
+		{
+			using AppScene app = new AppScene();
+			LogInAs(app, "ann@example.com");
+			app.WaitForLog("GET /tattoo_vouchers/?user_id=1 -> 200");
+			app.WaitForPhoneIdle();
+			TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+			free.Start();
+			string url = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port;
+			free.Stop();
+			using HttpListener host = new HttpListener();
+			host.Prefixes.Add(url + "/");
+			host.Start();
+			List<string> cookies = new List<string>();
+			Task serving = Task.Run(() =>
+			{
+				while (cookies.Count < 2)
+				{
+					// the marker fetch may ask here too: only the voucher requests are answered
+					HttpListenerContext ctx = host.GetContext();
+					if (ctx.Request.Url.AbsolutePath == "/tattoo_vouchers/")
+					{
+						cookies.Add(ctx.Request.Headers["Cookie"]);
+						ctx.Response.OutputStream.Write(Encoding.UTF8.GetBytes("[]"));
+					}
+					else
+						ctx.Response.StatusCode = 404;
+					ctx.Response.Close();
+				}
+			});
+
+			britevex.canvas.SplashController.url = url;
+			britevex.comm.Phone.thePhone.requestMyTattooVoucherList();
+			app.Until(() => serving.IsCompleted, "the list and its download");
+			Assert.All(cookies, cookie => Assert.StartsWith("session=", cookie));
 		}
 
 		static void LogInAs(AppScene app, string email)

@@ -358,7 +358,7 @@ namespace britevex.comm
 			{
 				Debug.Log("Password Reset URL headers: +\n" + activeRequest.responseHeaders);
 				respHeaders = activeRequest.responseHeaders;
-				int status = httpCode(respHeaders["STATUS"]);
+				int status = respHeaders.ContainsKey("STATUS") ? httpCode(respHeaders["STATUS"]) : -1;
 				
 				if( status == 200 )
 				{
@@ -450,7 +450,7 @@ namespace britevex.comm
 			{
 				Debug.Log("Account Register URL headers: +\n" + activeRequest.responseHeaders);
 				respHeaders = activeRequest.responseHeaders;
-				int status = httpCode(respHeaders["STATUS"]);
+				int status = respHeaders.ContainsKey("STATUS") ? httpCode(respHeaders["STATUS"]) : -1;
 				LoginEngine.theLoginEngine.LoginErrorCode = status;
 				
 				if( status == 201 )
@@ -583,10 +583,10 @@ namespace britevex.comm
 			}
 			else
 			{
-				Debug.Log("Login URL headers: +\nSTATUS: " + activeRequest.responseHeaders["STATUS"]);
+				Debug.Log("Login URL headers: +\nSTATUS: " + (activeRequest.responseHeaders.ContainsKey("STATUS") ? activeRequest.responseHeaders["STATUS"] : ""));
 				respHeaders = activeRequest.responseHeaders;
 				
-				int status = httpCode(respHeaders["STATUS"]);
+				int status = respHeaders.ContainsKey("STATUS") ? httpCode(respHeaders["STATUS"]) : -1;
 				LoginEngine.theLoginEngine.LoginErrorCode = status;
 				
 				if( status == 200 )
@@ -711,7 +711,7 @@ namespace britevex.comm
 			{
 				Debug.Log("Account Register URL headers: +\n" + activeRequest.responseHeaders);
 				respHeaders = activeRequest.responseHeaders;
-				int status = httpCode(respHeaders["STATUS"]);
+				int status = respHeaders.ContainsKey("STATUS") ? httpCode(respHeaders["STATUS"]) : -1;
 				LoginEngine.theLoginEngine.LoginErrorCode = status;
 				
 				if( status == 200 )
@@ -818,7 +818,7 @@ namespace britevex.comm
 			{
 				Debug.Log("Password Update URL headers: +\n" + activeRequest.responseHeaders);
 				respHeaders = activeRequest.responseHeaders;
-				int status = httpCode(respHeaders["STATUS"]);
+				int status = respHeaders.ContainsKey("STATUS") ? httpCode(respHeaders["STATUS"]) : -1;
 				LoginEngine.theLoginEngine.LoginErrorCode = status;
 				
 				if( status == 200 )
@@ -926,7 +926,7 @@ namespace britevex.comm
 			{
 				Debug.Log("Add tattoo voucher URL headers: \nSTATUS: " + activeRequest.responseHeaders);
 				respHeaders = activeRequest.responseHeaders;
-				int status = httpCode(respHeaders["STATUS"]);
+				int status = respHeaders.ContainsKey("STATUS") ? httpCode(respHeaders["STATUS"]) : -1;
 				
 				if( status == 201 )
 				{
@@ -1053,7 +1053,7 @@ namespace britevex.comm
 				Debug.Log ("getMyTattooVouchers URL: " + theURL + "\n" + "request headers: " + activeRequest.responseHeaders);
 				respHeaders = activeRequest.responseHeaders;
 				
-				int status = httpCode(respHeaders["STATUS"]);
+				int status = respHeaders.ContainsKey("STATUS") ? httpCode(respHeaders["STATUS"]) : -1;
 				
 				
 				if( status == 200 )
@@ -1061,7 +1061,8 @@ namespace britevex.comm
 					activeRequest.Dispose();
 					yield return null;
 					
-					activeRequest = new WWW( theURL );
+					activeRequest = new WWW( theURL, null,
+					                        getHeadersForRequest(true));
 					while( !activeRequest.isDone )
 					{
 						Debug.Log("downloading file from URL: " + theURL + " count= ");
@@ -1176,7 +1177,7 @@ namespace britevex.comm
 				Debug.Log("Logout URL headers: \nSTATUS: " + activeRequest.responseHeaders);
 				respHeaders = activeRequest.responseHeaders;
 				
-				int status = httpCode(respHeaders["STATUS"]);
+				int status = respHeaders.ContainsKey("STATUS") ? httpCode(respHeaders["STATUS"]) : -1;
 				
 				
 				if( status == 200 )
