@@ -1,3 +1,5 @@
+using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
@@ -143,6 +145,31 @@ namespace Tests
 			app.Until(() => app.Count("Starting Location Services") == 2, "the first fix after the restart");
 			app.Do("wait 0.2");
 			Assert.Equal(2, app.Count("Writing location"));
+		}
+
+		[Fact]
+		public void A_comma_locale_still_writes_the_app_version_timestamp_and_location_fields_with_points()
+		{
+			CultureInfo culture = CultureInfo.CurrentCulture;
+			CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+			try
+			{
+				using AppScene app = new AppScene();
+				app.WaitForLog(Listening);
+				string user = "/production/users/" + UserController.theUserController.getLoginToken().id;
+				Assert.Equal("1.32", (string)Assert.Single(Json(user + "/version").Properties()).Value["app_version"]);
+
+				app.Do("location 52.5 13.25 40");
+				app.WaitForLog("Starting Location Services");
+				app.Do("wait 0.2");
+				JObject fix = (JObject)Assert.Single(Json(user + "/geolocation").Properties()).Value;
+				DateTime.ParseExact((string)fix["timestamp"], "MM/dd/yyyy HH:mm:ss", CultureInfo.InvariantCulture);
+				Assert.Equal("52.5", new LoginToken_GeoData { latitude = 52.5f }.ToDictionary()["lat"]);
+			}
+			finally
+			{
+				CultureInfo.CurrentCulture = culture;
+			}
 		}
 
 		[Fact]

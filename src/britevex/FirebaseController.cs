@@ -294,7 +294,7 @@ namespace britevex
             LoginToken token = UserController.theUserController.getLoginToken();
             if (fDatabaseRef != null && token != null)
             {
-                string appversion = Globals.CurrentAppVersion().ToString();
+                string appversion = Globals.CurrentAppVersion().ToString(System.Globalization.CultureInfo.InvariantCulture);
                 string devicetype = SystemInfo.deviceType + "_" + SystemInfo.deviceModel;
                 string osversion = SystemInfo.operatingSystemFamily + "_" + SystemInfo.operatingSystem;
 
@@ -332,9 +332,9 @@ namespace britevex
                 childUpdates["/geolocation/" + key + "/latitude"] = geodata.latitude;
                 childUpdates["/geolocation/" + key + "/longitude"] = geodata.longitude;
                 childUpdates["/geolocation/" + key + "/altitude"] = geodata.altitude;
-                // Local time in the device culture's format, so timestamps from different devices
-                // may not parse the same way.
-                childUpdates["/geolocation/" + key + "/timestamp"] = DateTime.Now.ToString();
+                // Local time in the invariant culture's format, so every device writes it the same
+                // way.
+                childUpdates["/geolocation/" + key + "/timestamp"] = DateTime.Now.ToString(System.Globalization.CultureInfo.InvariantCulture);
                 fDatabaseRef.UpdateChildrenAsync(childUpdates);
 
                 Debug.LogFormat(TAG + "Sending location info: latitude: {0}, longitude: {1}, altitude: {2}", geodata.latitude, geodata.longitude, geodata.altitude);

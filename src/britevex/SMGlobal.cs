@@ -299,12 +299,12 @@ namespace britevex
 			// Convert to a string to string dictionary because asp.net mobile is lame and can't do two-deep json dictionaries
 			public Dictionary<String, String> ToDictionary()
 			{
-				// ToString uses the current culture, so 1.5 may be sent as "1,5".
+				// The invariant culture keeps a point in the numbers whatever the device's locale.
 				var dict = new Dictionary<String, String>
 						{
-							{ "lat", latitude.ToString() },
-							{ "long", longitude.ToString() },
-							{ "alt", altitude.ToString() }
+							{ "lat", latitude.ToString(System.Globalization.CultureInfo.InvariantCulture) },
+							{ "long", longitude.ToString(System.Globalization.CultureInfo.InvariantCulture) },
+							{ "alt", altitude.ToString(System.Globalization.CultureInfo.InvariantCulture) }
 						};
 
 				return dict;
