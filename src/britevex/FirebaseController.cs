@@ -70,9 +70,9 @@ namespace britevex
                     }
                     break;
                 case FIREBASE_LOGIN_STATE.FIREBASE_INITIALIZED_ANONYMOUS: //link accounts
-                    // Linking needs email and password present, but only firebase_token is used to
-                    // sign in.
-                    if(token != null && !String.IsNullOrEmpty(token.email) && !String.IsNullOrEmpty(token.password))
+                    // Linking needs email and password present, and the firebase_token it signs in
+                    // with.
+                    if(token != null && !String.IsNullOrEmpty(token.email) && !String.IsNullOrEmpty(token.password) && !String.IsNullOrEmpty(token.firebase_token))
                     {
                         theFirebaseController.LinkAccountWithLoginToken(token);
                     }
