@@ -257,7 +257,9 @@ namespace britevex.comm
 					if(network.github.md4h.WWWSSLException.IsSSLException (activeRequest))
 					{
 						// server is sending a self signed certificate. For now throw error
-						throw new WWWSSLException (activeRequest, "Server is sending a self signed certificate. Secure connection failed");
+						WWW sslRequest = activeRequest;
+						activeRequest = null;
+						throw new WWWSSLException (sslRequest, "Server is sending a self signed certificate. Secure connection failed");
 					}
 				}
 				else
@@ -305,9 +307,9 @@ namespace britevex.comm
 		{
 			Dictionary<string,string> respHeaders = new Dictionary<string,string>();
 			
-			if(activeRequest!=null)
+			while(activeRequest!=null)
 			{
-				yield break;
+				yield return null;
 			}
 			
 			string theURL = SplashController.url + URL_TARGET_PASSWORDRESET;
@@ -330,7 +332,9 @@ namespace britevex.comm
 				if(network.github.md4h.WWWSSLException.IsSSLException (activeRequest))
 				{
 					// server is sending a self signed certificate. For now throw error
-					throw new WWWSSLException (activeRequest, "Server is sending a self signed certificate. Secure connection failed");
+					WWW sslRequest = activeRequest;
+					activeRequest = null;
+					throw new WWWSSLException (sslRequest, "Server is sending a self signed certificate. Secure connection failed");
 				}
 				
 				if(activeRequest.error == "Cannot connect to destination host")
@@ -354,7 +358,7 @@ namespace britevex.comm
 			{
 				Debug.Log("Password Reset URL headers: +\n" + activeRequest.responseHeaders);
 				respHeaders = activeRequest.responseHeaders;
-				int status = httpCode(respHeaders["STATUS"]);
+				int status = respHeaders.ContainsKey("STATUS") ? httpCode(respHeaders["STATUS"]) : -1;
 				
 				if( status == 200 )
 				{
@@ -383,9 +387,9 @@ namespace britevex.comm
 			LoginEngine.theLoginEngine.LoginErrorCode = -1;
 			Dictionary<string,string> respHeaders = new Dictionary<string,string>();
 			
-			if(activeRequest!=null)
+			while(activeRequest!=null)
 			{
-				yield break;
+				yield return null;
 			}
 
 			LoginToken theLoginToken = britevex.backpack.CacheManager.theCacheManager.getLoginToken(); //used to get the user firebase token
@@ -420,7 +424,9 @@ namespace britevex.comm
 				if(network.github.md4h.WWWSSLException.IsSSLException (activeRequest))
 				{
 					// server is sending a self signed certificate. For now throw error
-					throw new WWWSSLException (activeRequest, "Server is sending a self signed certificate. Secure connection failed");
+					WWW sslRequest = activeRequest;
+					activeRequest = null;
+					throw new WWWSSLException (sslRequest, "Server is sending a self signed certificate. Secure connection failed");
 				}
 				
 				if(activeRequest.error == "Cannot connect to destination host")
@@ -444,7 +450,7 @@ namespace britevex.comm
 			{
 				Debug.Log("Account Register URL headers: +\n" + activeRequest.responseHeaders);
 				respHeaders = activeRequest.responseHeaders;
-				int status = httpCode(respHeaders["STATUS"]);
+				int status = respHeaders.ContainsKey("STATUS") ? httpCode(respHeaders["STATUS"]) : -1;
 				LoginEngine.theLoginEngine.LoginErrorCode = status;
 				
 				if( status == 201 )
@@ -555,7 +561,9 @@ namespace britevex.comm
 				if(network.github.md4h.WWWSSLException.IsSSLException (activeRequest))
 				{
 					// server is sending a self signed certificate. For now throw error
-					throw new WWWSSLException (activeRequest, "Server is sending a self signed certificate. Secure connection failed");
+					WWW sslRequest = activeRequest;
+					activeRequest = null;
+					throw new WWWSSLException (sslRequest, "Server is sending a self signed certificate. Secure connection failed");
 				}
 				
 				if(activeRequest.error == "Cannot connect to destination host")
@@ -575,10 +583,10 @@ namespace britevex.comm
 			}
 			else
 			{
-				Debug.Log("Login URL headers: +\nSTATUS: " + activeRequest.responseHeaders["STATUS"]);
+				Debug.Log("Login URL headers: +\nSTATUS: " + (activeRequest.responseHeaders.ContainsKey("STATUS") ? activeRequest.responseHeaders["STATUS"] : ""));
 				respHeaders = activeRequest.responseHeaders;
 				
-				int status = httpCode(respHeaders["STATUS"]);
+				int status = respHeaders.ContainsKey("STATUS") ? httpCode(respHeaders["STATUS"]) : -1;
 				LoginEngine.theLoginEngine.LoginErrorCode = status;
 				
 				if( status == 200 )
@@ -655,9 +663,9 @@ namespace britevex.comm
 			LoginEngine.theLoginEngine.LoginErrorCode = -1;
 			Dictionary<string, string> respHeaders = new Dictionary<string, string>();
 
-			if(activeRequest!=null)
+			while(activeRequest!=null)
 			{
-				yield break;
+				yield return null;
 			}
 			
 			string theURL = SplashController.url + URL_TARGET_REGISTER + "/" + britevex.backpack.CacheManager.theCacheManager.getLoginToken().id;
@@ -677,7 +685,9 @@ namespace britevex.comm
 				if(network.github.md4h.WWWSSLException.IsSSLException (activeRequest))
 				{
 					// server is sending a self signed certificate. For now throw error
-					throw new WWWSSLException (activeRequest, "Server is sending a self signed certificate. Secure connection failed");
+					WWW sslRequest = activeRequest;
+					activeRequest = null;
+					throw new WWWSSLException (sslRequest, "Server is sending a self signed certificate. Secure connection failed");
 				}
 				
 				if(activeRequest.error == "Cannot connect to destination host")
@@ -701,7 +711,7 @@ namespace britevex.comm
 			{
 				Debug.Log("Account Register URL headers: +\n" + activeRequest.responseHeaders);
 				respHeaders = activeRequest.responseHeaders;
-				int status = httpCode(respHeaders["STATUS"]);
+				int status = respHeaders.ContainsKey("STATUS") ? httpCode(respHeaders["STATUS"]) : -1;
 				LoginEngine.theLoginEngine.LoginErrorCode = status;
 				
 				if( status == 200 )
@@ -761,9 +771,9 @@ namespace britevex.comm
 			LoginEngine.theLoginEngine.LoginErrorCode = -1;
 			Dictionary<string, string> respHeaders = new Dictionary<string, string>();
 			
-			if(activeRequest!=null)
+			while(activeRequest!=null)
 			{
-				yield break;
+				yield return null;
 			}
 						
 			string theURL = SplashController.url + URL_TARGET_REGISTER + "/" + britevex.backpack.CacheManager.theCacheManager.getLoginToken().id;
@@ -782,7 +792,9 @@ namespace britevex.comm
 				if(network.github.md4h.WWWSSLException.IsSSLException (activeRequest))
 				{
 					// server is sending a self signed certificate. For now throw error
-					throw new WWWSSLException (activeRequest, "Server is sending a self signed certificate. Secure connection failed");
+					WWW sslRequest = activeRequest;
+					activeRequest = null;
+					throw new WWWSSLException (sslRequest, "Server is sending a self signed certificate. Secure connection failed");
 				}
 				
 				if(activeRequest.error == "Cannot connect to destination host")
@@ -806,7 +818,7 @@ namespace britevex.comm
 			{
 				Debug.Log("Password Update URL headers: +\n" + activeRequest.responseHeaders);
 				respHeaders = activeRequest.responseHeaders;
-				int status = httpCode(respHeaders["STATUS"]);
+				int status = respHeaders.ContainsKey("STATUS") ? httpCode(respHeaders["STATUS"]) : -1;
 				LoginEngine.theLoginEngine.LoginErrorCode = status;
 				
 				if( status == 200 )
@@ -895,7 +907,9 @@ namespace britevex.comm
 				if(network.github.md4h.WWWSSLException.IsSSLException (activeRequest))
 				{
 					// server is sending a self signed certificate. For now throw error
-					throw new WWWSSLException (activeRequest, "Server is sending a self signed certificate. Secure connection failed");
+					WWW sslRequest = activeRequest;
+					activeRequest = null;
+					throw new WWWSSLException (sslRequest, "Server is sending a self signed certificate. Secure connection failed");
 				}
 				
 				if(activeRequest.error == "Cannot connect to destination host")
@@ -912,7 +926,7 @@ namespace britevex.comm
 			{
 				Debug.Log("Add tattoo voucher URL headers: \nSTATUS: " + activeRequest.responseHeaders);
 				respHeaders = activeRequest.responseHeaders;
-				int status = httpCode(respHeaders["STATUS"]);
+				int status = respHeaders.ContainsKey("STATUS") ? httpCode(respHeaders["STATUS"]) : -1;
 				
 				if( status == 201 )
 				{
@@ -997,9 +1011,9 @@ namespace britevex.comm
 			Dictionary<string, string> respHeaders = new Dictionary<string, string>();
 			
 			// dictionary should already be carrying headers from base
-			if(activeRequest != null)
+			while(activeRequest != null)
 			{
-				yield break;
+				yield return null;
 			}
 			
 			LoginToken token = britevex.backpack.CacheManager.theCacheManager.getLoginToken();
@@ -1018,7 +1032,9 @@ namespace britevex.comm
 				if(network.github.md4h.WWWSSLException.IsSSLException (activeRequest))
 				{
 					// server is sending a self signed certificate. For now throw error
-					throw new WWWSSLException (activeRequest, "Server is sending a self signed certificate. Secure connection failed");
+					WWW sslRequest = activeRequest;
+					activeRequest = null;
+					throw new WWWSSLException (sslRequest, "Server is sending a self signed certificate. Secure connection failed");
 				}
 				
 				if(activeRequest.error == "Cannot connect to destination host")
@@ -1037,7 +1053,7 @@ namespace britevex.comm
 				Debug.Log ("getMyTattooVouchers URL: " + theURL + "\n" + "request headers: " + activeRequest.responseHeaders);
 				respHeaders = activeRequest.responseHeaders;
 				
-				int status = httpCode(respHeaders["STATUS"]);
+				int status = respHeaders.ContainsKey("STATUS") ? httpCode(respHeaders["STATUS"]) : -1;
 				
 				
 				if( status == 200 )
@@ -1045,7 +1061,8 @@ namespace britevex.comm
 					activeRequest.Dispose();
 					yield return null;
 					
-					activeRequest = new WWW( theURL );
+					activeRequest = new WWW( theURL, null,
+					                        getHeadersForRequest(true));
 					while( !activeRequest.isDone )
 					{
 						Debug.Log("downloading file from URL: " + theURL + " count= ");
@@ -1115,9 +1132,9 @@ namespace britevex.comm
 		{
 			Dictionary<string, string> respHeaders = new Dictionary<string, string>();
 			
-			if(activeRequest != null)
+			while(activeRequest != null)
 			{
-				yield break;
+				yield return null;
 			}
 
 			string postData = "{}"; 
@@ -1138,7 +1155,9 @@ namespace britevex.comm
 				if(network.github.md4h.WWWSSLException.IsSSLException (activeRequest))
 				{
 					// server is sending a self signed certificate. For now throw error
-					throw new WWWSSLException (activeRequest, "Server is sending a self signed certificate. Secure connection failed");
+					WWW sslRequest = activeRequest;
+					activeRequest = null;
+					throw new WWWSSLException (sslRequest, "Server is sending a self signed certificate. Secure connection failed");
 				}
 				
 				if(activeRequest.error == "Cannot connect to destination host")
@@ -1158,7 +1177,7 @@ namespace britevex.comm
 				Debug.Log("Logout URL headers: \nSTATUS: " + activeRequest.responseHeaders);
 				respHeaders = activeRequest.responseHeaders;
 				
-				int status = httpCode(respHeaders["STATUS"]);
+				int status = respHeaders.ContainsKey("STATUS") ? httpCode(respHeaders["STATUS"]) : -1;
 				
 				
 				if( status == 200 )
