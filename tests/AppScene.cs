@@ -2,6 +2,7 @@
 // built against it, with the Unity log captured.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Net.Http;
 using System.Reflection;
@@ -136,6 +137,21 @@ namespace Tests
 			Do("type LoginPasswordField " + password);
 			Do("tap CanvasController Action_LoginUser");
 			Until(() => LoginEngine.theLoginEngine.isLoggedIn, "login");
+		}
+
+		// Runs a test on a phone whose locale writes decimals with a comma.
+		public static void UnderCommaLocale(Action test)
+		{
+			CultureInfo culture = CultureInfo.CurrentCulture;
+			CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+			try
+			{
+				test();
+			}
+			finally
+			{
+				CultureInfo.CurrentCulture = culture;
+			}
 		}
 
 		string Tail()

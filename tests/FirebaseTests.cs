@@ -150,9 +150,7 @@ namespace Tests
 		[Fact]
 		public void A_comma_locale_still_writes_the_app_version_timestamp_and_location_fields_with_points()
 		{
-			CultureInfo culture = CultureInfo.CurrentCulture;
-			CultureInfo.CurrentCulture = new CultureInfo("de-DE");
-			try
+			AppScene.UnderCommaLocale(() =>
 			{
 				using AppScene app = new AppScene();
 				app.WaitForLog(Listening);
@@ -165,11 +163,7 @@ namespace Tests
 				JObject fix = (JObject)Assert.Single(Json(user + "/geolocation").Properties()).Value;
 				DateTime.ParseExact((string)fix["timestamp"], "MM/dd/yyyy HH:mm:ss", CultureInfo.InvariantCulture);
 				Assert.Equal("52.5", new LoginToken_GeoData { latitude = 52.5f }.ToDictionary()["lat"]);
-			}
-			finally
-			{
-				CultureInfo.CurrentCulture = culture;
-			}
+			});
 		}
 
 		[Fact]

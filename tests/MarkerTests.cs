@@ -1,5 +1,4 @@
 using System;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -36,20 +35,14 @@ namespace Tests
 		[Fact]
 		public void Overlay_numbers_are_read_with_a_dot_under_a_comma_decimal_locale()
 		{
-			CultureInfo culture = CultureInfo.CurrentCulture;
-			CultureInfo.CurrentCulture = new CultureInfo("de-DE");
-			try
+			AppScene.UnderCommaLocale(() =>
 			{
 				using AppScene app = new AppScene();
 				DismissTutorial(app);
 				app.WaitForMarkers(1);
 				MarkerToken_OverlayData overlay = TattooEngine.theTattooEngine.getActiveMarkers()[0].overlayData[0];
 				Assert.Equal(2.5f, overlay.width_float);
-			}
-			finally
-			{
-				CultureInfo.CurrentCulture = culture;
-			}
+			});
 		}
 
 		[Fact]
