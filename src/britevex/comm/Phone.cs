@@ -126,6 +126,20 @@ namespace britevex.comm
 		    return sslPolicyErrors == System.Net.Security.SslPolicyErrors.None;
 		}
 		
+		// a response without a status line counts as a failure
+		int httpCode(Dictionary<string,string> headers)
+		{
+			return headers.ContainsKey("STATUS") ? httpCode(headers["STATUS"]) : -1;
+		}
+
+		// releases the request, so later requests still run, and gives the error to throw
+		WWWSSLException releaseSSLRequest()
+		{
+			WWW sslRequest = activeRequest;
+			activeRequest = null;
+			return new WWWSSLException (sslRequest, "Server is sending a self signed certificate. Secure connection failed");
+		}
+
 		int httpCode(string status)
 		{
 			string[] code = status.Split(null);
@@ -257,9 +271,7 @@ namespace britevex.comm
 					if(network.github.md4h.WWWSSLException.IsSSLException (activeRequest))
 					{
 						// server is sending a self signed certificate. For now throw error
-						WWW sslRequest = activeRequest;
-						activeRequest = null;
-						throw new WWWSSLException (sslRequest, "Server is sending a self signed certificate. Secure connection failed");
+						throw releaseSSLRequest();
 					}
 				}
 				else
@@ -332,9 +344,7 @@ namespace britevex.comm
 				if(network.github.md4h.WWWSSLException.IsSSLException (activeRequest))
 				{
 					// server is sending a self signed certificate. For now throw error
-					WWW sslRequest = activeRequest;
-					activeRequest = null;
-					throw new WWWSSLException (sslRequest, "Server is sending a self signed certificate. Secure connection failed");
+					throw releaseSSLRequest();
 				}
 				
 				if(activeRequest.error == "Cannot connect to destination host")
@@ -358,7 +368,7 @@ namespace britevex.comm
 			{
 				Debug.Log("Password Reset URL headers: +\n" + activeRequest.responseHeaders);
 				respHeaders = activeRequest.responseHeaders;
-				int status = respHeaders.ContainsKey("STATUS") ? httpCode(respHeaders["STATUS"]) : -1;
+				int status = httpCode(respHeaders);
 				
 				if( status == 200 )
 				{
@@ -424,9 +434,7 @@ namespace britevex.comm
 				if(network.github.md4h.WWWSSLException.IsSSLException (activeRequest))
 				{
 					// server is sending a self signed certificate. For now throw error
-					WWW sslRequest = activeRequest;
-					activeRequest = null;
-					throw new WWWSSLException (sslRequest, "Server is sending a self signed certificate. Secure connection failed");
+					throw releaseSSLRequest();
 				}
 				
 				if(activeRequest.error == "Cannot connect to destination host")
@@ -450,7 +458,7 @@ namespace britevex.comm
 			{
 				Debug.Log("Account Register URL headers: +\n" + activeRequest.responseHeaders);
 				respHeaders = activeRequest.responseHeaders;
-				int status = respHeaders.ContainsKey("STATUS") ? httpCode(respHeaders["STATUS"]) : -1;
+				int status = httpCode(respHeaders);
 				LoginEngine.theLoginEngine.LoginErrorCode = status;
 				
 				if( status == 201 )
@@ -561,9 +569,7 @@ namespace britevex.comm
 				if(network.github.md4h.WWWSSLException.IsSSLException (activeRequest))
 				{
 					// server is sending a self signed certificate. For now throw error
-					WWW sslRequest = activeRequest;
-					activeRequest = null;
-					throw new WWWSSLException (sslRequest, "Server is sending a self signed certificate. Secure connection failed");
+					throw releaseSSLRequest();
 				}
 				
 				if(activeRequest.error == "Cannot connect to destination host")
@@ -586,7 +592,7 @@ namespace britevex.comm
 				Debug.Log("Login URL headers: +\nSTATUS: " + (activeRequest.responseHeaders.ContainsKey("STATUS") ? activeRequest.responseHeaders["STATUS"] : ""));
 				respHeaders = activeRequest.responseHeaders;
 				
-				int status = respHeaders.ContainsKey("STATUS") ? httpCode(respHeaders["STATUS"]) : -1;
+				int status = httpCode(respHeaders);
 				LoginEngine.theLoginEngine.LoginErrorCode = status;
 				
 				if( status == 200 )
@@ -685,9 +691,7 @@ namespace britevex.comm
 				if(network.github.md4h.WWWSSLException.IsSSLException (activeRequest))
 				{
 					// server is sending a self signed certificate. For now throw error
-					WWW sslRequest = activeRequest;
-					activeRequest = null;
-					throw new WWWSSLException (sslRequest, "Server is sending a self signed certificate. Secure connection failed");
+					throw releaseSSLRequest();
 				}
 				
 				if(activeRequest.error == "Cannot connect to destination host")
@@ -711,7 +715,7 @@ namespace britevex.comm
 			{
 				Debug.Log("Account Register URL headers: +\n" + activeRequest.responseHeaders);
 				respHeaders = activeRequest.responseHeaders;
-				int status = respHeaders.ContainsKey("STATUS") ? httpCode(respHeaders["STATUS"]) : -1;
+				int status = httpCode(respHeaders);
 				LoginEngine.theLoginEngine.LoginErrorCode = status;
 				
 				if( status == 200 )
@@ -792,9 +796,7 @@ namespace britevex.comm
 				if(network.github.md4h.WWWSSLException.IsSSLException (activeRequest))
 				{
 					// server is sending a self signed certificate. For now throw error
-					WWW sslRequest = activeRequest;
-					activeRequest = null;
-					throw new WWWSSLException (sslRequest, "Server is sending a self signed certificate. Secure connection failed");
+					throw releaseSSLRequest();
 				}
 				
 				if(activeRequest.error == "Cannot connect to destination host")
@@ -818,7 +820,7 @@ namespace britevex.comm
 			{
 				Debug.Log("Password Update URL headers: +\n" + activeRequest.responseHeaders);
 				respHeaders = activeRequest.responseHeaders;
-				int status = respHeaders.ContainsKey("STATUS") ? httpCode(respHeaders["STATUS"]) : -1;
+				int status = httpCode(respHeaders);
 				LoginEngine.theLoginEngine.LoginErrorCode = status;
 				
 				if( status == 200 )
@@ -907,9 +909,7 @@ namespace britevex.comm
 				if(network.github.md4h.WWWSSLException.IsSSLException (activeRequest))
 				{
 					// server is sending a self signed certificate. For now throw error
-					WWW sslRequest = activeRequest;
-					activeRequest = null;
-					throw new WWWSSLException (sslRequest, "Server is sending a self signed certificate. Secure connection failed");
+					throw releaseSSLRequest();
 				}
 				
 				if(activeRequest.error == "Cannot connect to destination host")
@@ -926,7 +926,7 @@ namespace britevex.comm
 			{
 				Debug.Log("Add tattoo voucher URL headers: \nSTATUS: " + activeRequest.responseHeaders);
 				respHeaders = activeRequest.responseHeaders;
-				int status = respHeaders.ContainsKey("STATUS") ? httpCode(respHeaders["STATUS"]) : -1;
+				int status = httpCode(respHeaders);
 				
 				if( status == 201 )
 				{
@@ -1032,9 +1032,7 @@ namespace britevex.comm
 				if(network.github.md4h.WWWSSLException.IsSSLException (activeRequest))
 				{
 					// server is sending a self signed certificate. For now throw error
-					WWW sslRequest = activeRequest;
-					activeRequest = null;
-					throw new WWWSSLException (sslRequest, "Server is sending a self signed certificate. Secure connection failed");
+					throw releaseSSLRequest();
 				}
 				
 				if(activeRequest.error == "Cannot connect to destination host")
@@ -1053,7 +1051,7 @@ namespace britevex.comm
 				Debug.Log ("getMyTattooVouchers URL: " + theURL + "\n" + "request headers: " + activeRequest.responseHeaders);
 				respHeaders = activeRequest.responseHeaders;
 				
-				int status = respHeaders.ContainsKey("STATUS") ? httpCode(respHeaders["STATUS"]) : -1;
+				int status = httpCode(respHeaders);
 				
 				
 				if( status == 200 )
@@ -1155,9 +1153,7 @@ namespace britevex.comm
 				if(network.github.md4h.WWWSSLException.IsSSLException (activeRequest))
 				{
 					// server is sending a self signed certificate. For now throw error
-					WWW sslRequest = activeRequest;
-					activeRequest = null;
-					throw new WWWSSLException (sslRequest, "Server is sending a self signed certificate. Secure connection failed");
+					throw releaseSSLRequest();
 				}
 				
 				if(activeRequest.error == "Cannot connect to destination host")
@@ -1177,7 +1173,7 @@ namespace britevex.comm
 				Debug.Log("Logout URL headers: \nSTATUS: " + activeRequest.responseHeaders);
 				respHeaders = activeRequest.responseHeaders;
 				
-				int status = respHeaders.ContainsKey("STATUS") ? httpCode(respHeaders["STATUS"]) : -1;
+				int status = httpCode(respHeaders);
 				
 				
 				if( status == 200 )
