@@ -392,7 +392,7 @@ namespace britevex
                     ARMarker marker = ARToolkitMarkerRoot.getMarkerByID("" + token.id);
                     if (marker)
                     {
-                        MarkerTokenData markerData = (MarkerTokenData)token.data;
+                        MarkerTokenData markerData = token.data;
                         Vector3 placement = new Vector3(0, 0, 0);
                         // Offsets the overlay by a quarter of the marker size toward the corner
                         // opposite the tattoo's placement. For example, a 100x60 BOTTOMLEFT marker
@@ -592,7 +592,7 @@ namespace britevex
                     bool found = false;
                     foreach (ARMarker markernft in markernfts)
                     {
-                        MarkerToken tok = (MarkerToken)markernft.markerToken;
+                        MarkerToken tok = markernft.markerToken;
                         // Scene markers that have no token attached are ignored.
                         if (tok == null)
                         {

@@ -281,7 +281,7 @@ namespace britevex.comm
 						if(activeRequest.responseHeaders.Count>0)
 						{
 							databaseVersionInfo verInfo = 
-								(databaseVersionInfo)JsonConvert.DeserializeObject<databaseVersionInfo>(activeRequest.text);
+								JsonConvert.DeserializeObject<databaseVersionInfo>(activeRequest.text);
 							Debug.Log("database: "+verInfo.current_app_version);
 							float playstoreversion = verInfo.current_app_version;
 							float minimumAllowedversion = verInfo.minimum_app_version;
