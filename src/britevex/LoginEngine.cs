@@ -219,8 +219,7 @@ namespace britevex
         public IEnumerator coRegisterProcess(string email, string password, string firstname, string lastname)
         {
             CanvasController.theCanvasController.showThreeDotBusySignal(-375);
-            IEnumerator serverRegisterProcess = Phone.thePhone.registerRequest(email, password, firstname, lastname);
-            yield return serverRegisterProcess;
+            yield return Phone.thePhone.registerRequest(email, password, firstname, lastname);
 
             if (LoginErrorCode == kSuccessErrorCode)
             {
@@ -247,8 +246,7 @@ namespace britevex
         public IEnumerator coLoginProcess(string email, string password)
         {
             CanvasController.theCanvasController.showThreeDotBusySignal(-375);
-            IEnumerator serverLoginProcess = Phone.thePhone.loginRequest(email, password);
-            yield return serverLoginProcess;
+            yield return Phone.thePhone.loginRequest(email, password);
 
             if (LoginErrorCode == kSuccessErrorCode)
             {
@@ -281,8 +279,7 @@ namespace britevex
         public IEnumerator coUpdateAccount(string email, string firstname, string lastname)
         {
             CanvasController.theCanvasController.showThreeDotBusySignal(-300);
-            IEnumerator serverLoginProcess = Phone.thePhone.updateUserRequest(email, firstname, lastname);
-            yield return serverLoginProcess;
+            yield return Phone.thePhone.updateUserRequest(email, firstname, lastname);
 
             if (LoginErrorCode == kSuccessErrorCode)
             {
@@ -302,8 +299,7 @@ namespace britevex
         public IEnumerator coUpdatePassword(string newpass)
         {
             CanvasController.theCanvasController.showThreeDotBusySignal(-450);
-            IEnumerator serverLoginProcess = Phone.thePhone.updatePasswordRequest(newpass);
-            yield return serverLoginProcess;
+            yield return Phone.thePhone.updatePasswordRequest(newpass);
 
             if (LoginErrorCode == kSuccessErrorCode)
             {
@@ -324,8 +320,7 @@ namespace britevex
         {
             CanvasController.theCanvasController.showThreeDotBusySignal(-200);
 
-            IEnumerator serverLogoutProcess = Phone.thePhone.logoutRequest();
-            yield return serverLogoutProcess;
+            yield return Phone.thePhone.logoutRequest();
             try
             {
                 FirebaseController.UnsubscribeUser();

@@ -31,8 +31,7 @@ namespace britevex
 
         private IEnumerator CheckDatabaseVersion()
         {
-            IEnumerator markerInfoEnumerator = Phone.thePhone.databaseGetVersion(Globals.CurrentAppVersion());
-            yield return markerInfoEnumerator;
+            yield return Phone.thePhone.databaseGetVersion(Globals.CurrentAppVersion());
         }
 
         public static bool userIsAdmin()

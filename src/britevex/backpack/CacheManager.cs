@@ -321,13 +321,11 @@ namespace britevex.backpack {
         }
 
         public byte[] loadMarkerPng(int id) {
-            byte[] returnme = Storage.LoadByteData(pathArtoolkitMarkerOverlay(id.ToString()));
-            return returnme;
+            return Storage.LoadByteData(pathArtoolkitMarkerOverlay(id.ToString()));
         }
 
         public byte[] loadMarkerOgg(int id) {
-            byte[] returnme = Storage.LoadByteData(pathArtoolkitMarkerAudio(id.ToString()));
-            return returnme;
+            return Storage.LoadByteData(pathArtoolkitMarkerAudio(id.ToString()));
         }
         
         public string getAudioFilePath(int id) {

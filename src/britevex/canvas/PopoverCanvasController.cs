@@ -987,8 +987,7 @@ namespace britevex.canvas
             // MonoBehaviour, and disabling or destroying this component would stop it.
             if( email.isValidEmail() == true)
             {
-                Phone phone = Phone.thePhone;
-                StartCoroutine(phone.sendPasswordReset(email));
+                StartCoroutine(Phone.thePhone.sendPasswordReset(email));
                 // The popover starts hiding straight after the request is started, without waiting
                 // for it to finish. Any later failure is not shown in this panel.
                 this.StartHidingPopover();

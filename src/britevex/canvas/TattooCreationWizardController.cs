@@ -279,12 +279,10 @@ namespace britevex.canvas {
                     
                     Vector3 localPosition = TattooCreationWizardParent.transform.localPosition;
                 
-                    float delta = Time.deltaTime;
-                    
                     // Hiding reverses the reveal, moving up at the same 14000 units per second and
                     // clamping at OFFSCREENYPOSITION. The parent and canvas stay active
                     // afterwards; only the close button is turned off.
-                    localPosition.y = Mathf.Min(localPosition.y + delta * (OFFSCREENYPOSITION/0.20f), OFFSCREENYPOSITION);
+                    localPosition.y = Mathf.Min(localPosition.y + Time.deltaTime * (OFFSCREENYPOSITION/0.20f), OFFSCREENYPOSITION);
                     TattooCreationWizardParent.transform.localPosition = localPosition;
 
                     // The close button turns on only when the reveal finishes and off only when
