@@ -28,7 +28,7 @@ namespace britevex
             FIREBASE_INITIALIZED_ANONYMOUS,
             FIREBASE_INITIALIZED_LOGGEDIN,
         }
-        static FIREBASE_LOGIN_STATE FirebaseInitialized;
+        static FIREBASE_LOGIN_STATE FirebaseLoginState;
         public static FirebaseController theFirebaseController;
 
         private static DatabaseReference fDatabaseRef;
@@ -44,7 +44,7 @@ namespace britevex
         // Use this for initialization
         protected virtual void Start()
         {
-            FirebaseInitialized = FIREBASE_LOGIN_STATE.FIREBASE_NOT_LOGGEDIN;
+            FirebaseLoginState = FIREBASE_LOGIN_STATE.FIREBASE_NOT_LOGGEDIN;
 
             // Set a flag here for receiving tokens and enable
             FirebaseMessaging.TokenReceived += OnTokenReceived;
@@ -57,7 +57,7 @@ namespace britevex
         /// </summary>
         public static void SigninFirebase(LoginToken token = null)
         {
-            switch(FirebaseInitialized)
+            switch(FirebaseLoginState)
             {
                 case FIREBASE_LOGIN_STATE.FIREBASE_NOT_LOGGEDIN:
                     if (token == null || String.IsNullOrEmpty(token.firebase_token))
@@ -125,7 +125,7 @@ namespace britevex
 
                 // The state is set before SetFirebaseUser so coSubscribeUser's wait loop can
                 // finish.
-                FirebaseInitialized = FIREBASE_LOGIN_STATE.FIREBASE_INITIALIZED_LOGGEDIN;
+                FirebaseLoginState = FIREBASE_LOGIN_STATE.FIREBASE_INITIALIZED_LOGGEDIN;
                 SetFirebaseUser(task.Result);
         
                 Debug.LogFormat(TAG + "Firebase initialized: {0} ({1})", FirebaseUser.DisplayName, FirebaseUser.UserId);
@@ -153,7 +153,7 @@ namespace britevex
                 // coSubscribeUser reads that token.
                 UserController.theUserController.setAnonymousLoginToken(task.Result.UserId);
 
-                FirebaseInitialized = FIREBASE_LOGIN_STATE.FIREBASE_INITIALIZED_ANONYMOUS;
+                FirebaseLoginState = FIREBASE_LOGIN_STATE.FIREBASE_INITIALIZED_ANONYMOUS;
                 SetFirebaseUser(task.Result);
 
                 Debug.LogFormat("User signed in successfully: {0} ({1})", FirebaseUser.DisplayName, FirebaseUser.UserId);
@@ -167,7 +167,7 @@ namespace britevex
             // stop arriving.
             UnsubscribeUser();
             FirebaseAuth.DefaultInstance.SignOut();
-            FirebaseInitialized = FIREBASE_LOGIN_STATE.FIREBASE_NOT_LOGGEDIN;
+            FirebaseLoginState = FIREBASE_LOGIN_STATE.FIREBASE_NOT_LOGGEDIN;
         }
 
         private void SetFirebaseUser(FirebaseUser newuser)
@@ -198,7 +198,7 @@ namespace britevex
         IEnumerator coSubscribeUser() {
             // Polls every 0.1 s until a sign-in callback changes the state; if sign-in never
             // succeeds this coroutine keeps waiting.
-            while (FirebaseInitialized == FIREBASE_LOGIN_STATE.FIREBASE_NOT_LOGGEDIN)
+            while (FirebaseLoginState == FIREBASE_LOGIN_STATE.FIREBASE_NOT_LOGGEDIN)
             {
                 yield return new WaitForSeconds(0.1f); //harmless if we miss this a few times
             }

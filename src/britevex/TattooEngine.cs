@@ -1025,23 +1025,23 @@ namespace britevex
         private void addNewMarker(MarkerToken token)
         {
             SM_Debug.Log("SM: TattooEngine: addNewMarker: " + token.id);
-            GameObject objectarmarkernewmarkernft = new GameObject();
-            objectarmarkernewmarkernft.AddComponent<SMEventReceiver>();
-            objectarmarkernewmarkernft.name = "" + token.id;
+            GameObject markerObject = new GameObject();
+            markerObject.AddComponent<SMEventReceiver>();
+            markerObject.name = "" + token.id;
 
-            ARMarker component = objectarmarkernewmarkernft.AddComponent<ARMarker>();
+            ARMarker component = markerObject.AddComponent<ARMarker>();
             component.MarkerType = MarkerType.NFT;
             component.Tag = token.id + "";					// tag unique identifier for marker
             component.NFTDataName = token.id + "";		// invisible; specify the data-set name
-            component.ARGameObject = objectarmarkernewmarkernft;
+            component.ARGameObject = markerObject;
             component.markerToken = token;
             component.Load();                               // load the database.
             ARToolkitMarkerRoot.AddMarker(component, false);
 
-            ARTrackedObject trackedObject = objectarmarkernewmarkernft.AddComponent<ARTrackedObject>();
+            ARTrackedObject trackedObject = markerObject.AddComponent<ARTrackedObject>();
             trackedObject.MarkerTag = "" + token.id; // the marker to which this tracked object is associated.
-            trackedObject.eventReceiver = objectarmarkernewmarkernft;
-            objectarmarkernewmarkernft.transform.SetParent(ARToolkitMarkerRoot.transform);
+            trackedObject.eventReceiver = markerObject;
+            markerObject.transform.SetParent(ARToolkitMarkerRoot.transform);
             // The token is appended even if a token with the same id is already in the list.
             activeMarkerList.Add(token);
         }

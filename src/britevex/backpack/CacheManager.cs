@@ -456,7 +456,7 @@ namespace britevex.backpack {
 
         public void updateVoucher(TattooVoucherInfo mytattooinfo) {
 
-            bool keepSearching = false;
+            bool found = false;
             foreach (TattooVoucherInfo info in _tattooVoucherList) {
                 if (!string.IsNullOrEmpty(mytattooinfo.purchasetoken) && 
                     info.purchasetoken == mytattooinfo.purchasetoken && 
@@ -466,12 +466,12 @@ namespace britevex.backpack {
 					info.is_redeemed = mytattooinfo.is_redeemed;
 					info.tattooid = mytattooinfo.tattooid;
                     info.storeid = mytattooinfo.storeid;
-                    keepSearching = true;
+                    found = true;
                     break;                 
                 }
 			}
             
-			if (!keepSearching) {
+			if (!found) {
 				_tattooVoucherList.Add(mytattooinfo);
 			}
 			saveVoucher(mytattooinfo);

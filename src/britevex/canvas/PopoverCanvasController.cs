@@ -815,14 +815,14 @@ namespace britevex.canvas
 
             // The fields are filled before the panel is turned on, so their first visible frame
             // already shows the token values.
-            InputField tempEmail = PopoverGUIAccount_Email.GetComponent<InputField>();
-            tempEmail.text = token.email;
+            InputField input = PopoverGUIAccount_Email.GetComponent<InputField>();
+            input.text = token.email;
 
-            tempEmail = PopoverGUIAccount_LastName.GetComponent<InputField>();
-            tempEmail.text = token.last_name;
+            input = PopoverGUIAccount_LastName.GetComponent<InputField>();
+            input.text = token.last_name;
 
-            tempEmail = PopoverGUIAccount_FirstName.GetComponent<InputField>();
-            tempEmail.text = token.first_name;
+            input = PopoverGUIAccount_FirstName.GetComponent<InputField>();
+            input.text = token.first_name;
 
             this.hidePopovers();
             this.activatePopoverParents();
@@ -896,14 +896,14 @@ namespace britevex.canvas
          **********************************************/
         public void Action_UpdateAccountSettings()
         {
-            InputField tempEmail = PopoverGUIAccount_Email.GetComponent<InputField>();
-            string new_email = tempEmail.text;
+            InputField input = PopoverGUIAccount_Email.GetComponent<InputField>();
+            string new_email = input.text;
 
-            tempEmail = PopoverGUIAccount_FirstName.GetComponent<InputField>();
-            string new_first_name = tempEmail.text;
+            input = PopoverGUIAccount_FirstName.GetComponent<InputField>();
+            string new_first_name = input.text;
 
-            tempEmail = PopoverGUIAccount_LastName.GetComponent<InputField>();
-            string new_last_name = tempEmail.text;
+            input = PopoverGUIAccount_LastName.GetComponent<InputField>();
+            string new_last_name = input.text;
 
             // The token takes the new values from the server's answer (Phone.updateUserRequest).
             LoginEngine.theLoginEngine.updateAccount(new_email, new_first_name, new_last_name);

@@ -60,10 +60,10 @@ namespace britevex.canvas {
         // Update is called once per frame
         void Update ()
         {
-            transitionPopoverAnimation();
+            transitionTCWAnimation();
         }
         
-        private void transitionPopoverAnimation()
+        private void transitionTCWAnimation()
         {
             // This is a per-frame state machine. Only the transition states move anything, and
             // TCW_NONE and TCW_IS_SHOWN fall through with no work. Each transition state sets
@@ -309,11 +309,11 @@ namespace britevex.canvas {
         public void StartShowingPage1()
         {
             /* set the start position right off the top of the screen */
-            Vector2 poppoverStartPosition = TattooCreationWizardParent.transform.localPosition;
+            Vector2 startPosition = TattooCreationWizardParent.transform.localPosition;
             // The panel is placed above the screen before it is activated, so it is never drawn at
             // its old position for even one frame.
-            poppoverStartPosition.y = OFFSCREENYPOSITION;
-            TattooCreationWizardParent.transform.localPosition = poppoverStartPosition;
+            startPosition.y = OFFSCREENYPOSITION;
+            TattooCreationWizardParent.transform.localPosition = startPosition;
             
             /* now activate the popover parent containers */
             activateTCWParents();

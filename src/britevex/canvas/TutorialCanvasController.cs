@@ -71,7 +71,7 @@ public class TutorialCanvasController : MonoBehaviour
 
 	// Check to see if swiping is being operated
 	private bool isSwipe;
-	private float mixSwipeDistX = 20;
+	private float minSwipeDistX = 20;
 	private Vector2 fingerStartPos;
 
 	private static float tutorialAnimationTiming;
@@ -202,9 +202,9 @@ public class TutorialCanvasController : MonoBehaviour
 			else if (isSwipe)
 			{
 
-				// Mouse drags under mixSwipeDistX pixels are ignored so that a plain click does
+				// Mouse drags under minSwipeDistX pixels are ignored so that a plain click does
 				// not shift the pages.
-				if (Mathf.Abs ( Input.mousePosition.x - fingerStartPos.x ) > mixSwipeDistX)
+				if (Mathf.Abs ( Input.mousePosition.x - fingerStartPos.x ) > minSwipeDistX)
 				{
 
 					float x;
@@ -819,21 +819,21 @@ public class TutorialCanvasController : MonoBehaviour
 
 
 	/// <summary>
-	/// Turns the final drag distance into a page change. A drag within ±mixSwipeDistX (20 px) of
+	/// Turns the final drag distance into a page change. A drag within ±minSwipeDistX (20 px) of
 	/// the start leaves the state unchanged, and the pages stay where the drag left them.
 	/// </summary>
 	public void releaseSwiping(float x)
 	{
 		switch (tutorialWindowState) {
 		case TUTORIAL_WINDOW_STATES.TUTORIAL_SHOWING_PAGE1:
-			if (x < (-mixSwipeDistX)) 
+			if (x < (-minSwipeDistX)) 
 			{
 				TutorialPage1.SetActive(false);
 				TutorialPage2.SetActive(true);
 
 				tutorialWindowState = TUTORIAL_WINDOW_STATES.TUTORIAL_REVEALING_PAGE2;
 			}
-			else if (x > (mixSwipeDistX)) 
+			else if (x > (minSwipeDistX)) 
 			{
 				TutorialPage1.SetActive(true);
 				TutorialPage2.SetActive(false);
@@ -845,7 +845,7 @@ public class TutorialCanvasController : MonoBehaviour
 
 
 		case TUTORIAL_WINDOW_STATES.TUTORIAL_SHOWING_PAGE2:
-			if (x < (-mixSwipeDistX)) 
+			if (x < (-minSwipeDistX)) 
 			{
 				TutorialPage1.SetActive(false);
 				TutorialPage2.SetActive(false);
@@ -853,7 +853,7 @@ public class TutorialCanvasController : MonoBehaviour
 
 				tutorialWindowState = TUTORIAL_WINDOW_STATES.TUTORIAL_REVEALING_PAGE3;
 			}
-			else if (x > (mixSwipeDistX)) 
+			else if (x > (minSwipeDistX)) 
 			{
 				TutorialPage1.SetActive(true);
 				TutorialPage2.SetActive(false);
@@ -865,7 +865,7 @@ public class TutorialCanvasController : MonoBehaviour
 
 
 		case TUTORIAL_WINDOW_STATES.TUTORIAL_SHOWING_PAGE3:
-			if (x < (-mixSwipeDistX)) 
+			if (x < (-minSwipeDistX)) 
 			{
 				TutorialPage2.SetActive(false);
 				TutorialPage3.SetActive(false);
@@ -873,7 +873,7 @@ public class TutorialCanvasController : MonoBehaviour
 
 				tutorialWindowState = TUTORIAL_WINDOW_STATES.TUTORIAL_REVEALING_PAGE4;
 			}
-			else if (x > (mixSwipeDistX)) 
+			else if (x > (minSwipeDistX)) 
 			{
 				// On this branch the state is set before the page objects are toggled. The other
 				// branches toggle first. Either order works within a single frame.
@@ -888,14 +888,14 @@ public class TutorialCanvasController : MonoBehaviour
 		// Page 4 is the last page. A left swipe here replays the slide-in onto page 4 instead of
 		// moving forward.
 		case TUTORIAL_WINDOW_STATES.TUTORIAL_SHOWING_PAGE4:
-			if (x > (mixSwipeDistX)) 
+			if (x > (minSwipeDistX)) 
 			{
 				TutorialPage3.SetActive(true);
 				TutorialPage4.SetActive(false);
 
 				tutorialWindowState = TUTORIAL_WINDOW_STATES.TUTORIAL_BACKTO_PAGE3;
 			}
-			else if (x < (-mixSwipeDistX)) 
+			else if (x < (-minSwipeDistX)) 
 			{
 				TutorialPage3.SetActive(false);
 				TutorialPage4.SetActive(true);

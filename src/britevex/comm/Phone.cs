@@ -1078,19 +1078,19 @@ namespace britevex.comm
 					else
 					{
 						Debug.Log(">>>5 I have a data! " + activeRequest.text );
-						List<voucherDataFromWWW> loginMyTattooResponse = JsonConvert.DeserializeObject<List<voucherDataFromWWW>>( activeRequest.text );
+						List<voucherDataFromWWW> voucherList = JsonConvert.DeserializeObject<List<voucherDataFromWWW>>( activeRequest.text );
 						
 						List<TattooVoucherInfo> theList = new List<TattooVoucherInfo>();
 						
-						foreach( voucherDataFromWWW data2 in loginMyTattooResponse )
+						foreach( voucherDataFromWWW voucherData in voucherList )
 						{
-							Debug.Log("JSON: " + data2.created_at + " " + data2.id + " " + data2.purchase_token + " " + data2.is_redeemed);
+							Debug.Log("JSON: " + voucherData.created_at + " " + voucherData.id + " " + voucherData.purchase_token + " " + voucherData.is_redeemed);
 							
 							TattooVoucherInfo tattooToken = new TattooVoucherInfo();
-							tattooToken.purchasetoken = data2.purchase_token;
-							tattooToken.storeid = data2.store_id;
-							tattooToken.voucherid = data2.id.ToString();
-							tattooToken.is_redeemed = data2.is_redeemed;
+							tattooToken.purchasetoken = voucherData.purchase_token;
+							tattooToken.storeid = voucherData.store_id;
+							tattooToken.voucherid = voucherData.id.ToString();
+							tattooToken.is_redeemed = voucherData.is_redeemed;
 							
 							theList.Add( tattooToken );
 						}

@@ -42,18 +42,18 @@ namespace britevex.playback
 				float barwidth = w * kScanbarWidthMultiplier;
 
 
-				float sansColor = 1f;
+				float multiplier = 1f;
 
 				// The longer axis is the travel axis. Both ends are pushed outward by 1.1 bar
 				// widths so the bar starts and stops clear of the segment: start_x -0.3 with
 				// barwidth 0.023 becomes -0.3253, and end_x 0.3 becomes 0.3253.
 				if (Mathf.Abs(height) > Mathf.Abs(width))
 				{
-					sansColor = 1f;
-					float start_x = (s.x - centerX)*sansColor;
-					float start_y = (centerY - s.y)*sansColor;
-					float end_x = (e.x - centerX)*sansColor;
-					float end_y = (centerY - e.y)*sansColor;
+					multiplier = 1f;
+					float start_x = (s.x - centerX)*multiplier;
+					float start_y = (centerY - s.y)*multiplier;
+					float end_x = (e.x - centerX)*multiplier;
+					float end_y = (centerY - e.y)*multiplier;
 
 					if (start_y > 0) {
 						start_y += barwidth * 1.1f;
@@ -64,15 +64,15 @@ namespace britevex.playback
 					}
 
 					startPos = new Vector3(start_x, start_y, 1f);
-					endPos = new Vector3(end_x * sansColor, end_y, 1f);
+					endPos = new Vector3(end_x * multiplier, end_y, 1f);
 
 
 				} else {
-					sansColor = 1f;
-					float start_x = (s.x - centerX)*sansColor;
-					float start_y = (centerY - s.y)*sansColor;
-					float end_x = (e.x - centerX)*sansColor;
-					float end_y = (centerY - e.y)*sansColor;
+					multiplier = 1f;
+					float start_x = (s.x - centerX)*multiplier;
+					float start_y = (centerY - s.y)*multiplier;
+					float end_x = (e.x - centerX)*multiplier;
+					float end_y = (centerY - e.y)*multiplier;
 
 					if (start_x > 0) {
 						start_x += barwidth * 1.1f;
@@ -83,8 +83,8 @@ namespace britevex.playback
 						end_x += barwidth * 1.1f;
 					}
 
-					startPos = new Vector3(start_x *sansColor, start_y *sansColor, 1f);
-					endPos = new Vector3(end_x *sansColor, end_y*sansColor, 1f);
+					startPos = new Vector3(start_x *multiplier, start_y *multiplier, 1f);
+					endPos = new Vector3(end_x *multiplier, end_y*multiplier, 1f);
 
 				}
 
@@ -107,7 +107,7 @@ namespace britevex.playback
 				// r is in half turns: 0.5 adds -90°.
 				rotation += r * -180;
 
-				Debug.LogFormat ("ScanBar: start: {0} end: {1} rotation: {2} mult: {3} ", startPos, endPos, rotation, sansColor);
+				Debug.LogFormat ("ScanBar: start: {0} end: {1} rotation: {2} mult: {3} ", startPos, endPos, rotation, multiplier);
 
 
 				barColor = c;
