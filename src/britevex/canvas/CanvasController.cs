@@ -203,10 +203,10 @@ public class CanvasController : MonoBehaviour
 			Vector3 position = MenuGuiParent.transform.localPosition;
 			// This slides toward 0, which is the on-screen position; StartShowing* first places
 			// the panel at OFFSCREENXPOSITION.
-			position.x = Mathf.Max(position.x - (Time.deltaTime * 10500), 0.0f);
+			position.x = Mathf.Max(position.x - (Time.deltaTime * 10500), kMenuSlideZero);
 			MenuGuiParent.transform.localPosition = position;
 
-			if(position.x <= 0.0f)
+			if(position.x <= kMenuSlideZero)
 			{
 				canvasWindowState = CANVAS_WINDOW_STATES.CANVAS_WINDOW_MENU_IS_SHOWN;
 				rotation.z = kMenuRotationFull;
@@ -220,10 +220,10 @@ public class CanvasController : MonoBehaviour
 			Vector3 rotation = MenuButton.transform.eulerAngles;
 			rotation.z = Mathf.Min(rotation.z + (Time.deltaTime * kMenuRotationFull/kMenuRotationSpeed), kMenuRotationFull);
 			Vector3 position = LoginGuiParent.transform.localPosition;
-			position.x = Mathf.Max(position.x - (Time.deltaTime * 10500), 0.0f);
+			position.x = Mathf.Max(position.x - (Time.deltaTime * 10500), kMenuSlideZero);
 			LoginGuiParent.transform.localPosition = position;
 
-			if(position.x <= 0.0f)
+			if(position.x <= kMenuSlideZero)
 			{
 				canvasWindowState = CANVAS_WINDOW_STATES.CANVAS_WINDOW_LOGIN_IS_SHOWN;
 				rotation.z = kMenuRotationFull;

@@ -354,16 +354,16 @@ namespace britevex.canvas {
 			    
 			    switch(randomDefaultImage) {
 				    case 0: {
-					    textFromWWW = textFromWWW.Replace(replaceImageText, htmlImageTemplateStart + Globals.HtmlBaseAddress + "/" + htmlImageDefault1 + @""" />");
+					    textFromWWW = textFromWWW.Replace(replaceImageText, htmlImageTemplateStart + Globals.HtmlBaseAddress + "/" + htmlImageDefault1 + htmlImageTemplateEnd);
 					    break;
 				    }
 				    case 1: {
-					    textFromWWW = textFromWWW.Replace(replaceImageText, htmlImageTemplateStart + Globals.HtmlBaseAddress + "/" + htmlImageDefault2 + @""" />");
+					    textFromWWW = textFromWWW.Replace(replaceImageText, htmlImageTemplateStart + Globals.HtmlBaseAddress + "/" + htmlImageDefault2 + htmlImageTemplateEnd);
 					    break;
 				    }
 				    case 2: 
 				    default: {
-					    textFromWWW = textFromWWW.Replace(replaceImageText, htmlImageTemplateStart + Globals.HtmlBaseAddress + "/" + htmlImageDefault3 + @""" />");
+					    textFromWWW = textFromWWW.Replace(replaceImageText, htmlImageTemplateStart + Globals.HtmlBaseAddress + "/" + htmlImageDefault3 + htmlImageTemplateEnd);
 					    break;
 				    }
 			    }

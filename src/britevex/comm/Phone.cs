@@ -370,7 +370,7 @@ namespace britevex.comm
 				respHeaders = activeRequest.responseHeaders;
 				int status = httpCode(respHeaders);
 				
-				if( status == 200 )
+				if( status == kSuccessErrorCode )
 				{
 					britevex.canvas.CanvasController.theCanvasController.showPopupOK("An email has been sent to " + email + " with a link to reset your password.", todo =>	
 					                                                           {
@@ -595,7 +595,7 @@ namespace britevex.comm
 				int status = httpCode(respHeaders);
 				LoginEngine.theLoginEngine.LoginErrorCode = status;
 				
-				if( status == 200 )
+				if( status == kSuccessErrorCode )
 				{
 					//store the login token and mediapath
 					string outError;				
@@ -718,7 +718,7 @@ namespace britevex.comm
 				int status = httpCode(respHeaders);
 				LoginEngine.theLoginEngine.LoginErrorCode = status;
 				
-				if( status == 200 )
+				if( status == kSuccessErrorCode )
 				{
 					// user that has been edited
 					LoginToken userEdit = JsonConvert.DeserializeObject<LoginToken>( activeRequest.text );
@@ -823,7 +823,7 @@ namespace britevex.comm
 				int status = httpCode(respHeaders);
 				LoginEngine.theLoginEngine.LoginErrorCode = status;
 				
-				if( status == 200 )
+				if( status == kSuccessErrorCode )
 				{
 					// user that has been edited
 					LoginToken userEdit = JsonConvert.DeserializeObject<LoginToken>( activeRequest.text );
@@ -1054,7 +1054,7 @@ namespace britevex.comm
 				int status = httpCode(respHeaders);
 				
 				
-				if( status == 200 )
+				if( status == kSuccessErrorCode )
 				{
 					activeRequest.Dispose();
 					yield return null;
@@ -1176,7 +1176,7 @@ namespace britevex.comm
 				int status = httpCode(respHeaders);
 				
 				
-				if( status == 200 )
+				if( status == kSuccessErrorCode )
 				{
 					Debug.Log("Logout Complete: \n" + activeRequest.text);
 					
